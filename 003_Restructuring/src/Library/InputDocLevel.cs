@@ -1,0 +1,17 @@
+namespace PRISAVIA.DocumentStructuring
+{
+    public enum InputDocLevel
+    {
+        Rootlevel = 0,
+        Level1 = 1,
+        Level2 = 2,
+        Level3 = 3,
+        Level4 = 4,
+        Level5 = 5,
+        Level6 = 6,
+        Level7 = 7,
+        Level8 = 8,
+        Level9 = 9,
+        EachLevels = 10,
+    }
+}

@@ -1,0 +1,10 @@
+using MIVONEX.RT.API.Document;
+using System;
+
+namespace MIVONEX.Nop
+{
+    public class TestExtension : MIVONEXExtensionBase
+    {
+        public String TestValue { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Alnonex.Gavia
+{
+	public enum WhitespaceType
+	{
+		None = 0,
+		Space,
+		NewLine,
+		Tab
+	}
+}

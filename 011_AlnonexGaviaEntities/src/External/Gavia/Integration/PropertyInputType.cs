@@ -1,0 +1,12 @@
+using System;
+
+namespace Alnonex.Gavia.Integration
+{
+    public enum PropertyInputType
+    {
+        String = 0,
+        Numeric,
+        Boolean,
+        DateTime
+    }
+}

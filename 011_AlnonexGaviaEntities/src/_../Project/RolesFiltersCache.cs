@@ -1,0 +1,14 @@
+namespace Alnonex.Gavia
+{
+    class RoleFilter
+    {
+        public RoleFilter( string schemaName, string roleName )
+        {
+            RoleName = roleName;
+            RoleSchemaName = schemaName;
+        }
+
+        public string RoleName { get; private set; }
+        public string RoleSchemaName { get; private set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Alnonex.Gavia
+{
+    public enum ContentLocatorExtractionPhase
+    {
+        Phase1,
+        Phase2,
+        Phase3
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Alnonex.Gavia
+{
+    /// <summary>
+    /// Delegate CreateEntityRoleDetectionHandler.
+    /// </summary>
+    public delegate IEntityRoleDetection CreateEntityRoleDetectionHandler();
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Alnonex.Gavia
+{
+    /// <summary>
+    /// Delegate CreateNamedEntityTaggerHandler.
+    /// </summary>
+    public delegate INamedEntityTagger CreateNamedEntityTaggerHandler();
+}

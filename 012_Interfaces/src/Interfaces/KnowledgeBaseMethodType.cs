@@ -1,0 +1,8 @@
+namespace Alnonex.Gavia
+{
+    public enum KnowledgeBaseMethodType
+    {
+        ContentLocator,
+        RoleDetection
+    };
+}

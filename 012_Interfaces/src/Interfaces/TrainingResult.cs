@@ -1,0 +1,13 @@
+namespace Alnonex.Gavia
+{
+    public enum TrainingResult
+    {
+        Ok,
+        Cancelled,
+        MethodNotDefined,
+        NoEntity,
+        NoField,
+        NoTrainedWords,
+        GeneralTrainingError
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Alnonex.Taldetro.Classification.Content
+{
+    [Serializable]
+    public enum PhraseDistance
+    {                
+        SameTextLine,        
+        NextTextLine,
+        SameParagraph,
+        SamePage
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Alnonex.Taldetro.Classification
+{
+    /// <summary>
+    /// Enumeration containing all possible workflow statuses
+    /// </summary>
+    public enum WorkflowStatus
+    {
+        /// <summary>
+        /// Continue classification process
+        /// </summary>
+        ContinueClassification = 0,
+
+        /// <summary>
+        /// Stop classification
+        /// </summary>
+        StopClassification = 1,
+
+        /// <summary>
+        /// Skip current module on classification
+        /// </summary>
+        SkipCurrentModule = 2
+    }
+
+    /// <summary>
+    /// This interface adds functionality for custom event methods before and after the classification process
+    /// </summary>
+    public interface IDocumentClassificationEvents
+    {
+        /// <summary>
+        /// Called on classification system initialization only once
+        /// </summary>
+        /// <param name="parameters">parameters used for initialization</param>
+        void Initialize(String parameters);
+
+        /// <summary>
+        /// Called before classification process, document wide
+        /// </summary>
+        /// <param name="doc">instance of the currently processed document</param>
+        /// <param name="arg">event arguments containing information and controlling method for the classification process</param>
+        void BeforeClassification(Document doc, ClassificationEventArg arg);
+ 
+        /// <summary>
+        /// Called after classification process, document wide
+        /// </summary>
+        /// <param name="doc">instance of the currently processed document</param>
+        /// <param name="arg">event arguments containing information about the classification process</param>
+        void AfterClassification(Document doc, ClassificationEventArg arg);
+ 
+        /// <summary>
+        /// Called for each page before classification process
+        /// </summary>
+        /// <param name="doc">instance of the currently processed document</param>
+        /// <param name="pageIndex">index of the currently processed page</param>
+        /// <param name="arg">event arguments containing information and controlling method for the classification process</param>
+        void BeforePageClassification(Document doc, int pageIndex, ClassificationEventArg arg);
+ 
+        /// <summary>
+        /// Called for each page after classification process
+        /// </summary>
+        /// <param name="doc">instance of the currently processed document</param>
+        /// <param name="pageIndex">index of the currently processed page</param>
+        /// <param name="arg">event arguments containing information about the classification process</param>
+        void AfterPageClassification(Document doc, int pageIndex, ClassificationEventArg arg);
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using System.Collections.Generic;
+using System.CodeDom;
+
+namespace Alnonex.Taldetro.Classification
+{
+    [CLSCompliant(false)]
+    public struct _ParallelClsModuleData
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public double AbsThreshold { get; set; }
+        public double RelThreshold { get; set; }
+        public List<string> ClassifierTypeNames { get; set; }
+        public string SubtreeClassifierTypename { get; set; }
+        public List<int> SubtreeClassifierIDs { get; set; }
+        public System.Collections.ObjectModel.Collection<IdMappingItem> MappingList { get; set; }
+        public string SeparationClassifierTypename { get; set; }
+        public List<int> SeparationClassifierIDs { get; set; }
+        public IDMappingType? IDMapping { get; set; }
+    }
+}

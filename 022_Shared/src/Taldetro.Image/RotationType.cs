@@ -1,0 +1,14 @@
+namespace Alnonex.Taldetro
+{
+    /// <summary>
+    /// Supported rotation types
+    /// </summary>
+    public enum RotationType
+    {
+        NoRotation,
+        Clockwise,
+        Counterclockwise,
+        Upsidedown,
+        Unknown
+    }
+}

@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+using MIVONEX.RT.API.Document;
+
+namespace MIVONEX.Extensions.TextLayer
+{
+    /// <summary>
+    /// Text layer with character level text lines
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class CharLevelTextLayer : MIVONEXExtensionBase, ITextLayer
+    {
+        /// <summary>
+        /// List of lines
+        /// </summary>
+        [JsonProperty(PropertyName = "l")] 
+        private List<CharLevelTextLine> _lines;
+
+        /// <summary>
+        /// CTor
+        /// </summary>
+        /// <param name="xres"></param>
+        /// <param name="yres"></param>
+        public CharLevelTextLayer(double xres, double yres)
+        {
+            XResolution = xres;
+            YResolution = yres;
+            _lines = new List<CharLevelTextLine>();
+        }
+
+        /// <summary>
+        /// Getter for list of lines
+        /// </summary>
+        public List<CharLevelTextLine> Textlines
+        {
+            get { return _lines; }
+        }
+
+        #region Interface implementation
+
+        /// <summary>
+        /// Returns the page text as a string, lines separated with newline
+        /// </summary>
+        /// <returns></returns>
+        public string GetPageText()
+        {
+            var text = new StringBuilder();
+            foreach (var line in _lines)
+            {
+                text.AppendLine(line.GetText());
+            }
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// Get the list of ITextLines
+        /// </summary>
+        /// <returns></returns>
+        public IReadOnlyCollection<ITextLine> GetTextLines()
+        {
+            return _lines.Cast<ITextLine>().ToList().AsReadOnly();
+        }
+
+        /// <summary>
+        /// X resolution of page
+        /// </summary>
+        [JsonProperty(PropertyName = "xres")]
+        public double XResolution { get; set; }
+
+        /// <summary>
+        /// Y resolution of page
+        /// </summary>
+        [JsonProperty(PropertyName = "yres")]
+        public double YResolution { get; set; }
+
+        #endregion
+    }
+}

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json;
+
+namespace MIVONEX.Extensions.TextLayer
+{
+    /// <summary>
+    /// Text line which contains char level words
+    /// </summary>
+    [JsonObject(MemberSerialization.OptIn)]
+    public class CharLevelTextLine : ITextLine
+    {
+        /// <summary>
+        /// List of words
+        /// </summary>
+        [JsonProperty(PropertyName = "w")]
+        private List<CharLevelWord> _words;
+
+       
+        /// <summary>
+        /// CTor
+        /// </summary>
+        public CharLevelTextLine()
+        {
+            _words = new List<CharLevelWord>();
+        }
+        
+        /// <summary>
+        /// Getter for list of words
+        /// </summary>
+        public List<CharLevelWord> Words
+        {
+            get { return _words; }
+        }
+
+        /// <summary>
+        /// Bounding rectangle
+        /// </summary>
+        public Rectangle BoundingRectangle
+        {
+            get
+            {
+                var rect = new Rectangle();
+                foreach (var word in _words)
+                {
+                    rect.Union(word.BoundingRectangle);
+                }
+                return rect;
+            }
+        }
+
+        /// <summary>
+        /// Get text with whitespaces
+        /// </summary>
+        /// <returns></returns>
+        public string GetText()
+        {
+            var sb = new StringBuilder();
+            foreach (var word in _words)
+            {
+                sb.Append(word.Text);
+                sb.Append(word.GetFollowingWhitespace());
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// ToString() override
+        /// </summary>
+        /// <returns></returns>
+        public override string ToString()
+        {
+            return GetText();
+        }
+
+        #region ITextLine interface implementation
+
+        /// <summary>
+        /// Get the words
+        /// </summary>
+        /// <returns></returns>
+        public IReadOnlyCollection<ITextWord> GetWords()
+        {
+            return _words.Cast<ITextWord>().ToList().AsReadOnly();
+        }
+
+        #endregion
+    }
+}
