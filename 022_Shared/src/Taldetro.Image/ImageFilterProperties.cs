@@ -4,7 +4,8 @@ namespace Alnonex.Taldetro
     {
         None,
         CompressionType,
-        CompressionLevel
+        CompressionLevel,
+        BilevelConversionMode
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ namespace Alnonex.Taldetro.ImageFilter
     {
       _supportedTypes = new Dictionary<ImageEncodingType, ImageFilterImportance>
       {
-        { ImageEncodingType.Tif, ImageFilterImportance.VeryLow }
+        { ImageEncodingType.ImageEncodingTypeTiff, ImageFilterImportance.Low }
       };
 
       _errorHandler = new MyErrorHandler();
@@ -281,7 +281,7 @@ namespace Alnonex.Taldetro.ImageFilter
     /// <exception cref="System.NotSupportedException">Format not supported</exception>
     public void Encode(Image image, Stream stream, ImageEncodingType imageEncodingType, Dictionary<ImageFilterProperty, int> properties)
     {
-      if (imageEncodingType != ImageEncodingType.Tif)
+      if (imageEncodingType != ImageEncodingType.ImageEncodingTypeTiff)
       {
         throw new NotSupportedException("Format not supported");
       }
@@ -422,33 +422,33 @@ namespace Alnonex.Taldetro.ImageFilter
       bool jpegEncoding = false;
       int jpegQuality = 20;
 
-      if (properties != null && properties.TryGetValue(ImageFilterProperty.ImageEncoding, out encoding))
+      if (properties != null && properties.TryGetValue(ImageFilterProperty.CompressionType, out encoding))
       {
-        if (encoding == (int)ImageFilterTifEncoding.Lzw)
+        if (encoding == (int)ImageFilterCompressionType.LZW)
         {
           compressionScheme = Compression.LZW;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.CcittGroup3)
+        else if (encoding == (int)ImageFilterCompressionType.Ccitt3)
         {
           compressionScheme = Compression.CCITTFAX3;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.CcittGroup4)
+        else if (encoding == (int)ImageFilterCompressionType.Ccitt4)
         {
           compressionScheme = Compression.CCITTFAX4;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.NoCompression)
+        else if (encoding == (int)ImageFilterCompressionType.None)
         {
           compressionScheme = Compression.NONE;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.PackBits)
+        else if (encoding == (int)ImageFilterCompressionType.Packbits)
         {
           compressionScheme = Compression.PACKBITS;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.Zip)
+        else if (encoding == (int)ImageFilterCompressionType.Zip)
         {
           compressionScheme = Compression.DEFLATE;
         }
-        else if (encoding == (int)ImageFilterTifEncoding.Jpeg)
+        else if (encoding == (int)ImageFilterCompressionType.Jpeg)
         {
           compressionScheme = Compression.JPEG;
           jpegEncoding = true;
@@ -460,11 +460,11 @@ namespace Alnonex.Taldetro.ImageFilter
       {
         photoScheme = Photometric.MINISBLACK;
       }
-      else if (image.PixelFormat.PixelFormatType == PixelFormatEnum.Rgb24)
+      else if (image.PixelFormat.PixelFormatType == PixelFormatEnum.Bgr24)
       {
         imageData = swapBGR24(imageData, image.Width, image.Height, image.Stride);
       }
-      else if (image.PixelFormat.PixelFormatType == PixelFormatEnum.Bgr32 || image.PixelFormat.PixelFormatType == PixelFormatEnum.Pbgra32)
+      else if (image.PixelFormat.PixelFormatType == PixelFormatEnum.Bgr32 || image.PixelFormat.PixelFormatType == PixelFormatEnum.Bgra32)
       {
         imageData = swapBGR32(imageData, image.Width, image.Height, image.Stride);
       }
@@ -518,15 +518,15 @@ namespace Alnonex.Taldetro.ImageFilter
         throw new ArgumentNullException("property");
       }
 
-      if (imageEncodingType != ImageEncodingType.Tif)
+      if (imageEncodingType != ImageEncodingType.ImageEncodingTypeTiff)
       {
         return false;
       }
 
       switch (property.PropertyType)
       {
-        case ImageFilterProperty.Undefined:
-        case ImageFilterProperty.Tif:
+        case ImageFilterProperty.None:
+        case ImageFilterProperty.CompressionType:
         default:
           return true;
       }
@@ -545,7 +545,7 @@ namespace Alnonex.Taldetro.ImageFilter
         throw new InvalidOperationException("Frames already initialized");
       }
 
-      if (imageEncodingType != ImageEncodingType.Tif)
+      if (imageEncodingType != ImageEncodingType.ImageEncodingTypeTiff)
       {
         throw new NotSupportedException("Format not supported");
       }

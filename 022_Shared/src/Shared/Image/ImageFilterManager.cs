@@ -180,7 +180,7 @@ namespace Alnonex.Taldetro
 						if (_imageFilters.Count == 0)
 						{
 							//fallback to system provided 
-							_imageFilters.Add(ImageEncodingType.ImageEncodingTypeUnknown, new List<IImageFilter>() { new ImageFilterWPF() });
+							addSystemImageFilter();
 						}
 					}
 					_isInitialized = true;
@@ -240,10 +240,30 @@ namespace Alnonex.Taldetro
 				}
 
 				//fallback to system provided 
-				_imageFilters.Add(ImageEncodingType.ImageEncodingTypeUnknown, new List<IImageFilter>() { new ImageFilterWPF() });
+				addSystemImageFilter();
 
 				_isInitialized = true;
 			}
+		}
+
+		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
+		private static void addSystemImageFilter()
+		{
+			try
+			{
+				_imageFilters.Add(ImageEncodingType.ImageEncodingTypeUnknown, new List<IImageFilter>() { createImageFilterWPF() });
+			}
+			catch (Exception)
+			{
+				//WPF is not available (e.g. on Mono): no system fallback
+			}
+		}
+
+		//kept apart: a method naming ImageFilterWPF cannot be compiled where WPF is missing
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static IImageFilter createImageFilterWPF()
+		{
+			return new ImageFilterWPF();
 		}
 
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]

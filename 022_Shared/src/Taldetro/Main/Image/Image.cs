@@ -13,7 +13,7 @@ namespace Alnonex.Taldetro
     /// <summary>
     /// In-memory image representation
     /// </summary>
-    public class Image : IViewerImage
+    public class Image
     {
         private byte[] _imageData;
         private int _width;
@@ -301,7 +301,7 @@ namespace Alnonex.Taldetro
             {
                 throw new InvalidOperationException("Cannot save an uninitialized Image object");
             }
-            if (imageEncodingType == ImageEncodingType.EncodingTypeUnknown)
+            if (imageEncodingType == ImageEncodingType.ImageEncodingTypeUnknown)
             {
                 throw new ArgumentException("imageEncodingType must not be Unknown");
             }
@@ -675,7 +675,7 @@ namespace Alnonex.Taldetro
         /// <exception cref="SystemException"></exception>
         public Image Rotate(RotationType rotationType)
         {
-            if (rotationType == RotationType.None || rotationType == RotationType.Unknown)
+            if (rotationType == RotationType.NoRotation || rotationType == RotationType.Unknown)
                 return this;
 
             if (_pixelFormat == ImagePixelFormats.Gray8)
