@@ -35,6 +35,10 @@ namespace Alnonex.Gavia
 		/// that appears as RunningText and similar to list paragraphs no sentences in paragraph end with 
 		/// terminating characters.
 		/// </summary>
-		Title
+		Title,
+		/// <summary>
+		/// The paragraph is a block of a form.
+		/// </summary>
+		FormBlock
 	}//ParagraphType
 }

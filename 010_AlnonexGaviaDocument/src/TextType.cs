@@ -14,6 +14,8 @@ namespace Alnonex.Gavia
 		Other,
         Phrase,
         Quote,
-        Handwritten
+        Handwritten,
+        SpecialWord,
+        NumRegExp
 	}
 }

@@ -71,7 +71,7 @@ namespace Alnonex.Gavia
         private double _yresolution;
         private int _pageWidth;
         private int _pageHeight;
-        private RotationType _rotationType = RotationType.UnknownRotation;
+        private RotationType _rotationType = RotationType.Unknown;
 
         /// <summary>
         /// Gets the ReadOnlyObservableCollection collection of TextItems bellonging to this page.
@@ -268,7 +268,7 @@ namespace Alnonex.Gavia
             _defaultImagePath = imageFilename;
             _defaultImageFrameIndex = imageFrameIndex;
 
-            _rotationType = RotationType.UnknownRotation;
+            _rotationType = RotationType.Unknown;
         }
 
         public void SetImageProvider(IImageProvider provider, int frameIndex, string documentTag)
@@ -348,14 +348,14 @@ namespace Alnonex.Gavia
             RotationType rotationType = RotationType;
             switch (RotationType)
             {
-                case RotationType.Rotate90:
-                    rotationType = RotationType.Rotate270;
+                case RotationType.Clockwise:
+                    rotationType = RotationType.Counterclockwise;
                     break;
-                case RotationType.Rotate270:
-                    rotationType = RotationType.Rotate90;
+                case RotationType.Counterclockwise:
+                    rotationType = RotationType.Clockwise;
                     break;
-                case RotationType.Rotate180:
-                    rotationType = RotationType.Rotate180;
+                case RotationType.Upsidedown:
+                    rotationType = RotationType.Upsidedown;
                     break;
             }
 
@@ -373,7 +373,7 @@ namespace Alnonex.Gavia
                     _weakRefPageImage = new WeakReference(rotatedImage.Rotate(rotationType));
             }
 
-            _rotationType = RotationType.Rotate0;
+            _rotationType = RotationType.NoRotation;
             _hasBitonalInPackage = false;
 
             _weakRefBitonalPageImage = null;
@@ -425,7 +425,7 @@ namespace Alnonex.Gavia
             if (pageImage == null)
                 return null;
 
-            if (pageImage.PixelFormat.PixelFormatType == PixelFormatEnum.Bitonal)
+            if (pageImage.PixelFormat.PixelFormatType == PixelFormatEnum.BlackWhite)
             {
                 _weakRefBitonalPageImage = new WeakReference(pageImage);
                 return pageImage;
@@ -502,7 +502,7 @@ namespace Alnonex.Gavia
         /// </summary>
         public void ResetOrientation()
         {
-            if (_rotationType != RotationType.Rotate0 && _rotationType != RotationType.UnknownRotation)
+            if (_rotationType != RotationType.NoRotation && _rotationType != RotationType.Unknown)
             {
                 Image rotatedImage = null;
                 RotationType inverseRotation = GetInverseRotation(_rotationType);
@@ -520,7 +520,7 @@ namespace Alnonex.Gavia
                 }
             }
 
-            _rotationType = RotationType.UnknownRotation;
+            _rotationType = RotationType.Unknown;
             _weakRefBitonalPageImage = null;
             _weakRefPageImage = null;
 
@@ -531,12 +531,12 @@ namespace Alnonex.Gavia
         {
             switch (rotationType)
             {
-                case RotationType.Rotate0: return RotationType.Rotate0;
-                case RotationType.Rotate90: return RotationType.Rotate270;
-                case RotationType.Rotate270: return RotationType.Rotate90;
-                case RotationType.Rotate180: return RotationType.Rotate180;
-                case RotationType.UnknownRotation: return RotationType.Rotate0;
-                default: return RotationType.Rotate0;
+                case RotationType.NoRotation: return RotationType.NoRotation;
+                case RotationType.Clockwise: return RotationType.Counterclockwise;
+                case RotationType.Counterclockwise: return RotationType.Clockwise;
+                case RotationType.Upsidedown: return RotationType.Upsidedown;
+                case RotationType.Unknown: return RotationType.NoRotation;
+                default: return RotationType.NoRotation;
             }
 
         }
@@ -627,25 +627,25 @@ namespace Alnonex.Gavia
             {
                 default:
                     break;
-                case RotationType.Rotate0: _rotationType = rotationType; break;
-                case RotationType.UnknownRotation: _rotationType = rotationType; break;
-                case RotationType.Rotate90:
-                    if (rotationType == RotationType.Rotate90)
-                        _rotationType = RotationType.Rotate180;
-                    else if (rotationType == RotationType.Rotate270)
-                        _rotationType = RotationType.Rotate0;
+                case RotationType.NoRotation: _rotationType = rotationType; break;
+                case RotationType.Unknown: _rotationType = rotationType; break;
+                case RotationType.Clockwise:
+                    if (rotationType == RotationType.Clockwise)
+                        _rotationType = RotationType.Upsidedown;
+                    else if (rotationType == RotationType.Counterclockwise)
+                        _rotationType = RotationType.NoRotation;
                     break;
-                case RotationType.Rotate270:
-                    if (rotationType == RotationType.Rotate90)
-                        _rotationType = RotationType.Rotate0;
-                    else if (rotationType == RotationType.Rotate270)
-                        _rotationType = RotationType.Rotate180;
+                case RotationType.Counterclockwise:
+                    if (rotationType == RotationType.Clockwise)
+                        _rotationType = RotationType.NoRotation;
+                    else if (rotationType == RotationType.Counterclockwise)
+                        _rotationType = RotationType.Upsidedown;
                     break;
-                case RotationType.Rotate180:
-                    if (rotationType == RotationType.Rotate90)
-                        _rotationType = RotationType.Rotate270;
-                    else if (rotationType == RotationType.Rotate270)
-                        _rotationType = RotationType.Rotate90;
+                case RotationType.Upsidedown:
+                    if (rotationType == RotationType.Clockwise)
+                        _rotationType = RotationType.Counterclockwise;
+                    else if (rotationType == RotationType.Counterclockwise)
+                        _rotationType = RotationType.Clockwise;
                     break;
 
             }
@@ -956,12 +956,12 @@ namespace Alnonex.Gavia
 
                     using (Stream stream = package.CreatePart(uriPageEntry, "image/tiff", System.IO.Packaging.CompressionOption.NotCompressed).GetStream(FileMode.Create, FileAccess.Write))
                     {
-                        using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.Tiff))
+                        using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff))
                         {
 
                             System.Collections.Generic.Dictionary<ImageFilterProperty, int> encodingParams = new Dictionary<ImageFilterProperty, int>();
 
-                            encodingParams.Add(ImageFilterProperty.Compression, 4);
+                            encodingParams.Add(ImageFilterProperty.CompressionType, 4);
 
                             encoder.AddFrame(bitonalImage, encodingParams);
 
@@ -1110,13 +1110,13 @@ namespace Alnonex.Gavia
 
 
             if (isPageNotBw)
-                encodingParams.Add(ImageFilterProperty.Compression, 5);
+                encodingParams.Add(ImageFilterProperty.CompressionType, 5);
             else
-                encodingParams.Add(ImageFilterProperty.Compression, 4);
+                encodingParams.Add(ImageFilterProperty.CompressionType, 4);
 
 
             MemoryStream pageImageStream = new MemoryStream();
-            using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.Tiff))
+            using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff))
             {
                 encoder.AddFrame(pageImage, encodingParams);
 

@@ -215,7 +215,7 @@ namespace Alnonex.Gavia.DB
         /// <param name="columnName"></param>
         /// <param name="maxRows"></param>
         /// <returns></returns>
-        public List<string> GetCustomQuery(string tableName, string columnName, int maxRows)
+        public List<string> GetCustomQuery(string tableName, string columnName, int maxRows = 0)
         {
             List<string> rows = new List<string>();
 

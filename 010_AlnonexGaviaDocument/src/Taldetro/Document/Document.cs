@@ -624,7 +624,7 @@ namespace Alnonex.Gavia
 				List<RotationType> rotationTypes = new List<RotationType>( _pages.Count);
 				foreach( Page page in _pages ) {
 					rotationTypes.Add( page.RotationType );
-					page.RotationType = RotationType.None;
+					page.RotationType = RotationType.NoRotation;
 				}
 
 				// Prepare document data
@@ -1427,6 +1427,7 @@ namespace Alnonex.Gavia
 								case "Page":
 									// Create a new instance
 									Page newPage = new Page( reader );
+									newPage.SetDocumentBasePath( _documentBaseFolder );
 									newPage.OwnerDocument = this;
 									pages.Add( newPage );
 									break;

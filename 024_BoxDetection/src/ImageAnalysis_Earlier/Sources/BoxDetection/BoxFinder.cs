@@ -85,7 +85,7 @@ namespace Alnonex.Taldetro.LineAnalysis
 
 			for (int i = 0; i < sortedHorLines.Count; i++)
 			{
-				Line topLine = lines.HorizontalLines[i];
+				Line topLine = sortedHorLines[i];
 				if (topLine.EndX - topLine.StartX >= minBoxLineLength && topLine.Tag == null)
 				{
 					Box newBox = FindBoxFromTopLine(topLine, sortedHorLines, lines.VerticalLines);

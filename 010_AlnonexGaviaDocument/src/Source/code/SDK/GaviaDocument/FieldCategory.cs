@@ -275,7 +275,7 @@ namespace Alnonex.Gavia
                 if ((_ownerDocument != null) &&
                     (_ownerDocument.ChangeTrackingMode == true) &&
                     (suppressChangeTrackingMode == false) &&
-                    (field.ChangeStatus == FieldChangeStatus.Unknown))
+                    (field.ChangeStatus == FieldChangeStatus.Extracted))
                 {
                     field.ChangeStatus = FieldChangeStatus.Added;
                 }
