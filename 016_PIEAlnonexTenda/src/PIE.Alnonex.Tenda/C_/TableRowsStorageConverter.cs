@@ -78,6 +78,7 @@ namespace Alnonex.Tenda.Extraction.Util
                 }
 
                 reader.MoveToContent();
+                var rowIsEmpty = reader.IsEmptyElement;
 
                 var knownCells = new List<TableCell>();
                 var unknownCells = new List<TableCell>();
@@ -100,7 +101,7 @@ namespace Alnonex.Tenda.Extraction.Util
                 data.Add(tr);
 
                 //Ready to read next row:
-                if (!reader.IsEmptyElement)
+                if (!rowIsEmpty)
                 {
                     reader.Skip();
                 }

@@ -210,6 +210,7 @@ namespace Alnonex.Tenda.Extraction
                 throw new InvalidOperationException(
                     "Cannot make relative a page without filename");
             }
+            string oldFolder = _documentFolder ?? toFolder;
             _documentFolder = toFolder;
             // keep ImageFilename in sync
             if (Path.IsPathRooted(ImageFilename))
@@ -218,7 +219,7 @@ namespace Alnonex.Tenda.Extraction
             }
             else
             {
-                string absolutePath = GetAbsolutePath();
+                string absolutePath = Path.Combine(oldFolder, ImageFilename);
                 ImageFilename = MakeRelativeFileName(absolutePath, _documentFolder);
             }
         }
@@ -278,15 +279,15 @@ namespace Alnonex.Tenda.Extraction
 
         internal static string MakeRelativeFileName(string file, string folder)
         {
-            if (!folder.EndsWith(@"\"))
+            if (!folder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                folder += @"\";
+                folder += Path.DirectorySeparatorChar;
             }
             Uri uri = new Uri(file);
             string result = Uri.UnescapeDataString(new Uri(folder)
                 .MakeRelativeUri(uri).OriginalString);
             //Switch / to \
-            result = result.Replace('/', '\\');
+            result = result.Replace('/', Path.DirectorySeparatorChar);
             return result;
         }
 

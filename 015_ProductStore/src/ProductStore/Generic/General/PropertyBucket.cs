@@ -3,6 +3,7 @@ namespace Alnonex.Tenda.Common.Model {
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Linq.Expressions;
+    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// Contains properties for an element in a <see cref="DataMap"/>
@@ -67,7 +68,7 @@ namespace Alnonex.Tenda.Common.Model {
             return GetValue(propertyName, out value) ? (T)value.Value : default(T);
         }
 
-        protected T GetValue<T>(string propertyName) {
+        protected T GetValue<T>([CallerMemberName] string propertyName = null) {
             PropertyItem value;
             return GetValue(propertyName, out value) ? (T)value.Value : default(T);
         }
@@ -108,6 +109,14 @@ namespace Alnonex.Tenda.Common.Model {
             var propertyName = GetPropertyName(nameExpression);
             return InternalSetValue(value, propertyName);
 
+        }
+
+        /// <summary>
+        /// Sets the value of the calling property (its member name); the last parameter only keeps
+        /// the calls SetValue("name", value) bound to the overload above.
+        /// </summary>
+        protected bool SetValue<T>(T value, [CallerMemberName] string propertyName = null, bool byCallerName = true) {
+            return SetValue<T>(propertyName, value);
         }
 
         protected bool SetValue<T>(string propertyName, T value) {

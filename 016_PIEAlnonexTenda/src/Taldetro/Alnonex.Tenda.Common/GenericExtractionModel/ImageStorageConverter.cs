@@ -31,10 +31,10 @@ namespace Alnonex.Tenda.Extraction.Util
             if (streamProvider == null) throw new ArgumentNullException("streamProvider", "streamProvider must not be null");
             var image = obj as Image;
             ImageEncoder imageEncoder;
-            if (image.PixelFormat.PixelFormatType == PixelFormatEnum.BitonePlaneMSB)
-                imageEncoder = new ImageEncoder(ImageEncodingType.JbigBitone);
+            if (image.PixelFormat.PixelFormatType == PixelFormatEnum.BlackWhite)
+                imageEncoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff);
             else
-                imageEncoder = new ImageEncoder(ImageEncodingType.Tif);
+                imageEncoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff);
             try
             {
                 imageEncoder.AddFrame(image);

@@ -116,7 +116,7 @@ namespace Alnonex.Tenda.Extraction.Util
                     }
                     reader.MoveToContent();
                     var text = reader.ReadElementContentAsString();
-                    var strings = text.Split(',');
+                    var strings = text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     var wordIndexes = strings.Select(v => int.Parse(v)).ToArray();
                     var newTextLine = new TextLine(left, top, width, height, wordIndexes, data.Words);
                     newTextLine.Serializer = Serializer;
