@@ -47,7 +47,8 @@ namespace Alnonex.Taldetro.PDF
 		}
 
 		/// <summary>Gets the words of the page with their boxes in pixels at the given resolution.</summary>
-		/// <param name="keepDelimiters"> Whether a delimiter character is kept as a word of its own (whitespace never is).</param>
+		/// <param name="keepDelimiters"> Whether delimiter and whitespace characters are kept as words of their own
+		/// (SentenceParser reads the spaces and line breaks between the words from them).</param>
 		/// <param name="delimiters"> The characters that end a word besides whitespace.</param>
 		public List<PDFWord> GetPageText(double dpiX, double dpiY, bool keepDelimiters, char[] delimiters)
 		{
@@ -66,7 +67,7 @@ namespace Alnonex.Taldetro.PDF
 						words.Add(CreatePDFWord(word));
 						word.Clear();
 					}
-					if (isDelimiter && (char.IsWhiteSpace(c) || !keepDelimiters))
+					if (isDelimiter && !keepDelimiters)
 						continue;
 
 					double left, right, bottom, top;

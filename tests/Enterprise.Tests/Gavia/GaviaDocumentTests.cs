@@ -174,6 +174,7 @@ namespace Enterprise.Tests.Gavia
             Assert.Equal(2, document.Pages.Count);
             Word[] words = document.Pages[0].PageWords.ToArray();
             Assert.Equal(new[] { "Hello", "PDF", "world" }, words.Select(w => w.Text));
+            Assert.Equal("Hello PDF world", document.Pages[0].Paragraphs[0].Text.Trim());
             Assert.InRange(words[0].Left, 98, 104);                  // 72 pt = 1 inch = 100 px
             Assert.InRange(words[0].Top + words[0].Height, 124, 132); // baseline at 92 pt from the top
             Assert.True(words[1].Left > words[0].Right && words[2].Left > words[1].Right);

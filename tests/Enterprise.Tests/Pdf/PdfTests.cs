@@ -84,7 +84,7 @@ namespace Enterprise.Tests
 
         [Theory]
         [InlineData(false, "Second|page|1|2")]
-        [InlineData(true, "Second|page|.|1|.|2")]
+        [InlineData(true, "Second| |page|.|1|.|2")]
         public void DelimitersSplitWordsAndAreKeptOnlyWhenAsked(bool keepDelimiters, string expected)
         {
             using (var doc = new PDFDocument(new MemoryStream(MakePdf("", (300, 150, "Second page.1.2")))))
