@@ -63,7 +63,7 @@ namespace GTA.BatchImport {
                 }
             }
 
-            if (_activityConfig.DocumentSize == DocumentSize.Batch) {
+            if (_activityConfig.DocumentSize == DocumentSize.OneFolderIsOneDocument) {
                 // find the level where the media was picked up
                 var mediaSourceDirectory = Path.GetDirectoryName(mediaSourcePath);
 

@@ -55,7 +55,7 @@ namespace GTA.BatchImport {
                     throw new ApplicationException(exceptionMessage);
                 }
                 WorkFolder nextWorkfolder;
-                while ((nextWorkfolder = WorkFolder.GetNextWorkFolder(importPath, WorkfolderStatus.ReadyToImport, infoLogger)) != null) {
+                while ((nextWorkfolder = WorkFolder.GetNextWorkFolder(importPath, WorkfolderStatus.Ready, infoLogger)) != null) {
                     using (nextWorkfolder) {
                         if (nextWorkfolder != null) {
                             InitActivityCache(configurationLayer);
@@ -139,24 +139,29 @@ namespace GTA.BatchImport {
                     nextWorkfolder.BaseFolder);
 
                 var importedSuccessfully = false;
-                nextWorkfolder.StatusOnClose = WorkfolderStatus.ImportSucceeded;
+                nextWorkfolder.StatusOnClose = WorkfolderStatus.Deleted;
                 try {
                     // Start importing 
-                    if (ActivityConfiguration.DocumentSize == DocumentSize.Document) {
+                    if (ActivityConfiguration.DocumentSize == DocumentSize.OneFileIsOneDocument) {
                         var allPathsToImport = Directory.EnumerateFiles(nextWorkfolder.BaseFolder, "*.*",
                           SearchOption.AllDirectories);
 
-                        if (ActivityConfiguration.PropertyImport == PropertyImport.Xml) {
+                        if (ActivityConfiguration.PropertyImport == PropertyImport.ImportPropertiesFromXml) {
                             allPathsToImport = ClearFiles(allPathsToImport, ".xml");
                         }
                         var givenEnumarable = Enumerable.Repeat(nextWorkfolder.BaseFolder, 1);
-                        importedSuccessfully = ImportWorkFolder(processLayer, configurationLayer, nextWorkfolder, infoLogger, _singleSubFolderImporter, givenEnumarable);
-                    } else if (ActivityConfiguration.DocumentSize == DocumentSize.Batch) {
+                        if (ActivityConfiguration.CurrentActivityType == ActivityType.DOCUMENT_IMPORTER) {
+                            // document importer: every file is a work item of its own
+                            importedSuccessfully = ImportWorkFolder(processLayer, configurationLayer, nextWorkfolder, infoLogger, _singleFileImporter, allPathsToImport);
+                        } else {
+                            importedSuccessfully = ImportWorkFolder(processLayer, configurationLayer, nextWorkfolder, infoLogger, _singleSubFolderImporter, givenEnumarable);
+                        }
+                    } else if (ActivityConfiguration.DocumentSize == DocumentSize.OneFolderIsOneDocument) {
                         var givenEnumarable = Enumerable.Repeat(nextWorkfolder.BaseFolder, 1);
                         importedSuccessfully = ImportWorkFolder(processLayer, configurationLayer, nextWorkfolder, infoLogger, _singleSubFolderImporter, givenEnumarable);
                     }
                 } catch (Exception ex) {
-                    nextWorkfolder.StatusOnClose = WorkfolderStatus.ImportFailed;
+                    nextWorkfolder.StatusOnClose = WorkfolderStatus.Error;
                     nextWorkfolder.ExceptionMessage = ex.Message;
                     importedSuccessfully = false;
                     infoLogger.Log(ActivityDebugLogger.Logtype.Info, "Error: {0}; Message: {1}", ex.GetType().ToString(), ex.Message);
@@ -165,18 +170,18 @@ namespace GTA.BatchImport {
                 if (importedSuccessfully) {
                     if (ActivityConfiguration.DeleteFilesAfterImport) {
                         // Delete or unset
-                        if (nextWorkfolder.StatusOnClose != WorkfolderStatus.ImportPartialSucceeded) {
+                        if (nextWorkfolder.StatusOnClose != WorkfolderStatus.Done) {
                             // only set when not partial
-                            nextWorkfolder.StatusOnClose = WorkfolderStatus.ImportSucceeded;
+                            nextWorkfolder.StatusOnClose = WorkfolderStatus.Deleted;
                         }
                     } else {
                         // Save
-                        nextWorkfolder.StatusOnClose = WorkfolderStatus.ImportInProgress;
+                        nextWorkfolder.StatusOnClose = WorkfolderStatus.Done;
                     }
                 } else {
                     if (!_mustTerminate) {
                         // Import error: set folder to error
-                        nextWorkfolder.StatusOnClose = WorkfolderStatus.ImportFailed;
+                        nextWorkfolder.StatusOnClose = WorkfolderStatus.Error;
                     }
                 }
 
@@ -238,7 +243,7 @@ namespace GTA.BatchImport {
                     infoLogger.Log(ActivityDebugLogger.Logtype.Info,
                         "Terminate request received. Cancel import on current folder");
                     // import aborted! Save the folder for next time!
-                    workfolder.StatusOnClose = WorkfolderStatus.ReadyToImport;
+                    workfolder.StatusOnClose = WorkfolderStatus.Ready;
                     // abort import, return
                     return false;
                 }
@@ -250,14 +255,14 @@ namespace GTA.BatchImport {
 
                 // decide the status of the current folder
                 switch (status) {
-                    case ImportStatus.StatusImportPartialSucceeded:
-                        if (workfolder.StatusOnClose != WorkfolderStatus.ImportFailed) workfolder.StatusOnClose = WorkfolderStatus.ImportPartialSucceeded;
+                    case ImportStatus.MoveToErrorFolderFailed:
+                        if (workfolder.StatusOnClose != WorkfolderStatus.Error) workfolder.StatusOnClose = WorkfolderStatus.Done;
                         break;
-                    case ImportStatus.StatusImportFailed:
-                        workfolder.StatusOnClose = WorkfolderStatus.ImportFailed;
+                    case ImportStatus.DeleteFailed:
+                        workfolder.StatusOnClose = WorkfolderStatus.Error;
                         break;
                     // don't do anything
-                    case ImportStatus.StatusImportSucceeded:
+                    case ImportStatus.StatusOK:
                         break;
                 }
             }
@@ -266,9 +271,9 @@ namespace GTA.BatchImport {
             var folderStatus = workfolder.StatusOnClose;
 
             // delete the folder
-            if (ActivityConfiguration.DeleteFilesAfterImport && folderStatus != WorkfolderStatus.ImportPartialSucceeded) {
+            if (ActivityConfiguration.DeleteFilesAfterImport && folderStatus != WorkfolderStatus.Done) {
                 if (FileSystemHelper.DeleteFolder(workfolder.BaseFolder)) {
-                    workfolder.StatusOnClose = WorkfolderStatus.ImportPartialSucceeded;
+                    workfolder.StatusOnClose = WorkfolderStatus.Done;
                 }
             }
             return true;

@@ -16,7 +16,7 @@ namespace GTA.BatchImport {
             this.ApplyPropertiesToChildDocuments = false;
             this.EnableDualStreamImport = false;
             this.SplitMultiPageMedias = true;
-            base.CurrentActivityType = ActivityType.Batch;
+            base.CurrentActivityType = ActivityType.BATCH_IMPORTER;
         }
 
         [Display(Name = "Apply properties to child documents",

@@ -11,6 +11,8 @@ using MIVONEX.Common.DTO;
 using MIVONEX.Common.DTO.Document;
 using Newtonsoft.Json;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MIVONEX.RT.Host")]
+
 namespace MIVONEX.RT.API.Document
 {
     /// <summary>Base of the extension records that documents and pages carry.</summary>
@@ -31,7 +33,8 @@ namespace MIVONEX.RT.API.Document
         private readonly List<MIVONEXCustomValue> _customValues = new List<MIVONEXCustomValue>();
         internal readonly Dictionary<string, string> Extensions = new Dictionary<string, string>();
 
-        public Guid ID { get; } = Guid.NewGuid();
+        /// <summary>Given by the platform; the host sets the stored one when it loads a document.</summary>
+        public Guid ID { get; internal set; } = Guid.NewGuid();
 
         public IEnumerable<MIVONEXCustomValue> CustomValues => _customValues.AsReadOnly();
 
@@ -503,12 +506,13 @@ namespace MIVONEX.RT.API.Document
         public IReadOnlyDictionary<string, IDictionary<string, DtoMIVONEXDataType>> Tables { get; }
 
         /// <summary>Makes the type known to the platform (the host does this from its configuration).</summary>
-        public static void Register(MIVONEXDocumentType documentType) { Registry[documentType.Name] = documentType; }
+        public static void Register(MIVONEXDocumentType documentType) { lock (Registry) Registry[documentType.Name] = documentType; }
 
         public static MIVONEXDocumentType Load(string name, int processId)
         {
-            MIVONEXDocumentType documentType;
-            if (name == null || !Registry.TryGetValue(name, out documentType))
+            MIVONEXDocumentType documentType = null;
+            lock (Registry) if (name != null) Registry.TryGetValue(name, out documentType);
+            if (documentType == null)
                 throw new ArgumentException(string.Format("The document type '{0}' does not exist in process {1}.", name, processId));
             return documentType;
         }

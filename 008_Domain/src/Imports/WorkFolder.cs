@@ -156,10 +156,12 @@ namespace Alnonex.Common.Import
                     catch (UnauthorizedAccessException)
                     {
                         logger.Log(ActivityDebugLogger.Logtype.Warn, "File {0} already locked.", lockFileName);
+                        continue;
                     }
                     catch (IOException exception)
                     {
                         logger.Log(ActivityDebugLogger.Logtype.Debug, "IO Exception when trying to lock {0}: {1}.", lockFileName, exception.Message);
+                        continue;
                     }
                     catch (Exception exception)
                     {

@@ -123,8 +123,8 @@ namespace Alnonex.Common.Import
         /// </summary>
         private void ImportAdditionalFiles(string filename, PagesAndMedia pagesAndMedia, DtoMediaType mediaType, List<string> addedAttachmentsList)
         {
-            if (_activityConfig.CurrentActivityType == ActivityType.UdiImport &&
-                _activityConfig.DocumentSize == DocumentSize.SingleDocument)
+            if (_activityConfig.CurrentActivityType == ActivityType.DOCUMENT_IMPORTER &&
+                _activityConfig.DocumentSize == DocumentSize.OneFileIsOneDocument)
             {
                 ImportAdditiopnalFilesForSpecialCase(filename, pagesAndMedia, addedAttachmentsList);
             }
@@ -288,11 +288,12 @@ namespace Alnonex.Common.Import
             List<ImageFilterPropertyValue> filtersList = this.GetImageFilterPropertiesForTif();
 
             MemoryStream imageAsStream = new MemoryStream();
-            using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.Tif, filtersList))
+            using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff, filtersList))
             {
                 encoder.AddFrame(decodedImage);
                 encoder.Save(imageAsStream);
             }
+            imageAsStream.Position = 0;
 
             var media = MIVONEXMedia.Initialize(this.GetMediaName(mediaName, frameIndex, ".tif", framesCount), ".tif", mediaType, imageAsStream);
             mediasToImport.Add(media);
@@ -312,6 +313,7 @@ namespace Alnonex.Common.Import
                 creator.AddPagesFromPdf(filename, frameIndex, 1);
                 creator.SaveToStream(pageAsStream);
             }
+            pageAsStream.Position = 0;
 
             var media = MIVONEXMedia.Initialize(this.GetMediaName(mediaName, frameIndex, ".pdf", framesCount), ".pdf", mediaType, pageAsStream);
             mediasToImport.Add(media);
@@ -345,8 +347,8 @@ namespace Alnonex.Common.Import
         {
             return new List<ImageFilterPropertyValue>()
             {
-                new ImageFilterPropertyValue() { PropertyType = ImageFilterProperty.Depth, Value = 4 },
-                new ImageFilterPropertyValue() { PropertyType = ImageFilterProperty.Depth, Value = 5 }
+                new ImageFilterPropertyValue() { PropertyType = ImageFilterProperty.CompressionType, Value = 4 },
+                new ImageFilterPropertyValue() { PropertyType = ImageFilterProperty.CompressionType, Value = 5 }
             };
         }
 

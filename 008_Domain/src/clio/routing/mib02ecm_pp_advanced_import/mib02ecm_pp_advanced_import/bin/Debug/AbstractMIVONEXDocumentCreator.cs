@@ -44,7 +44,7 @@ namespace Alnonex.Common.Import
             int chunkSize = GetChunkSize();
 
             List<List<PagesAndMedia>> allPagesAndMediaChunk = BreakIntoChunks(allPagesAndMedia.ToList(), chunkSize);
-            if (_activityConfig.CurrentActivityType == ActivityType.BATCH_IMPORTER && _activityConfig.DocumentSize == DocumentSize.ONE_IMAGE_ONE_DOCUMENT && chunkSize > 0)
+            if (_activityConfig.CurrentActivityType == ActivityType.BATCH_IMPORTER && _activityConfig.DocumentSize == DocumentSize.OneFileIsOneDocument && chunkSize > 0)
             {
                 CreateWorkItemBasedOnChunk(processLayer, configurationLayer, path, allPagesAndMediaChunk);
             }
@@ -428,7 +428,7 @@ namespace Alnonex.Common.Import
 
         private string GetPropertyFilePath(string path, string extension)
         {
-            if (_activityConfig.DocumentSize == DocumentSize.ONE_IMAGE_ONE_DOCUMENT)
+            if (_activityConfig.DocumentSize == DocumentSize.OneFileIsOneDocument)
             {
                 return GetPropertyFilePathFromMediaPath(path, extension);
             }

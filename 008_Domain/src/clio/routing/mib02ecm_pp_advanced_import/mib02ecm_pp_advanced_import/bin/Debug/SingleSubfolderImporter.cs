@@ -234,12 +234,12 @@ namespace Alnonex.Common.Import
                 if (tmpMediaVerification.IsValid && createNewPagesFromFiles != false)
                 {
                     //add all pages from the media
-                    PagesAndMedia pagesAndMedia = _pageAndMediaExtractor.GetAllPagesAndMediasForFile(filename, tmpMediaVerification.PageCount, tmpMediaType, tmpMediaVerification.ResolutionInfos, null, false);
+                    PagesAndMedia pagesAndMedia = _pageAndMediaExtractor.GetAllPagesAndMediasForFile(filename, tmpMediaVerification.PageCount, tmpMediaType, tmpMediaVerification.ResolutionInfos, new List<string>(), false);
                     allPagesAndMedia.Add(pagesAndMedia);
                 }
                 else if (tmpMediaVerification.IsValid && !createNewPagesFromFiles)
                 {
-                    PagesAndMedia pagesAndMedia = _pageAndMediaExtractor.GetAllPagesAndMediasForFile(filename, tmpMediaVerification.PageCount, tmpMediaType, tmpMediaVerification.ResolutionInfos, null, true);
+                    PagesAndMedia pagesAndMedia = _pageAndMediaExtractor.GetAllPagesAndMediasForFile(filename, tmpMediaVerification.PageCount, tmpMediaType, tmpMediaVerification.ResolutionInfos, new List<string>(), true);
                     for (int i = 0; i < pagesAndMedia.PageInfos.Count; i++)
                     {
                         bool wasAppended = false;

@@ -1,0 +1,2 @@
+// The namespace SingleFileImporter.cs imports; nothing from it is used.
+namespace Importer.DataObject { }
