@@ -97,15 +97,19 @@ namespace MIVONEX.RT.Host
         private static void BuildDocument(MIVONEXDocument document, JObject json, string baseFolder)
         {
             document.Name = (string)json["name"];
+            if (json["id"] != null) document.ID = (Guid)json["id"];
             if (json["documentType"] != null) document.Initialize((string)json["documentType"]);
             foreach (JProperty cv in (json["customValues"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 document.AddCustomValue(cv.Name, (string)cv.Value, false);
+            foreach (JProperty extension in (json["extensions"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                document.Extensions[extension.Name] = extension.Value.ToString(Newtonsoft.Json.Formatting.None);
             foreach (JProperty field in (json["indexFields"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 document.IndexFields.First(f => f.FieldName == field.Name).FieldValue.SetText((string)field.Value);
             var mediaByFile = new Dictionary<string, MIVONEXMedia>();
             foreach (JObject pageJson in json["pages"] ?? new JArray())
             {
                 var page = new MIVONEXPage();
+                if (pageJson["id"] != null) page.ID = (Guid)pageJson["id"];
                 document.AppendPage(page);
                 string file = (string)pageJson["media"];
                 MIVONEXMedia media;

@@ -35,12 +35,14 @@ namespace PRISAVIA.DocumentStructuring
                 List<int> pages = new List<int>();
                 foreach (SplitDataPageMapping page in childDocData.Pages)
                 {
-                    if (!indexToGuidPagesMapping.Values.Contains(page))
+                    int knownIndex = indexToGuidPagesMapping.FirstOrDefault(known => known.Value.PageId == page.PageId).Key;
+                    if (knownIndex == 0)
                     {
                         indexNumber++;
                         indexToGuidPagesMapping.Add(indexNumber, page);
+                        knownIndex = indexNumber;
                     }
-                    pages.Add(indexNumber);
+                    pages.Add(knownIndex);
                 }
 
                 string splitName = GetIndexFieldValue(childDocData, splitNameIndexField);

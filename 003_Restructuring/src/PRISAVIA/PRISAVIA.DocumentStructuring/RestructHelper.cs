@@ -115,7 +115,8 @@ namespace PRISAVIA.DocumentStructuring
                         MIVONEXPage movedPage = MovePageToDocument(sourceDoc, sourcePageID, childDocument, pageMovingIndex, is_JSON_MODE);
                         _activityDebugLogger.TraceActiviyTime(sw_Move.GetDuration(), ActivityDebugLogger.TraceType.MovePage, string.Format("MovePageToDocument guid:'{0}' in mode {1}", sourcePageID, (!is_JSON_MODE) ? "moveTo" : "Copy nedia"));
                         OLDSTGHelper.AdjustRotation(movedPage, rotation);
-                        movedPage.IsVisibile = indexToGuidPagesMapping[pageIndex].Visible;
+                        if (!is_JSON_MODE) // JSON pages carry no visibility; MovePageToDocument has set it
+                            movedPage.IsVisibile = indexToGuidPagesMapping[pageIndex].Visible;
 
                         if (repeatedPageIndices.Contains(pageIndex))
                         {

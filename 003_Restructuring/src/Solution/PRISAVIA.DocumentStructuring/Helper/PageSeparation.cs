@@ -1,5 +1,6 @@
 using MIVONEX.RT.API.Document;
 using MIVONEX.RT.API.Document.Helper;
+using MIVONEX.Common.DTO.Document;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -111,7 +112,7 @@ namespace PRISAVIA.DocumentStructuring
                     ParentDocumentId = page.OwnerDocument.ID,
                     Seperator = sequenceArt,
                     PageIndex = page.PageIndex,
-                    Rotation = (int)page.PageFlags,
+                    Rotation = page.PageFlags.HasFlag(DtoPageFlags.Rotate90) ? 90 : page.PageFlags.HasFlag(DtoPageFlags.Rotate180) ? 180 : page.PageFlags.HasFlag(DtoPageFlags.Rotate270) ? 270 : 0,
                     Visible = visible,
                 });
 
@@ -251,7 +252,7 @@ namespace PRISAVIA.DocumentStructuring
                         var sequence = ConversionHelper.CheckSeparationCondition(page, customValueString, separatorSet);
                         sequenceArt = string.IsNullOrWhiteSpace(sequenceArt) ? sequence : sequenceArt;
 
-                        visible = separatorSet.Hidden ? false : true;
+                        visible = separatorSet.Hidden && !string.IsNullOrWhiteSpace(sequenceArt) ? false : true;
                         if (!string.IsNullOrWhiteSpace(sequenceArt))
                         {
                             break;

@@ -1,0 +1,4 @@
+// DocumentStructuringConfig.cs imports this namespace but uses nothing from it.
+namespace StructuringPath
+{
+}
