@@ -35,8 +35,8 @@ namespace Enterprise.Tests
         {
             var config = JObject.FromObject(new
             {
-                ImportFolder = Path.Combine(run.Folder, "in"), ErrorFolder = Path.Combine(run.Folder, "err"), DefaultDocumentType = "Invoice", DeleteFilesAfterImport = false,
-                documentTypes = new[] { new { name = "Invoice", fields = new { InvoiceNumber = "String" } }, new { name = "Letter", fields = new { InvoiceNumber = "String" } } }
+                ImportFolder = Path.Combine(run.Folder, "in"), ErrorFolder = Path.Combine(run.Folder, "err"), DefaultDocumentType = "ImportedInvoice", DeleteFilesAfterImport = false,
+                documentTypes = new[] { new { name = "ImportedInvoice", fields = new { InvoiceNumber = "String" } }, new { name = "ImportedLetter", fields = new { InvoiceNumber = "String" } } }
             });
             config.Merge(JObject.FromObject(settings));
             return run.RunTimer("GTA.BatchImport.BatchImportActivity", config.ToString());
@@ -116,10 +116,10 @@ namespace Enterprise.Tests
         }
 
         [Theory]
-        [InlineData("BATCH_IMPORTER", "OneFileIsOneDocument", 0, "ImportPropertiesFromXml", "Invoice:f/0[a.tif,c.tif,d.tif]")]
-        [InlineData("BATCH_IMPORTER", "OneFileIsOneDocument", 1, "ImportPropertiesFromXml", "Invoice:f/0[a.tif] Invoice:f/0[c.tif] Invoice:f/0[d.tif]")]
-        [InlineData("BATCH_IMPORTER", "OneFolderIsOneDocument", 0, "ImportPropertiesFromXml", "Invoice:f/2[d.tif]")]
-        [InlineData("DOCUMENT_IMPORTER", "OneFileIsOneDocument", 0, "ImportPropertiesFromJson", "Letter:a/0[a.tif] Letter:c/0[c.tif] Letter:d/0[d.tif]")]
+        [InlineData("BATCH_IMPORTER", "OneFileIsOneDocument", 0, "ImportPropertiesFromXml", "ImportedInvoice:f/0[a.tif,c.tif,d.tif]")]
+        [InlineData("BATCH_IMPORTER", "OneFileIsOneDocument", 1, "ImportPropertiesFromXml", "ImportedInvoice:f/0[a.tif] ImportedInvoice:f/0[c.tif] ImportedInvoice:f/0[d.tif]")]
+        [InlineData("BATCH_IMPORTER", "OneFolderIsOneDocument", 0, "ImportPropertiesFromXml", "ImportedInvoice:f/2[d.tif]")]
+        [InlineData("DOCUMENT_IMPORTER", "OneFileIsOneDocument", 0, "ImportPropertiesFromJson", "ImportedLetter:a/0[a.tif] ImportedLetter:c/0[c.tif] ImportedLetter:d/0[d.tif]")]
         public void SplitsWorkItemsAndTakesTheirPropertiesFromTheFolderOrTheFile(string activityType, string documentSize, int filesPerChunk, string propertyImport, string expected)
         {
             var run = new HostRun();
@@ -127,7 +127,7 @@ namespace Enterprise.Tests
             foreach (string name in new[] { "a", "c", "sub/d" })
             {
                 run.Write($"in/f/{name}.tif", Tiff(40));
-                run.Write($"in/f/{name}.json", $"{{\"DocType\":\"Letter\",\"Fields\":[{{\"Field\":\"InvoiceNumber\",\"Value\":\"{Path.GetFileName(name)}\"}}]}}");
+                run.Write($"in/f/{name}.json", $"{{\"DocType\":\"ImportedLetter\",\"Fields\":[{{\"Field\":\"InvoiceNumber\",\"Value\":\"{Path.GetFileName(name)}\"}}]}}");
             }
             run.Write("in/f.rdy", "");
 
