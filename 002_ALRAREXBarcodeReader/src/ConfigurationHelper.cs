@@ -9,9 +9,9 @@ namespace PRISAVIA.BarcodeReader
         public static void SplitConfiguration1D2D(BarcodeReaderConfig activityconfiguration, out Dictionary<string, List<BarcodeSelection>> brSel1DReadAreaList, out Dictionary<string, List<BarcodeSelection>> brSel2DReadAreaList)
         {
             List<BarcodeSelection> barcodeSelectionList1D = activityconfiguration.BarcodeSelectionList.FindAll(s => s.BarcodeType != "BC_CODABLOCK" && s.BarcodeType != "BC_PDF417" &&
-                s.BarcodeType != "BC_QR_CODE" && s.BarcodeType != "BC_AZTEC" && s.BarcodeType != "BC_DATAMATRIX").ToList();
+                s.BarcodeType != "BC_QRCode" && s.BarcodeType != "BC_AZTEC" && s.BarcodeType != "BC_DATAMATRIX").ToList();
             List<BarcodeSelection> barcodeSelectionList2D = activityconfiguration.BarcodeSelectionList.FindAll(s => s.BarcodeType == "BC_CODABLOCK" || s.BarcodeType == "BC_PDF417" ||
-                s.BarcodeType == "BC_QR_CODE" || s.BarcodeType == "BC_AZTEC" || s.BarcodeType == "BC_DATAMATRIX").ToList();
+                s.BarcodeType == "BC_QRCode" || s.BarcodeType == "BC_AZTEC" || s.BarcodeType == "BC_DATAMATRIX").ToList();
             if (activityconfiguration.BarcodeTypeToDetect != BarcodeTypeToDetect.BC_NONE)
             {
                 BarcodeSelection bcseletion = SingleItemToBarcodeSeletion(activityconfiguration);
@@ -149,7 +149,7 @@ namespace PRISAVIA.BarcodeReader
         BC_25_3MATRIX = 4,
         BC_25_3DATALOGIC = 5,
         BC_25_BCDMATRIX = 6,
-        BC_25_INVERTIER = 7,
+        BC_25_INVERTIERT = 7,
         BC_CODE39 = 8,
         BC_CODE39EXT = 9,
         BC_CODE32 = 10,

@@ -14,7 +14,7 @@ namespace PRISAVIA.BarcodeReader
             new Typeclass("BC_25_IATA", "IATA"),
             new Typeclass("BC_25_3MATRIX", "3 Matrix"),
             new Typeclass("BC_25_BCDMATRIX" , "3 Datalogik"),
-            new Typeclass("BC_25_INVERTIER", "BCD Matrix"),
+            new Typeclass("BC_25_INVERTIERT", "BCD Matrix"),
             new Typeclass("BC_INTERLEAVED25", "Inverted")
         };
 
@@ -52,7 +52,7 @@ namespace PRISAVIA.BarcodeReader
         {
             new Typeclass("BC_CODABLOCK", "Codablock F"),
             new Typeclass("BC_PDF417", "PDF417"),
-            new Typeclass("BC_QR_CODE", "QR Code (Model 2)"),
+            new Typeclass("BC_QRCode", "QR Code (Model 2)"),
             new Typeclass("BC_AZTEC", "Aztec"),
         };
 

@@ -120,7 +120,7 @@ namespace Alnonex.Taldetro.Barcode
             IntPtr memoryPointer = IntPtr.Zero;
             try
             {
-                memoryPointer = CommonFunctions.BitmapToDib(new System.Drawing.Bitmap(image));
+                memoryPointer = CommonFunctions.BitmapToDib(BitmapConversion.ToBitmap(image));
                 dllResults = Detector.Run(memoryPointer, barcodeReaderInputParam, _qsLicence, _qsLicenceFile);
             }
             finally

@@ -65,7 +65,7 @@ namespace PRISAVIA.BarcodeReader
                     throw new ArgumentNullException("Document has no document type assigned.");
                 }
 
-                this.ProcessDocument(documentToProcess, this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.Both || this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.RootLevel);
+                this.ProcessDocument(documentToProcess, this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.AllLevels || this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.RootLevel);
             }
             catch (Exception ex)
             {
@@ -96,7 +96,7 @@ namespace PRISAVIA.BarcodeReader
                 this.ProcessBarcodeDetection(documentToProcess);
             }
 
-            if (this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.Both || this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.ChildLevel)
+            if (this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.AllLevels || this.ActivityConfiguration.DocumentClassificationLevel == DocumentClassificationLevel.ChildLevel)
             {
                 foreach (MIVONEXDocument childDocument in documentToProcess.ChildDocuments)
                 {
@@ -468,7 +468,7 @@ namespace PRISAVIA.BarcodeReader
                 }
 
                 // Max Skew Angle
-                if (this.ActivityConfiguration.MaxSkewAngle != MaxSkewAngle.NONE)
+                if (this.ActivityConfiguration.MaxSkewAngle != MaxSkewAngle.ANGLE_8)
                 {
                     debugLogger.Log("Set MaxSkewAngle ");
                     switch (this.ActivityConfiguration.MaxSkewAngle)
@@ -526,7 +526,7 @@ namespace PRISAVIA.BarcodeReader
             debugLogger.Log("GeneralSettings - UseDefaultParam. {0}: ", (!item.ManualSettings).ToString());
             barcodeReaderInputParam.UseDefaultParam = !item.ManualSettings;
 
-            if (MappingData.ToEnum<CheckSum>(this.ActivityConfiguration.CheckSum) != CheckSum.CS_NEVER_CHECK)
+            if (MappingData.ToEnum<CheckSum>(this.ActivityConfiguration.CheckSum) != CheckSum.BC_NONE)
             {
                 debugLogger.Log("GeneralSettings - iBC_Checksum {0}: ", this.ActivityConfiguration.CheckSum.ToString());
                 barcodeReaderInputParam.BC_BarcodeParamType2.iBC_Checksum = (int)MappingData.ToEnum<CheckSum>(this.ActivityConfiguration.CheckSum);
@@ -534,7 +534,7 @@ namespace PRISAVIA.BarcodeReader
 
             if (this.ActivityConfiguration.ReportCheckSum)
             {
-                barcodeReaderInputParam.BC_BarcodeParamType2.iBC_Checksum |= (int)CheckSum.CS_REPORT_WITH_BIT;
+                barcodeReaderInputParam.BC_BarcodeParamType2.iBC_Checksum |= (int)CheckSum.BC_REPORT_CHECKSUM;
                 debugLogger.Log("GeneralSettings - ReportCheckSum {0}: ", barcodeReaderInputParam.BC_BarcodeParamType2.iBC_Checksum.ToString());
             }
 
@@ -834,7 +834,7 @@ namespace PRISAVIA.BarcodeReader
 
                 switch (barcodeTypeName)
                 {
-                    case BarcodeTypeName.BC_I2_OF_5:
+                    case BarcodeTypeName.BC_INTERLEAVED25:
                         barcodeValue = "CodeInterleaved2Of5";
                         break;
 
@@ -858,7 +858,7 @@ namespace PRISAVIA.BarcodeReader
                         barcodeValue = "Code93";
                         break;
 
-                    case BarcodeTypeName.BC_EAN_13:
+                    case BarcodeTypeName.BC_EAN13:
                         barcodeValue = "EAN13";
                         break;
 
@@ -870,11 +870,11 @@ namespace PRISAVIA.BarcodeReader
                         barcodeValue = "Code128";
                         break;
 
-                    case BarcodeTypeName.BC_19_OF_5:
+                    case BarcodeTypeName.BC_INDUSTRIE25:
                         barcodeValue = "CodeStandard2Of5";
                         break;
 
-                    case BarcodeTypeName.BC_EAN_8:
+                    case BarcodeTypeName.BC_EAN8:
                         barcodeValue = "EAN8";
                         break;
 
@@ -894,7 +894,7 @@ namespace PRISAVIA.BarcodeReader
                         barcodeValue = "Unknonw";
                         break;
 
-                    case BarcodeTypeName.BC_ITAL_PHARMA:
+                    case BarcodeTypeName.BC_CODE32:
                         barcodeValue = "IATA";
                         break;
 
@@ -914,7 +914,7 @@ namespace PRISAVIA.BarcodeReader
                         barcodeValue = "Unknonw";
                         break;
 
-                    case BarcodeTypeName.BC_PHARMA_CODE:
+                    case BarcodeTypeName.BC_PHARMA:
                         barcodeValue = "PharmaCode";
                         break;
 
@@ -930,7 +930,7 @@ namespace PRISAVIA.BarcodeReader
                         barcodeValue = "Code11";
                         break;
 
-                    case BarcodeTypeName.BC_QR:
+                    case BarcodeTypeName.BC_QRCode:
                         barcodeValue = "QR";
                         break;
 
