@@ -108,7 +108,7 @@ namespace Alnonex.Taldetro.Classification
 
         private double _splitConfidence;
 
-        private RotationType _rotationType = RotationType.Rotate360;
+        private RotationType _rotationType = RotationType.Unknown;
 
         /// <summary>
         /// Constructor
@@ -291,37 +291,37 @@ namespace Alnonex.Taldetro.Classification
                 case RotationType.NoRotation:
                     _rotationType = rotationType;
                     break;
-                case RotationType.Rotate360:
+                case RotationType.Unknown:
                     _rotationType = rotationType;
                     break;
-                case RotationType.Rotate90:
-                    if (rotationType == RotationType.Rotate90)
+                case RotationType.Clockwise:
+                    if (rotationType == RotationType.Clockwise)
                     {
-                        _rotationType = RotationType.Rotate180;
+                        _rotationType = RotationType.Upsidedown;
                     }
-                    else if(rotationType == RotationType.Rotate270)
+                    else if(rotationType == RotationType.Counterclockwise)
                     {
                         _rotationType = RotationType.NoRotation;
                     }
                     break;
-                case RotationType.Rotate270:
-                    if (rotationType == RotationType.Rotate90)
+                case RotationType.Counterclockwise:
+                    if (rotationType == RotationType.Clockwise)
                     {
                         _rotationType = RotationType.NoRotation;
                     }
-                    else if (rotationType == RotationType.Rotate270)
+                    else if (rotationType == RotationType.Counterclockwise)
                     {
-                        _rotationType = RotationType.Rotate180;
+                        _rotationType = RotationType.Upsidedown;
                     }
                     break;
-                case RotationType.Rotate180:
-                    if (rotationType == RotationType.Rotate90)
+                case RotationType.Upsidedown:
+                    if (rotationType == RotationType.Clockwise)
                     {
-                        _rotationType = RotationType.Rotate270;
+                        _rotationType = RotationType.Counterclockwise;
                     }
-                    else if (rotationType == RotationType.Rotate270)
+                    else if (rotationType == RotationType.Counterclockwise)
                     {
-                        _rotationType = RotationType.Rotate90;
+                        _rotationType = RotationType.Clockwise;
                     }
                     break;
             }
@@ -335,14 +335,14 @@ namespace Alnonex.Taldetro.Classification
             RotationType reverseRotation = RotationType;
             switch (RotationType)
             {
-                case RotationType.Rotate90:
-                    reverseRotation = RotationType.Rotate270;
+                case RotationType.Clockwise:
+                    reverseRotation = RotationType.Counterclockwise;
                     break;
-                case RotationType.Rotate180:
-                    reverseRotation = RotationType.Rotate180;
+                case RotationType.Upsidedown:
+                    reverseRotation = RotationType.Upsidedown;
                     break;
-                case RotationType.Rotate270:
-                    reverseRotation = RotationType.Rotate90;
+                case RotationType.Counterclockwise:
+                    reverseRotation = RotationType.Clockwise;
                     break;
             }
             Image tmpImage = null;
@@ -421,7 +421,7 @@ namespace Alnonex.Taldetro.Classification
             _defaultImagePath = imageFilename;
             _defaultImageFrameIndex = imageFrameIndex;
 
-            _rotationType = RotationType.Rotate360;
+            _rotationType = RotationType.Unknown;
         }
 
         internal void SetDocumentBasePath(string docPath)
@@ -1064,13 +1064,13 @@ namespace Alnonex.Taldetro.Classification
         {
             if (folder != null)
             {
-                if (!folder.EndsWith(@"\"))
+                if (!folder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                 {
-                    folder += @"\";
+                    folder += System.IO.Path.DirectorySeparatorChar;
                 }
                 Uri p = new Uri(file);
                 string relFile = Uri.UnescapeDataString(new Uri(folder).MakeRelativeUri(p).OriginalString);
-                relFile = relFile.Replace('/', '\\');
+                relFile = relFile.Replace('/', System.IO.Path.DirectorySeparatorChar);
                 return relFile;
             }
             return System.IO.Path.GetFileName(file);

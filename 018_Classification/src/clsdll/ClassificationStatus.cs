@@ -143,6 +143,36 @@ namespace Alnonex.Taldetro.Classification
       //XMLP_CLASSIFICATION_STATUS_FROM_IDCARDCLASSIFIER 0x0000000100000000L,
       FromIDCardClassifier = 0x00100000,
 
-      FromCustomExtension = 0x200000
+      FromCustomExtension = 0x200000,
+
+      /// <summary>
+      /// The classifier failed on this result; a merged result holding it is invalid.
+      /// </summary>
+      ClsError = 0x400000,
+
+      /// <summary>
+      /// Custom status bit 1, set together with ClsError on an invalidated merged result.
+      /// </summary>
+      ClsCustom1 = 0x800000,
+
+      /// <summary>
+      /// The result was made up by the evaluation (a common parent or a redirection target), no classifier returned it.
+      /// </summary>
+      Virtual = 0x1000000,
+
+      /// <summary>
+      /// The page result was set by a page sequence rule.
+      /// </summary>
+      PageIsPageSequenceReplacement = 0x2000000,
+
+      /// <summary>
+      /// The former final result of a page that a page sequence rule replaced.
+      /// </summary>
+      ResultWasPageSequenceReplaced = 0x4000000,
+
+      /// <summary>
+      /// The page sequence result was taken from the results of the source pages.
+      /// </summary>
+      ResultFromSourcePages = 0x8000000
    }
 }

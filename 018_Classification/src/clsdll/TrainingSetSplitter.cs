@@ -128,7 +128,7 @@ namespace Alnonex.Taldetro.Classification
                               _totalTestSet.AddDocument(doc);
                            }
                         }
-                        else
+                        else if (!trainSet.ContainsDocumentKey(list[j].Key)) // a document tagged for two types is listed under both
                         {
                            trainSet.AddTrainingDocument(list[j]);
                         }

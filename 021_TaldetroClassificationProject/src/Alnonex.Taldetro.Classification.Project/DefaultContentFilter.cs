@@ -14,7 +14,7 @@ namespace Alnonex.Taldetro.Classification {
             if (tags.Count == 1) {
                 XmlDocumentTag xtag = tags[0] as XmlDocumentTag;
                 if (xtag != null) {
-                    if (xtag.TagType == XmlDocumentTagType.DocType) {
+                    if (xtag.TagType == XmlDocumentTagType.Default) {
                         return true;
                     } else if (xtag.TagType == XmlDocumentTagType.Text && xtag.TextLength == -1) {
                         return true;

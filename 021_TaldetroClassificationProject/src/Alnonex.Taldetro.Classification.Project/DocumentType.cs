@@ -180,7 +180,7 @@ namespace Alnonex.Taldetro.Classification {
             _documentTypes = new ObservableCollection<DocumentType>();
             _readOnlyDocumentTypes = new ReadOnlyObservableCollection<DocumentType>(_documentTypes);
             this.OwnerProject = ownerProject;
-            _pageCountMode = PageCountMode.GreaterThan;
+            _pageCountMode = PageCountMode.Automatic;
             _minPageCount = 1;
             _maxPageCount = 1;
             _propertyList = new IntegrationPropertyList();
@@ -230,7 +230,7 @@ namespace Alnonex.Taldetro.Classification {
                 _minPageCount = (int)docTypeData.MinPageCount;
                 _maxPageCount = (int)docTypeData.MaxPageCount;
             } else {
-                _pageCountMode = PageCountMode.GreaterThan;
+                _pageCountMode = PageCountMode.Automatic;
                 _minPageCount = 1;
                 _maxPageCount = 1;
             }

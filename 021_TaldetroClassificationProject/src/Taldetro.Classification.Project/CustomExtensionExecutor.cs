@@ -4,9 +4,7 @@ using System.IO.Packaging;
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using System.Diagnostics;
-using Taldetro.Document;
 using System.Linq;
-using Taldetro.Image;
 
 namespace Alnonex.Taldetro.Classification
 {
@@ -604,9 +602,9 @@ namespace Alnonex.Taldetro.Classification
         {
             if (classificationResult == null)
                 classificationResult = new ClassificationResult(finalPageTypeID + 1);
-            classificationResult.SortMode = ClsResultSortMode.PageTypeIDAsc;
+            classificationResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
 
-            ClassificationStatus status = ClassificationStatus.Enabled | ClassificationStatus.FinalElement | ClassificationStatus.FinalMarker;
+            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
             classificationResult.SetIndexedResult(finalPageTypeID, confidence, status);
             return classificationResult;
         }
@@ -615,7 +613,7 @@ namespace Alnonex.Taldetro.Classification
         {
             if (classificationResult == null)
                 return;
-            classificationResult.SortMode = ClsResultSortMode.PageTypeIDAsc;
+            classificationResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
             ClassificationStatus status = ClassificationStatus.None;
             foreach (ClassificationResultItem item in classificationResult.GetIndexedResults())
             {
@@ -628,18 +626,18 @@ namespace Alnonex.Taldetro.Classification
         {
             if (classificationResult == null)
                 classificationResult = new ClassificationResult(this._ownerProject.MaxDocumentTypeID);
-            classificationResult.SortMode = ClsResultSortMode.PageTypeIDAsc;
+            classificationResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
 
             ClassificationResultItem currentResult = null;
             System.Collections.Generic.List<ClassificationResultItem> results = classificationResult.GetIndexedResults();
             if (finalDocumentTypeID < results.Count)
                 currentResult = results[finalDocumentTypeID];
 
-            ClassificationStatus status = ClassificationStatus.Enabled | ClassificationStatus.FinalElement | ClassificationStatus.FinalMarker;
+            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
             if (currentResult != null)
             {
                 status = currentResult.ClassificationStatus
-                    | ClassificationStatus.FinalElement | ClassificationStatus.FinalMarker;
+                    | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
             }
             classificationResult.SetIndexedResult(finalDocumentTypeID, confidence, status);
             return classificationResult;
@@ -652,7 +650,7 @@ namespace Alnonex.Taldetro.Classification
             ClassificationResultItem currentResult = classificationResult.GetFinalResult();
             if (currentResult != null)
             {
-                currentResult.ClassificationStatus = currentResult.ClassificationStatus & ~ClassificationStatus.FinalElement;
+                currentResult.ClassificationStatus = currentResult.ClassificationStatus & ~ClassificationStatus.IsFinalResult;
             }
         }
 
@@ -664,7 +662,7 @@ namespace Alnonex.Taldetro.Classification
             if (_documentClassificationEvents != null)
             {
                 ClassificationEventArg eventArgs = new ClassificationEventArg(
-                    WorkflowStatus.Sticked, GeneralClassifierType.DocumentClassifier);
+                    WorkflowStatus.ContinueClassification, GeneralClassifierType.DocumentClassifier);
                 eventArgs.GetDocumentTypeNameFromIDEvent += new DocumentTypeNameFromIDHandler(CustomEvent_GetDocumentTypeNameFromIDEvent);
                 eventArgs.GetDocumentTypeIDFromNameEvent += new DocumentTypeIDFromNameHandler(CustomEvent_GetDocumentTypeIDFromNameEvent);
                 eventArgs.CurrentConfidence = 0;
@@ -682,7 +680,7 @@ namespace Alnonex.Taldetro.Classification
                     eventArgs.GetDocumentTypeIDFromNameEvent -= CustomEvent_GetDocumentTypeIDFromNameEvent; 
                 }
 
-                if(eventArgs.Status == WorkflowStatus.Replaced)
+                if(eventArgs.Status == WorkflowStatus.StopClassification)
                 {
                     //set new classification result from event arguments
                     DisableCurrentFinalResult(document.ClassificationResult);
@@ -716,7 +714,7 @@ namespace Alnonex.Taldetro.Classification
             if (_documentClassificationEvents != null)
             {
                 ClassificationEventArg eventArgs = new ClassificationEventArg(
-                    WorkflowStatus.Replaced, GeneralClassifierType.DocumentClassifier, document.ClassificationResult);
+                    WorkflowStatus.StopClassification, GeneralClassifierType.DocumentClassifier, document.ClassificationResult);
                 eventArgs.GetDocumentTypeNameFromIDEvent += new DocumentTypeNameFromIDHandler(CustomEvent_GetDocumentTypeNameFromIDEvent);
                 eventArgs.GetDocumentTypeIDFromNameEvent += new DocumentTypeIDFromNameHandler(CustomEvent_GetDocumentTypeIDFromNameEvent);
                 eventArgs.CurrentClassificationResult = document.ClassifiedDocumentType;
@@ -776,10 +774,10 @@ namespace Alnonex.Taldetro.Classification
 
             if ((isPageMode && _pageClassificationEvents == null)
                 || (!isPageMode && _documentClassificationEvents == null))
-                return WorkflowStatus.Sticked;
+                return WorkflowStatus.ContinueClassification;
 
             ClassificationEventArg eventArgs = new ClassificationEventArg(
-					WorkflowStatus.Sticked, classifierModuleType);
+					WorkflowStatus.ContinueClassification, classifierModuleType);
             eventArgs.GetDocumentTypeNameFromIDEvent += new DocumentTypeNameFromIDHandler(CustomEvent_GetDocumentTypeNameFromIDEvent);
             eventArgs.GetDocumentTypeIDFromNameEvent += new DocumentTypeIDFromNameHandler(CustomEvent_GetDocumentTypeIDFromNameEvent);
             eventArgs.CurrentConfidence = 0;
@@ -804,7 +802,7 @@ namespace Alnonex.Taldetro.Classification
                 eventArgs.GetDocumentTypeIDFromNameEvent -= CustomEvent_GetDocumentTypeIDFromNameEvent;
             }
 
-            if (eventArgs.Status == WorkflowStatus.Replaced)
+            if (eventArgs.Status == WorkflowStatus.StopClassification)
             {
                 //set new classification result from event arguments
                 DisableCurrentFinalResult(document.ClassificationResult);
@@ -836,11 +834,11 @@ namespace Alnonex.Taldetro.Classification
 
 		    if ((isPageMode && _pageClassificationEvents == null)
 		        || (!isPageMode && _documentClassificationEvents == null))
-                return WorkflowStatus.Sticked;
+                return WorkflowStatus.ContinueClassification;
 
-            WorkflowStatus wfStatus = WorkflowStatus.Sticked;
+            WorkflowStatus wfStatus = WorkflowStatus.ContinueClassification;
             if (clsOutput.IsClassified)
-                wfStatus = WorkflowStatus.Replaced;
+                wfStatus = WorkflowStatus.StopClassification;
 			ClassificationEventArg eventArgs = new ClassificationEventArg(
                 wfStatus, classifierModuleType, clsOutput.OutputResult);
             eventArgs.GetDocumentTypeNameFromIDEvent += new DocumentTypeNameFromIDHandler(CustomEvent_GetDocumentTypeNameFromIDEvent);
@@ -880,14 +878,14 @@ namespace Alnonex.Taldetro.Classification
 				|| eventArgs.CurrentClassificationResult != clsOutput.ClassifiedDocumentTypeName)
 			{
                 //set new classification result from event arguments
-                if (eventArgs.Status == WorkflowStatus.Sticked)
+                if (eventArgs.Status == WorkflowStatus.ContinueClassification)
                 {
                     DisableCurrentFinalResult(clsOutput.OutputResult);
                     clsOutput.ClassifiedDocumentTypeName = string.Empty;
                     clsOutput.ClassifiedDocumentTypeId = 0;
                     clsOutput.IsConfident = false;
                 }
-                else if (eventArgs.Status == WorkflowStatus.Replaced)
+                else if (eventArgs.Status == WorkflowStatus.StopClassification)
                 {
                     DisableCurrentFinalResult(clsOutput.OutputResult);
                     if (string.IsNullOrEmpty(eventArgs.CurrentClassificationResult))
@@ -920,7 +918,7 @@ namespace Alnonex.Taldetro.Classification
             if (_documentStructuringEvents != null)
             {
                 ClassificationStructuringEventArg eventArgs = new ClassificationStructuringEventArg(
-                    WorkflowStatus.Sticked, classifierModuleType, null, string.Empty, 0, PageType.UndefinedPageType);
+                    WorkflowStatus.ContinueClassification, classifierModuleType, null, string.Empty, 0, PageType.UndefinedPageType);
                 eventArgs.GetPageTypeIDFromNameEvent += new DocumentTypeNameToPageTypeIDHandler(CustomEvent_GetPageTypeIDFromNameEvent);
                 eventArgs.GetDocumentTypeNameFromPageTypeIDEvent += new PageTypeIDToNameHandler(CustomEvent_GetDocumentTypeNameFromPageTypeIDEvent);
                 eventArgs.GetPageTypeFromPageTypeIDEvent += new PageTypeIDToPageTypeHandler(CustomEvent_GetPageTypeFromPageTypeIDEvent);
@@ -939,7 +937,7 @@ namespace Alnonex.Taldetro.Classification
                     eventArgs.GetPageTypeFromPageTypeIDEvent -= CustomEvent_GetPageTypeFromPageTypeIDEvent;
                 }
 
-                if (eventArgs.Status == WorkflowStatus.Replaced)
+                if (eventArgs.Status == WorkflowStatus.StopClassification)
                 {
                     //set new structuring classification result form evnet arguments
                     ClassificationResult newResult = null;
@@ -955,7 +953,7 @@ namespace Alnonex.Taldetro.Classification
 
                 return eventArgs.Status;
             }
-            return WorkflowStatus.Sticked;
+            return WorkflowStatus.ContinueClassification;
 		}
 
         private PageType CustomEvent_GetPageTypeFromPageTypeIDEvent(int pageTypeID)
@@ -982,9 +980,9 @@ namespace Alnonex.Taldetro.Classification
 
             if (_documentStructuringEvents != null)
             {
-                WorkflowStatus wfStatus = WorkflowStatus.Sticked;
+                WorkflowStatus wfStatus = WorkflowStatus.ContinueClassification;
                 if (clsOutput.IsClassified)
-                    wfStatus = WorkflowStatus.Replaced;
+                    wfStatus = WorkflowStatus.StopClassification;
                 ClassificationStructuringEventArg eventArgs = new ClassificationStructuringEventArg(
                     wfStatus, classifierModuleType, clsOutput.OutputResult, clsOutput.ClassifiedDocumentTypeName,
                     clsOutput.BestConfidence, clsOutput.BestPageType);
@@ -1019,14 +1017,14 @@ namespace Alnonex.Taldetro.Classification
                     || eventArgs.CurrentPageType != clsOutput.BestPageType)
                 {
                     //set new classification result from evet arguments
-                    if (eventArgs.Status == WorkflowStatus.Sticked)
+                    if (eventArgs.Status == WorkflowStatus.ContinueClassification)
                     {
                         DisableStructuringResult(clsOutput.OutputResult);
                         clsOutput.ClassifiedDocumentTypeName = string.Empty;
                         clsOutput.ClassifiedDocumentTypeId = 0;
                         clsOutput.IsConfident = false;
                     }
-                    else if (eventArgs.Status == WorkflowStatus.Replaced)
+                    else if (eventArgs.Status == WorkflowStatus.StopClassification)
                     {
                         DisableStructuringResult(clsOutput.OutputResult);
                         if (string.IsNullOrEmpty(eventArgs.CurrentClassificationResult))
@@ -1047,7 +1045,7 @@ namespace Alnonex.Taldetro.Classification
                 return eventArgs.Status;
             }
 
-            return WorkflowStatus.Sticked;
+            return WorkflowStatus.ContinueClassification;
 		}
 
 		internal void FireAfterPageSplitEvent(Document document, int pageIndex)

@@ -1336,7 +1336,7 @@ namespace Alnonex.Taldetro.Classification
 
                             // Tag the first page, regardless if we have a multi-page document or not.
                             Document subDoc = new Document(origDoc, 0);
-                            int pageDocTypeID = (pageCount == 1) ? (int)PageType.Only + 1 : (int)PageType.Start + 1;
+                            int pageDocTypeID = (pageCount == 1) ? (int)PageType.SinglePageType + 1 : (int)PageType.StartPageType + 1;
                             subDoc.AssignedDocumentTypeId = pageDocTypeID;
 
                             TaggedTrainingDocument ttd = new TaggedTrainingDocument(subDoc, td.Key);
@@ -1347,7 +1347,7 @@ namespace Alnonex.Taldetro.Classification
                             {
                                 // Tag the last page.
                                 subDoc = new Document(origDoc, pageCount - 1);
-                                pageDocTypeID = (int)PageType.End + 1;
+                                pageDocTypeID = (int)PageType.EndPageType + 1;
                                 subDoc.AssignedDocumentTypeId = pageDocTypeID;
 
                                 ttd = new TaggedTrainingDocument(subDoc, td.Key + "_end");
@@ -1358,7 +1358,7 @@ namespace Alnonex.Taldetro.Classification
                             for (int i = 1; i < pageCount - 1; i++)
                             {
                                 subDoc = new Document(origDoc, i);
-                                pageDocTypeID = (int)PageType.Middle + 1;
+                                pageDocTypeID = (int)PageType.MiddlePageType + 1;
                                 subDoc.AssignedDocumentTypeId = pageDocTypeID;
 
                                 ttd = new TaggedTrainingDocument(subDoc, String.Format("{0}_m_{1}", td.Key, i));
@@ -1423,10 +1423,10 @@ namespace Alnonex.Taldetro.Classification
             {
                 if (docTypeID > 0 && this.ContainsDocumentTypeID(docTypeID) && GetDocumentTypeByID(docTypeID).UseLayoutBasedClassification)
                 {
-                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.Start), ToID = docTypeID });
-                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.Middle), ToID = docTypeID });
-                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.End), ToID = docTypeID });
-                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.Only), ToID = docTypeID });
+                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.StartPageType), ToID = docTypeID });
+                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.MiddlePageType), ToID = docTypeID });
+                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.EndPageType), ToID = docTypeID });
+                    mappingList.Add(new IdMappingItem() { FromID = MapDocTypeIDToPageTypeID(docTypeID, PageType.SinglePageType), ToID = docTypeID });
 
                     foreach (TaggedTrainingDocument td in trainingSet.GetTrainingDocuments(docTypeID))
                     {
@@ -1438,7 +1438,7 @@ namespace Alnonex.Taldetro.Classification
 
                             // Tag the first page, regardless if we have a multi-page document or not.
                             Document subDoc = new Document(origDoc, 0);
-                            int pageDocTypeID = (pageCount == 1) ? MapDocTypeIDToPageTypeID(docTypeID, PageType.Only) : MapDocTypeIDToPageTypeID(docTypeID, PageType.Start);
+                            int pageDocTypeID = (pageCount == 1) ? MapDocTypeIDToPageTypeID(docTypeID, PageType.SinglePageType) : MapDocTypeIDToPageTypeID(docTypeID, PageType.StartPageType);
                             subDoc.AssignedDocumentTypeId = pageDocTypeID;
                             TaggedTrainingDocument ttd = new TaggedTrainingDocument(subDoc, td.Key);
                             ttd.AddImageTag(pageDocTypeID, newRevision.ID);
@@ -1448,7 +1448,7 @@ namespace Alnonex.Taldetro.Classification
                             {
                                 // Tag the last page.
                                 subDoc = new Document(origDoc, pageCount - 1);
-                                pageDocTypeID = MapDocTypeIDToPageTypeID(docTypeID, PageType.End);
+                                pageDocTypeID = MapDocTypeIDToPageTypeID(docTypeID, PageType.EndPageType);
                                 subDoc.AssignedDocumentTypeId = pageDocTypeID;
                                 ttd = new TaggedTrainingDocument(subDoc, td.Key + "_end");
                                 ttd.AddImageTag(pageDocTypeID, newRevision.ID);
@@ -1458,7 +1458,7 @@ namespace Alnonex.Taldetro.Classification
                             for (int i = 1; i < pageCount - 1; i++)
                             {
                                 subDoc = new Document(origDoc, i);
-                                pageDocTypeID = MapDocTypeIDToPageTypeID(docTypeID, PageType.Middle);
+                                pageDocTypeID = MapDocTypeIDToPageTypeID(docTypeID, PageType.MiddlePageType);
                                 subDoc.AssignedDocumentTypeId = pageDocTypeID;
                                 ttd = new TaggedTrainingDocument(subDoc, String.Format("{0}_m_{1}", td.Key, i));
                                 ttd.AddImageTag(pageDocTypeID, newRevision.ID);
@@ -1575,11 +1575,11 @@ namespace Alnonex.Taldetro.Classification
                 {
                     ClassificationOutputData scriptingResultData = new ClassificationOutputData();
                     WorkflowStatus action = this._customExtensionExecutor.FireBeforePageClassificationForStructuringEvent(doc, pageIndex, subModule.ClassifierType, scriptingResultData);
-                    if (action == WorkflowStatus.OverwriteNextDefault)
+                    if (action == WorkflowStatus.StopClassification)
                     {
                         return scriptingResultData.OutputResult;
                     }
-                    else if (action == WorkflowStatus.Continuation)
+                    else if (action == WorkflowStatus.SkipCurrentModule)
                     {
                         // Skip this module
                         continue;
@@ -1606,7 +1606,7 @@ namespace Alnonex.Taldetro.Classification
                 if (this.IsScriptingEnabled)
                 {
                     WorkflowStatus action = this._customExtensionExecutor.FireAfterPageClassificationForStructuringEvent(doc, pageIndex, subModule.ClassifierType, output);
-                    if (action == WorkflowStatus.OverwriteNextDefault)
+                    if (action == WorkflowStatus.StopClassification)
                     {
                         output.IsClassified = true;
                         newClassificationResult = output.OutputResult;
@@ -2257,7 +2257,7 @@ namespace Alnonex.Taldetro.Classification
             }
 
             // Classify the single page document with the current settings.
-            if (this._pageHandling == ClassificationPageHandling.SinglePageByPage)
+            if (this._pageHandling == ClassificationPageHandling.SinglePageProcessing)
             {
                 ClassifyDocumentWithSinglePageProcessing(newDocument, ocrCallback, true);
             }
@@ -3109,7 +3109,7 @@ namespace Alnonex.Taldetro.Classification
                 }
 
                 // Classify the single document with the current settings.
-                if (this._pageHandling == ClassificationPageHandling.SinglePageByPage)
+                if (this._pageHandling == ClassificationPageHandling.SinglePageProcessing)
                 {
                     ClassifyDocumentWithSinglePageProcessing(document, ocrCallback, false);
                 }
@@ -3230,12 +3230,12 @@ namespace Alnonex.Taldetro.Classification
                             ClassificationResult clsResult = null;
                             Dictionary<int, ClassificationResult> subtreeResults = new Dictionary<int, ClassificationResult>();
                             WorkflowStatus action = FireBeforePageClassificationEvent(doc, pageIndex, subModule.ClassifierType, isPageMode);
-                            if (action == WorkflowStatus.OverwriteNextDefault)
+                            if (action == WorkflowStatus.StopClassification)
                             {
                                 return;
                             }
 
-                            if (action == WorkflowStatus.Default)
+                            if (action == WorkflowStatus.ContinueClassification)
                             {
                                 if (isContentResult && contentMergePagesText && pageIndex == 0)
                                 {
@@ -3394,12 +3394,12 @@ namespace Alnonex.Taldetro.Classification
                             ClassificationResult clsResult = null;
                             Dictionary<int, ClassificationResult> subtreeResults = new Dictionary<int, ClassificationResult>();
                             WorkflowStatus action = FireBeforePageClassificationEvent(doc, pageIndex, subModule.ClassifierType, isPageMode);
-                            if (action == WorkflowStatus.OverwriteNextDefault)
+                            if (action == WorkflowStatus.StopClassification)
                             {
                                 return;
                             }
 
-                            if (action == WorkflowStatus.Default)
+                            if (action == WorkflowStatus.ContinueClassification)
                             {
                                 if (isContentResult && contentMergePagesText && pageIndex == 0)
                                 {
@@ -3521,8 +3521,8 @@ namespace Alnonex.Taldetro.Classification
                 ClassificationResult clsResult = null;
                 double confidence = 0.0;
                 ClassificationStatus status =
-                    ClassificationStatus.RepresentativeResult |
-                    ClassificationStatus.FinalResult;
+                    ClassificationStatus.DefaultClassificationResult |
+                    ClassificationStatus.IsFinalResult;
                 if (clsDefault != null)
                 {
                     clsResult = new ClassificationResult(clsDefault);
@@ -4137,7 +4137,7 @@ namespace Alnonex.Taldetro.Classification
         /// <returns>The filtered results.</returns>
         private List<ClassificationResultItem> FilterPageResultItems(ClassificationResult classificationResult, double minValue, double maxValue)
         {
-            classificationResult.SortMode = ClsResultSortMode.ByConfidence;
+            classificationResult.SortMode = ClsResultSortMode.SortByConfidence;
 
             // Filters the results
             List<ClassificationResultItem> filtered = new List<ClassificationResultItem>();
@@ -4148,7 +4148,7 @@ namespace Alnonex.Taldetro.Classification
                 DocumentType docType;
                 int docTypeID = this.MapPageTypeIDToDocTypeID(r.DocumentTypeId);
 
-                if ((r.ClassificationStatus & (ClassificationStatus.NegativeFilter | ClassificationStatus.SuppressedByNegativeFilter)) == 0 &&  // Skip negatively filtered entries
+                if ((r.ClassificationStatus & (ClassificationStatus.HasNegativePhrase | ClassificationStatus.HasNegativePhraseDerived)) == 0 &&  // Skip negatively filtered entries
                     _ID2DocTypeMap.TryGetValue(docTypeID, out docType) &&
                     !docType.IsDisabledForClassification &&
                     sorted[j].Confidence >= minValue && sorted[j].Confidence < maxValue)
@@ -4213,7 +4213,7 @@ namespace Alnonex.Taldetro.Classification
                         if (isSubTreeStart)
                         {
                             // This result is from a subtree evaluation.
-                            lastParentResult.ClassificationStatus |= ClassificationStatus.SubtreeResult;
+                            lastParentResult.ClassificationStatus |= ClassificationStatus.SubtreeThresholdsApplied;
                         }
                         lastParentResult = FindChildThatReplacesParent(lastParentResult, subtreeRootNode, resultsAboveThreshold, 1, newResult, minValue, relValue);
                     }
@@ -4247,7 +4247,7 @@ namespace Alnonex.Taldetro.Classification
                         if (docType.DoSubtreeEvaluation)
                         {
                             // Intermediate classification level.
-                            lastParentResult.ClassificationStatus |= ClassificationStatus.Intermediate;
+                            lastParentResult.ClassificationStatus |= ClassificationStatus.SubtreeEvaluationStarted;
 
                             subtreeRootNode = docType;
                             if (input.CurrentResultIsLayout)
@@ -4317,8 +4317,8 @@ namespace Alnonex.Taldetro.Classification
                         if (this.ContainsDocumentTypeID(redirecteDocType))
                         {
                             // Redirect if target doc type id exists in project
-                            lastResult.ClassificationStatus |= ClassificationStatus.Redirected;
-                            newResult.SetIndexedResult(redirecteDocType, lastResult.Confidence, ClassificationStatus.Redirect);
+                            lastResult.ClassificationStatus |= ClassificationStatus.RedirectionSource;
+                            newResult.SetIndexedResult(redirecteDocType, lastResult.Confidence, ClassificationStatus.RedirectionTarget);
                             // Refetch the redirected result item
                             lastResult = newResult.GetIndexedResults()[redirecteDocType];
                             // Update data for event fired later
@@ -4326,7 +4326,7 @@ namespace Alnonex.Taldetro.Classification
                         }
                     }
 
-                    lastResult.ClassificationStatus |= ClassificationStatus.FinalResult;
+                    lastResult.ClassificationStatus |= ClassificationStatus.IsFinalResult;
                     output.ClassifiedDocumentTypeId = lastResult.DocumentTypeId;
                     output.ClassifiedDocumentTypeName = lastDocType.Name;
                 }
@@ -4374,8 +4374,8 @@ namespace Alnonex.Taldetro.Classification
 
 
             // Apply redirection
-            item.ClassificationStatus &= ~(ClassificationStatus.Redirect | ClassificationStatus.FinalResult);
-            item.ClassificationStatus |= ClassificationStatus.Redirected;
+            item.ClassificationStatus &= ~(ClassificationStatus.RedirectionTarget | ClassificationStatus.IsFinalResult);
+            item.ClassificationStatus |= ClassificationStatus.RedirectionSource;
 
             ClassificationResultItem targetClassification = null;
             List<ClassificationResultItem> indexedResults = clsResult.GetIndexedResults();
@@ -4385,11 +4385,11 @@ namespace Alnonex.Taldetro.Classification
             }
 
             double statusMax = oldResult;
-            ClassificationStatus statusBit = ClassificationStatus.Redirect | ClassificationStatus.FinalResult | ClassificationStatus.Virtual;
+            ClassificationStatus statusBit = ClassificationStatus.RedirectionTarget | ClassificationStatus.IsFinalResult | ClassificationStatus.Virtual;
             if (targetClassification != null)
             {
                 statusMax = Math.Max(statusMax, targetClassification.Confidence);
-                statusBit = targetClassification.ClassificationStatus | ClassificationStatus.FinalResult | ClassificationStatus.Redirect;
+                statusBit = targetClassification.ClassificationStatus | ClassificationStatus.IsFinalResult | ClassificationStatus.RedirectionTarget;
             }
             clsResult.SetIndexedResult(
                 docType.RedirectionDocumentTypeID,
@@ -4399,8 +4399,8 @@ namespace Alnonex.Taldetro.Classification
 
         private static void MergeSubtreeResults(ClassificationResult newResult, ClassificationResult subtreeResults)
         {
-            subtreeResults.SortMode = ClsResultSortMode.ByConfidence;
-            newResult.SortMode = ClsResultSortMode.ByDocTypeID;
+            subtreeResults.SortMode = ClsResultSortMode.SortByConfidence;
+            newResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
             List<ClassificationResultItem> subtreeItems = subtreeResults.GetSortedResults();
             List<ClassificationResultItem> newIndexedResults = newResult.GetIndexedResults();
             for (int i = 0; i < subtreeItems.Count; i++)
@@ -4421,14 +4421,14 @@ namespace Alnonex.Taldetro.Classification
         private void SuppressNegativeResultsRecursive(ClassificationResult newResult)
         {
             List<int> negativeIDs = new List<int>();
-            newResult.SortMode = ClsResultSortMode.ByDocTypeID;
+            newResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
             List<ClassificationResultItem> indexedResults = newResult.GetIndexedResults();
 
             // Only iterate doc type IDs that are available in project + 1.
             int limit = Math.Min(indexedResults.Count, _maxDocTypeID + 1);
             for (int i = 0; i < limit; i++)
             {
-                if ((indexedResults[i].ClassificationStatus & ClassificationStatus.NegativeFilter) == ClassificationStatus.NegativeFilter)
+                if ((indexedResults[i].ClassificationStatus & ClassificationStatus.HasNegativePhrase) == ClassificationStatus.HasNegativePhrase)
                 {
                     negativeIDs.Add(i);
                 }
@@ -4452,7 +4452,7 @@ namespace Alnonex.Taldetro.Classification
             {
                 if (child.DocTypeID < indexedResults.Count)
                 {
-                    indexedResults[child.DocTypeID].ClassificationStatus |= ClassificationStatus.SuppressedByNegativeFilter;
+                    indexedResults[child.DocTypeID].ClassificationStatus |= ClassificationStatus.HasNegativePhraseDerived;
                 }
                 SuppressSingleDocTypeRecursive(indexedResults, child);
             }
@@ -4473,8 +4473,8 @@ namespace Alnonex.Taldetro.Classification
                 List<ClassificationResultItem> resultsInRelativeDistance = this.FilterResultItems(newResult, subtreeRootNode, nextResult.Confidence - currentRelativeThreshold, double.MaxValue);
                 if (this.VerifyRelativeThreshold(nextResult, resultsInRelativeDistance, currentRelativeThreshold))
                 {
-                    preliminaryResult.ClassificationStatus |= ClassificationStatus.Parent;
-                    nextResult.ClassificationStatus |= ClassificationStatus.Chosen;
+                    preliminaryResult.ClassificationStatus |= ClassificationStatus.ReplacedByChild;
+                    nextResult.ClassificationStatus |= ClassificationStatus.IsReplacingParent;
                     preliminaryResult = nextResult;
                     // Advance one more step down the tree to check if parent can be replaced again.
                     preliminaryResult = this.FindChildThatReplacesParent(preliminaryResult, subtreeRootNode, resultsAboveThreshold, itemsToSkip + 1, newResult, currentAbsoluteThreshold, currentRelativeThreshold);
@@ -4516,19 +4516,19 @@ namespace Alnonex.Taldetro.Classification
                 }
                 else
                 {
-                    idx.ClassificationStatus |= ClassificationStatus.Child;
+                    idx.ClassificationStatus |= ClassificationStatus.ReplacedByParent;
                 }
             }
             // Fixup or create an result for the common parent
             if (parentResultItem == null)
             {
-                parentResultItem = new ClassificationResultItem(descendandDoc.DocTypeID, maxConfidence, ClassificationStatus.FixedUp | ClassificationStatus.Virtual);
+                parentResultItem = new ClassificationResultItem(descendandDoc.DocTypeID, maxConfidence, ClassificationStatus.IsReplacingCompetingChildren | ClassificationStatus.Virtual);
             }
             else
             {
                 // Real parent exists update values if required.
                 parentResultItem.Confidence = maxConfidence;
-                parentResultItem.ClassificationStatus |= ClassificationStatus.FixedUp;
+                parentResultItem.ClassificationStatus |= ClassificationStatus.IsReplacingCompetingChildren;
             }
 
             return parentResultItem;
@@ -4612,7 +4612,7 @@ namespace Alnonex.Taldetro.Classification
         /// <returns>The filtered results.</returns>
         private List<ClassificationResultItem> FilterResultItems(ClassificationResult classificationResult, DocumentType subtreeRootNode, double minValue, double maxValue)
         {
-            classificationResult.SortMode = ClsResultSortMode.ByConfidence;
+            classificationResult.SortMode = ClsResultSortMode.SortByConfidence;
 
             // Filters the results
             List<ClassificationResultItem> filtered = new List<ClassificationResultItem>();
@@ -4621,7 +4621,7 @@ namespace Alnonex.Taldetro.Classification
             {
                 ClassificationResultItem r = sorted[j];
                 DocumentType docType;
-                if (((r.ClassificationStatus & (ClassificationStatus.NegativeFilter | ClassificationStatus.SuppressedByNegativeFilter)) == 0) &&  // Skip negatively filtered entries
+                if (((r.ClassificationStatus & (ClassificationStatus.HasNegativePhrase | ClassificationStatus.HasNegativePhraseDerived)) == 0) &&  // Skip negatively filtered entries
                     _ID2DocTypeMap.TryGetValue(r.DocumentTypeId, out docType) &&
                     !docType.IsDisabledForClassification)
                 {
@@ -4812,7 +4812,7 @@ namespace Alnonex.Taldetro.Classification
 
         private WorkflowStatus FireBeforePageClassificationEvent(Document doc, int pageIndex, GeneralClassifierType classifierModuleType, bool isPageMode)
         {
-            WorkflowStatus result = WorkflowStatus.Default;
+            WorkflowStatus result = WorkflowStatus.ContinueClassification;
             if (this._customExtensionExecutor.IsScriptingEnabled)
             {
                 result = this._customExtensionExecutor.FireBeforePageClassificationEvent(doc, pageIndex, classifierModuleType, isPageMode);
@@ -4824,20 +4824,20 @@ namespace Alnonex.Taldetro.Classification
         {
             if (this._customExtensionExecutor.IsScriptingEnabled)
             {
-                WorkflowStatus workflowActionResult = WorkflowStatus.Default;
+                WorkflowStatus workflowActionResult = WorkflowStatus.ContinueClassification;
                 if (clsOutput.IsClassified)
                 {
-                    workflowActionResult = WorkflowStatus.OverwriteNextDefault;
+                    workflowActionResult = WorkflowStatus.StopClassification;
                 }
                 WorkflowStatus action = _customExtensionExecutor.FireAfterPageClassificationEvent(doc, pageIndex, classifierModuleType, isPageMode, clsOutput);
 
                 if (action != workflowActionResult)
                 {
-                    if (action == WorkflowStatus.Default)
+                    if (action == WorkflowStatus.ContinueClassification)
                     {
                         clsOutput.IsClassified = false;
                     }
-                    else if (action == WorkflowStatus.OverwriteNextDefault)
+                    else if (action == WorkflowStatus.StopClassification)
                     {
                         clsOutput.IsClassified = true;
                     }
@@ -4875,10 +4875,10 @@ namespace Alnonex.Taldetro.Classification
                     }
                     bool isConfident = clsOutput.IsConfident;
                     int classifiedDocumentTypeId = clsOutput.ClassifiedDocumentTypeId;
-                    WorkflowStatus workflowActionResult = WorkflowStatus.Default;
+                    WorkflowStatus workflowActionResult = WorkflowStatus.ContinueClassification;
                     if (clsOutput.IsClassified)
                     {
-                        workflowActionResult = WorkflowStatus.OverwriteNextDefault;
+                        workflowActionResult = WorkflowStatus.StopClassification;
                     }
 
                     WorkflowStatus action = _customExtensionExecutor.FireAfterPageClassificationEvent(doc, i, classifierModuleType, true, clsOutput);

@@ -598,7 +598,7 @@ namespace Alnonex.Taldetro.Classification
                 sourceImageFilename = Path.ChangeExtension(filepath, "tif");
 
                 // NOTE - The encoder must not be disposed before the images are disposed. Hence the using parenthesis.
-                using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.ImageEncodingTIFF))
+                using (ImageEncoder encoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff))
                 {
                     for (int i = 0; i < _pages.Count; i++)
                     {
@@ -660,11 +660,11 @@ namespace Alnonex.Taldetro.Classification
             Dictionary<ImageFilterProperty, int> filterProperties = new Dictionary<ImageFilterProperty, int>();
             if (img.PixelFormat != ImagePixelFormats.BlackWhite)
             {
-                filterProperties.Add(ImageFilterProperty.ImageFilterPropertyCompressionTIFF, (int)ImageCompressionLevelTIFF.ImageCompressionLevelTIFFDeflate);
+                filterProperties.Add(ImageFilterProperty.CompressionType, (int)ImageFilterCompressionType.Zip);
             }
             else
             {
-                filterProperties.Add(ImageFilterProperty.ImageFilterPropertyCompressionTIFF, (int)ImageCompressionLevelTIFF.ImageCompressionLevelTIFFFax4);
+                filterProperties.Add(ImageFilterProperty.CompressionType, (int)ImageFilterCompressionType.Ccitt4);
             }
 
             encoder.AddFrame(img, filterProperties);
@@ -705,7 +705,7 @@ namespace Alnonex.Taldetro.Classification
 
             if (!IsLoaded)
             {
-                Load(DocumentLoadOptions.LoadOptionAllPages);
+                Load(DocumentLoadOptions.LoadOptionAll);
             }
 
             // Make sure pages have the correct base pathname
@@ -1272,7 +1272,7 @@ namespace Alnonex.Taldetro.Classification
                                     words.Add(new Word(pdfWord.Text, pdfWord.Left, pdfWord.Top, pdfWord.Width, pdfWord.Height));
                                 }
                                 newPage.SetWords(words, 200.0, 200.0);
-                                newPage.Rotate(RotationType.Rotation0);
+                                newPage.Rotate(RotationType.NoRotation);
                             }
                             else
                             {

@@ -333,7 +333,7 @@ namespace Alnonex.Taldetro.Classification
         {
             // Remove all zero confidences, and sort
             // Ignore all items containing no value and no status whatsoever
-            var sortedResultItems = _clsResultItems.FindAll(item => item.Confidence > 0 || (item.ClassificationStatus & ~(ClassificationStatus.UseCfgThreshold | ClassificationStatus.IsFinalResult)) != 0).OrderByDescending(item => item.Confidence).ToList();
+            var sortedResultItems = _clsResultItems.FindAll(item => item.Confidence > 0 || (item.ClassificationStatus & ~(ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult)) != 0).OrderByDescending(item => item.Confidence).ToList();
             return sortedResultItems;
         }
 

@@ -10,7 +10,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using Alnonex.Taldetro.Classification;
 using Alnonex.Taldetro.Classification.ProjectDLL.Properties;
-using Alnonex.Taldetro.Document;
 #endregion
 
 namespace Alnonex.Taldetro.Classification
@@ -570,7 +569,8 @@ namespace Alnonex.Taldetro.Classification
             for (int i = 0; i < _classifierList.Count; i++)
             {
                 ClassificationResult partialResult = _classifierList[i].ClassifyPage(doc, pageIndex);
-                partialResults.Add(partialResult);
+                if (partialResult != null) // e.g. a layout classifier on a page without image
+                    partialResults.Add(partialResult);
             }
 
             if (partialResults.Count > 0)
@@ -635,7 +635,8 @@ namespace Alnonex.Taldetro.Classification
             for (int i = 0; i < _classifierList.Count; i++)
             {
                 ClassificationResult partialResult = _classifierList[i].ClassifyPage(doc, pageIndex);
-                partialResults.Add(partialResult);
+                if (partialResult != null) // e.g. a layout classifier on a page without image
+                    partialResults.Add(partialResult);
             }
 
             ClassificationResult finalResult = null;
@@ -661,7 +662,8 @@ namespace Alnonex.Taldetro.Classification
 
             if (mergedResult != null)
             {
-                finalResult = MergeSeparationResults(mergedResult, separationResults);
+                // Classifiers trained on page type IDs (layout, see Project) return page type results already.
+                finalResult = _IDMapping == IDMappingType.PageTypeIDs ? mergedResult : MergeSeparationResults(mergedResult, separationResults);
             }
 
             return finalResult;
@@ -697,25 +699,25 @@ namespace Alnonex.Taldetro.Classification
                         if (maxConfidence > 0)
                         {
                             double firstPageConfidence = clsResultItem.Confidence * separatorResults[1].Confidence / maxConfidence; // Index 0 was "reserved for future use", the actual result starts at index 1!
-                            int firstID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.FirstPage);
+                            int firstID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.StartPageType);
                             finalResult.SetIndexedResult(firstID, firstPageConfidence, clsResultItem.ClassificationStatus);
 
                             if (separatorResults.Count > 2)
                             {
                                 double middlePageConfidence = clsResultItem.Confidence * separatorResults[2].Confidence / maxConfidence;
-                                int middleID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.MiddlePage);
+                                int middleID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.MiddlePageType);
                                 finalResult.SetIndexedResult(middleID, middlePageConfidence, clsResultItem.ClassificationStatus);
 
                                 if (separatorResults.Count > 3)
                                 {
                                     double endPageConfidence = clsResultItem.Confidence * separatorResults[3].Confidence / maxConfidence;
-                                    int endID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.EndPage);
+                                    int endID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.EndPageType);
                                     finalResult.SetIndexedResult(endID, endPageConfidence, clsResultItem.ClassificationStatus);
 
                                     if (separatorResults.Count > 4)
                                     {
                                         double singlePageConfidence = clsResultItem.Confidence * separatorResults[4].Confidence / maxConfidence;
-                                        int singleID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.SinglePage);
+                                        int singleID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.SinglePageType);
                                         finalResult.SetIndexedResult(singleID, singlePageConfidence, clsResultItem.ClassificationStatus);
                                     }
                                 }
@@ -725,7 +727,7 @@ namespace Alnonex.Taldetro.Classification
                 }
                 else
                 {
-                    int singlePageID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.SinglePage);
+                    int singlePageID = Project.InternalMapDocTypeIDToPageTypeID(i, PageType.SinglePageType);
                     finalResult.SetIndexedResult(singlePageID, clsResultItem.Confidence, clsResultItem.ClassificationStatus);
                 }
             }
@@ -746,7 +748,7 @@ namespace Alnonex.Taldetro.Classification
             for (int i = 0; i < results.Count; i++)
             {
                 // Order classification result according to the confidence
-                results[i].SortMode = ClsResultSortMode.ByConfidenceProbabilitySorted;
+                results[i].SortMode = ClsResultSortMode.SortByConfidence;
 
                 List<ClassificationResultItem> resultsIndexed = results[i].GetIndexedResults();
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO.Packaging;
-using Alnonex.Taldetro.ClassificationTool;
 
 namespace Alnonex.Taldetro.Classification {
     

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using Alnonex.Taldetro.Image;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Alnonex.Taldetro.Classification.DocumentDLL.Properties;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Alnonex.Taldetro.Image;
 using Alnonex.Taldetro.Classification.DocumentDLL.Properties;
 
 namespace Alnonex.Taldetro.Classification

@@ -773,7 +773,7 @@ namespace Alnonex.Taldetro.Classification
         private static Dictionary<Int32, Int32> GetFeatureMappingDictionary(ClassificationResult res)
         {
             Dictionary<Int32, Int32> mappingDict = new Dictionary<Int32, Int32>();
-            res.SortMode = ClsResultSortMode.Item;  // Sorted by ID
+            res.SortMode = ClsResultSortMode.SortByDocumentTypeId;  // Sorted by ID
             IList<ClassificationResultItem> results = res.GetIndexedResults();
             int dictSize = (results.Count + 3) / 4 + 1;
 
@@ -885,7 +885,7 @@ namespace Alnonex.Taldetro.Classification
                             {
                                 Int32 pageTypeIdFrom = idMapItem.FromID;
                                 Int32 pageTypeIdTo = Project.InternalMapDocTypeIDToPageTypeID(idMapItem.ToID,
-                                    PageType.ClassificationDocument);
+                                    PageType.SinglePageType);
                                 _pageIDLookupDictionary.Add(pageTypeIdFrom, pageTypeIdTo);
                             }
                         }

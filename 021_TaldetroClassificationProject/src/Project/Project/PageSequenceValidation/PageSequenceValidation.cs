@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using Alnonex.Taldetro.Classification.Document;
 
 namespace Alnonex.Taldetro.Classification
 {
@@ -241,7 +240,7 @@ namespace Alnonex.Taldetro.Classification
         /// the page will get a new classification result reflecting the replacement value.
         /// </summary>
         /// <param name="document">the document on which to run the validation</param>
-        public void ValidatePages(Document.Document document)
+        public void ValidatePages(Document document)
         {
             if (document == null)
             {
@@ -331,7 +330,7 @@ namespace Alnonex.Taldetro.Classification
             }
         }
 
-        private void ApplyPageSequenceRules(Document.Document document, List<PageData> pageDataList, int pageIndex)
+        private void ApplyPageSequenceRules(Document document, List<PageData> pageDataList, int pageIndex)
         {
             PageData pageData = pageDataList[pageIndex];
 
@@ -576,7 +575,7 @@ namespace Alnonex.Taldetro.Classification
             return false;
         }
 
-        private void SetPageReplacementResult(Document.Document document, int pageIndex, PageData pageData)
+        private void SetPageReplacementResult(Document document, int pageIndex, PageData pageData)
         {
             Page page = document.Pages[pageIndex];
 
@@ -600,7 +599,7 @@ namespace Alnonex.Taldetro.Classification
 
             if (finalResult != null)
             {
-                finalResult.ClassificationStatus &= ~ClassificationStatus.ResultIsPageAssignment;
+                finalResult.ClassificationStatus &= ~ClassificationStatus.IsFinalResult;
                 finalResult.ClassificationStatus |= ClassificationStatus.ResultWasPageSequenceReplaced;
             }
 
@@ -611,7 +610,7 @@ namespace Alnonex.Taldetro.Classification
                 return;
             }
 
-            rslt.SortMode = ClsResultSortMode.ByIndex;
+            rslt.SortMode = ClsResultSortMode.SortByDocumentTypeId;
 
             ClassificationResultItem existingResultItem = null;
             List<ClassificationResultItem> rsltList = rslt.GetIndexedResults();
@@ -625,7 +624,7 @@ namespace Alnonex.Taldetro.Classification
             ClassificationStatus resultStatus =
                 ClassificationStatus.PageIsPageSequenceReplacement |
                 ClassificationStatus.ResultFromSourcePages |
-                ClassificationStatus.ResultIsPageAssignment;
+                ClassificationStatus.IsFinalResult;
 
             if (existingResultItem != null)
             {
@@ -633,7 +632,7 @@ namespace Alnonex.Taldetro.Classification
                 resultStatus =
                     existingResultItem.ClassificationStatus |
                     ClassificationStatus.PageIsPageSequenceReplacement |
-                    ClassificationStatus.ResultIsPageAssignment;
+                    ClassificationStatus.IsFinalResult;
             }
             
             rslt.SetIndexedResult(replacementDocTypeID, resultConfidence, resultStatus);

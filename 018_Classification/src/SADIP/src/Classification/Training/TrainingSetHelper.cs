@@ -696,7 +696,7 @@ namespace Alnonex.Taldetro.Classification
               // Open the existing image
               imageDecoder = new ImageDecoder(sourceImageFileName);
               int frameCount = imageDecoder.FrameCount;
-              imageEncoder = new ImageEncoder(ImageEncodingType.BestTiff);
+              imageEncoder = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff);
 
               Dictionary<ImageFilterProperty, int> filterDic = new Dictionary<ImageFilterProperty, int>();
               filterDic.Add(ImageFilterProperty.BilevelConversionMode,

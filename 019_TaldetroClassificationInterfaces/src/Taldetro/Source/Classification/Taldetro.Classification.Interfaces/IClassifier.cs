@@ -24,7 +24,15 @@ namespace Alnonex.Taldetro.Classification
 		/// <summary>
 		/// Content classifier, trained classifier of text content or images.
 		/// </summary>
-		Content
+		Content,
+		/// <summary>
+		/// The classification of a whole document (all modules).
+		/// </summary>
+		DocumentClassifier,
+		/// <summary>
+		/// The classification modules classifying pages for separation.
+		/// </summary>
+		ClassificationModuleForSeparation
 	}
 
 	/// <summary>

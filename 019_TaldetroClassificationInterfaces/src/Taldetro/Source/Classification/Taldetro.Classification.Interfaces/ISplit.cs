@@ -24,7 +24,11 @@ namespace Alnonex.Taldetro.Classification
 		/// <summary>
 		/// This value defines the page type "Single page".
 		/// </summary>
-		SinglePageType = 3
+		SinglePageType = 3,
+		/// <summary>
+		/// No page type is proposed yet.
+		/// </summary>
+		UndefinedPageType = 4
 	}
 
 	/// <summary>

@@ -67,7 +67,7 @@ namespace Alnonex.Taldetro.Classification
             if (string.IsNullOrEmpty(key))
                 throw new ArgumentNullException("key");
             _originalDocument = originalDocument;
-            if (key.StartsWith("\\")) // don't use "\" as the first character for filename
+            if (key.StartsWith("\\") || key.StartsWith("/")) // don't use "\" as the first character for filename
                 key = key.Substring(1);
             _key = key;
             if (originalDocument.IsLoaded)
@@ -486,8 +486,8 @@ namespace Alnonex.Taldetro.Classification
                 fileName = Path.GetFileNameWithoutExtension(fullFileName);
             else
             {
-                int fileNameIndex = basePath.Length;
-                if (!basePath.EndsWith("\\"))
+                int fileNameIndex = string.IsNullOrEmpty(basePath) ? 0 : basePath.Length; // no base path: keep the full name
+                if (fileNameIndex > 0 && !basePath.EndsWith("\\") && !basePath.EndsWith("/"))
                     fileNameIndex++;
 
                 fileName = fullFileName.Substring(fileNameIndex);
@@ -554,7 +554,7 @@ namespace Alnonex.Taldetro.Classification
                 throw new InvalidDataException("Missing xml file attribute");
 
             // provide for "relocateable" bases
-            fileName = Path.Combine(basePath, filenameAttrib);
+            fileName = Path.Combine(basePath ?? string.Empty, filenameAttrib);
             string documentPath = Path.GetDirectoryName(fileName);
             if (_storeDocumentInline)
             {
