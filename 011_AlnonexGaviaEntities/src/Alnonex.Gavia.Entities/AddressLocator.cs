@@ -275,7 +275,7 @@ namespace Alnonex.Gavia
     
         public ContentLocatorExtractionPhase ExtractionPhase
         {
-            get { return ContentLocatorExtractionPhase.AfterExactDataExtraction; }
+            get { return ContentLocatorExtractionPhase.Phase3; }
         }
 
         public bool AllowMatchOverlapDefault
@@ -500,7 +500,7 @@ namespace Alnonex.Gavia
                 {
                     return _ownerContentLocator.MatchOverlapPriority;
                 }
-                return MatchOverlapPriority.MoreWords;
+                return MatchOverlapPriority.Normal;
             }
         }
 
@@ -1024,7 +1024,7 @@ namespace Alnonex.Gavia
                 List<string> words = new List<string>(sentence.Words.Count);
                 foreach (Word word in sentence.Words)
                 {
-                    if (word.TextType == TextType.Word)
+                    if (word.TextType == TextType.Letters)
                     {
                         words.Add(word.Text);
                     }
@@ -1225,7 +1225,7 @@ namespace Alnonex.Gavia
                 while (cityWords.Count > 0)
                 {
                     // Always remove a leading blank separator from the words.
-                    if (cityWords[0].TextType == TextType.Blank)
+                    if (cityWords[0].TextType == TextType.WhiteSpace)
                     {
                         cityWords.RemoveAt(0);
                         continue;
@@ -1252,7 +1252,7 @@ namespace Alnonex.Gavia
                     Word word = ownerSentence.Words[i];
 
                     // The item directly next to the zip code is only taken if it is a word.
-                    if (i == indexOfLastWord+1 && word.TextType != TextType.Word)
+                    if (i == indexOfLastWord+1 && word.TextType != TextType.Letters)
                     {
                         continue;
                     }
@@ -1280,7 +1280,7 @@ namespace Alnonex.Gavia
                     Word word = ownerSentence.Words[i];
 
                     // The item directly next to the zip code is only taken if it is a word.
-                    if (i == indexOfLastWord - 1 && word.TextType != TextType.Word)
+                    if (i == indexOfLastWord - 1 && word.TextType != TextType.Letters)
                     {
                         continue;
                     }
@@ -1528,16 +1528,16 @@ namespace Alnonex.Gavia
                         // Also remove words that are left from the street number.
                         for (int i = foundMatch.FirstWordIndex - 1; i > 0; i--)
                         {
-                            if (raw_nameWords_backward[i].TextType != TextType.Number)
+                            if (raw_nameWords_backward[i].TextType != TextType.Digits)
                             {
                                 continue;
                             }
                             // This is a number.
-                            if (i > 0 && raw_nameWords_backward[i - 1].TextType == TextType.Number)
+                            if (i > 0 && raw_nameWords_backward[i - 1].TextType == TextType.Digits)
                             {
                                 continue;
                             }
-                            if (i > 1 && raw_nameWords_backward[i - 2].TextType == TextType.Number)
+                            if (i > 1 && raw_nameWords_backward[i - 2].TextType == TextType.Digits)
                             {
                                 // Check for US city direction name like "NW"
                                 string direction = raw_nameWords_backward[i - 1].Text;
@@ -1586,7 +1586,7 @@ namespace Alnonex.Gavia
                 int leftCityWordIndex = sentence.Words.IndexOf(leftCityWord);
                 for (int i = rightStreetWordIndex + 1; i < leftCityWordIndex; i++)
                 {
-                    if (sentence.Words[i].TextType == TextType.Word)
+                    if (sentence.Words[i].TextType == TextType.Letters)
                     {
                         distance++;
                     }
@@ -1612,7 +1612,7 @@ namespace Alnonex.Gavia
                             {
                                 break;
                             }
-                            if (w.TextType == TextType.Word)
+                            if (w.TextType == TextType.Letters)
                             {
                                 distance++;
                             }
@@ -1719,7 +1719,7 @@ namespace Alnonex.Gavia
                 {
                     break;
                 }
-                if (words.Count == 0 && word.TextType == TextType.Blank)
+                if (words.Count == 0 && word.TextType == TextType.WhiteSpace)
                 {
                     // A leading blank can be simply skipped.
                     wordIndex--;
@@ -1745,7 +1745,7 @@ namespace Alnonex.Gavia
                 {
                     break;
                 }
-                if (i == (wordIndex+1) && word.TextType == TextType.Blank)
+                if (i == (wordIndex+1) && word.TextType == TextType.WhiteSpace)
                 {
                     // A leading blank can be simply skipped.
                     continue;
@@ -1927,7 +1927,7 @@ namespace Alnonex.Gavia
             for (int i = 0; i < snippet.Words.Count; i++)
             {
                 Word word = snippet.Words[i];
-                if (word.TextType != TextType.Blank && word.TextType != TextType.Number)
+                if (word.TextType != TextType.WhiteSpace && word.TextType != TextType.Digits)
                 {
                     return word;
                 }
@@ -2291,7 +2291,7 @@ namespace Alnonex.Gavia
             for (int i = indexAdjust; i < streetWords.Count; i++)
             {
                 Word word = streetWords[i];
-                if (word.TextType == TextType.Number || (word.TextType == TextType.Word && word.Text.Length == 1))
+                if (word.TextType == TextType.Digits || (word.TextType == TextType.Letters && word.Text.Length == 1))
                 {
                     foundAlphaNumericSeparator = true;
                     indexAdjust++;
@@ -2325,7 +2325,7 @@ namespace Alnonex.Gavia
                 int lastWordIndex = words.Count - 1;
                 for (; lastWordIndex > 0; lastWordIndex--)
                 {
-                    if (words[lastWordIndex].TextType != TextType.Number)
+                    if (words[lastWordIndex].TextType != TextType.Digits)
                     {
                         break;
                     }
@@ -2341,7 +2341,7 @@ namespace Alnonex.Gavia
                 int lastWordIndex = 0;
                 for (; lastWordIndex < words.Count - 1; lastWordIndex++)
                 {
-                    if (words[lastWordIndex].TextType != TextType.Number)
+                    if (words[lastWordIndex].TextType != TextType.Digits)
                     {
                         break;
                     }
@@ -2729,7 +2729,7 @@ namespace Alnonex.Gavia
             List<Word> stateWords = null;
             foreach (Word word in cityWords)
             {
-                if (word.TextType == TextType.Word)
+                if (word.TextType == TextType.Letters)
                 {
                     words.Add(word.Text);
                 }
@@ -2831,7 +2831,7 @@ namespace Alnonex.Gavia
 
             foreach (Word word in inputWords)
             {
-                if (word.TextType == TextType.Word)
+                if (word.TextType == TextType.Letters)
                 {
                     words.Add(word.Text);
                 }
@@ -2991,7 +2991,7 @@ namespace Alnonex.Gavia
 
         static bool IsValidStreetWord(Word word)
         {
-            if (word.TextType == TextType.Number || word.TextType == TextType.Word)
+            if (word.TextType == TextType.Digits || word.TextType == TextType.Letters)
             {
                 return true;
             }

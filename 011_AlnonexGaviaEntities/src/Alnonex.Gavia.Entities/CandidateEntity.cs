@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Alnonex.Gavia;
-using Alnonex.Gavia.Document;
-using Alnonex.Gavia.Model;
 
 namespace Alnonex.Gavia
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Alnonex.Gavia.DB.DBEntities;
 using Alnonex.Gavia.Matching;
-using Alnonex.Gavia.Document;
 using System.Windows;
 using Alnonex.Gavia.DB;
 

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Diagnostics;
 
-using StelOLD = Taldetro.Classification;
-using OldCS = Taldetro.Classification.Service;
 
 
 namespace Alnonex.Gavia
@@ -45,7 +43,7 @@ namespace Alnonex.Gavia
 
         internal void RenameReferencedProjectItem(ProjectItemType itemType, ProjectItemInformation renameInformation)
         {
-            Debug.Assert(itemType == ProjectItemType.DocumentType || itemType == ProjectItemType.Field);
+            Debug.Assert(itemType == ProjectItemType.DocumentType || itemType == ProjectItemType.FieldType);
 
             if (itemType == ProjectItemType.DocumentType)
             {
@@ -63,7 +61,7 @@ namespace Alnonex.Gavia
                     }
                 }
             }
-            else if (itemType == ProjectItemType.Field)
+            else if (itemType == ProjectItemType.FieldType)
             {
                 string[] parts = CurrentName.Split('.');
 

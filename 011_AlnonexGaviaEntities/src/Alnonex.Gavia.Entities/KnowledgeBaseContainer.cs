@@ -1,19 +1,15 @@
 using System;
 using System.IO;
+using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.IO.Packaging;
 
-using Taldetro.Classification.Interfaces;
-using Taldetro.Classification.Document;
 
-using Stel = Taldetro.Classification.Document;
-using StelOLD = Taldetro.Classification;
 using Alnonex.Gavia.DB;
 using Alnonex.Gavia.DB.DBEntities;
 using Alnonex.Gavia.Matching;
-using Alnonex.Gavia.MethodIO;
 
 namespace Alnonex.Gavia
 {
@@ -688,7 +684,7 @@ namespace Alnonex.Gavia
             }
         }
 
-        private void StoreTrainingSnippets(Package package, IList<Stel.Document> trainingSnippets)
+        private void StoreTrainingSnippets(Package package, IList<Document> trainingSnippets)
         {
             PackagePart trainingSnippetsPart = CreatePackagePartFromUrl(package, TrainingSnippetsURL, "application/zip");
             using (Stream partStream = trainingSnippetsPart.GetStream(FileMode.Create, FileAccess.Write))

@@ -6,7 +6,6 @@ using System.Linq;
 
 namespace Alnonex.Gavia
 {
-    delegate INamedItem CreateNamedItem(String name);
     internal class NamedItemList<ItemType> where ItemType: class,INamedItem
     {
         private ObservableCollection<ItemType> _items;

@@ -16,7 +16,7 @@ namespace Alnonex.Gavia
             Cancel = false;
             TotalIndex = totalIndex;
             TotalMaxValue = totalMaxValue;
-            Status = TrainingProgressStatus.TrainingStarted;
+            Status = TrainingProgressStatus.PrepareDocuments;
             CurrentDocumentType = docType;
         }
         #endregion

@@ -500,7 +500,7 @@ namespace Alnonex.Gavia
             for (int i = 0; i < s.TextItems.Count; i++)
             {
                 var item = s.TextItems[i];
-                if (item.TextType == TextType.SpecialWord || item.TextType == TextType.Word)
+                if (item.TextType == TextType.SpecialWord || item.TextType == TextType.Letters)
                 {
                     list.Add(item.Text);
                 }
@@ -508,7 +508,7 @@ namespace Alnonex.Gavia
                 {
                     var prevItem = s.TextItems[i - 1];
                     var nextItem = s.TextItems[i + 1];
-                    if (prevItem.TextType == TextType.Word && nextItem.Text.ToLower() == "s")
+                    if (prevItem.TextType == TextType.Letters && nextItem.Text.ToLower() == "s")
                     {
                         list[list.Count - 1] += nextItem.Text;
                         i++; // skip next item!

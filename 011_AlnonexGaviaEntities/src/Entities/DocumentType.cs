@@ -8,9 +8,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Collections.ObjectModel;
 using Alnonex.Gavia.Integration;
-using Taldetro.Engine.ContentLocation;
-using Taldetro.Engine.PageStructureAnalysis.AnalyzerStrategy;
-using Taldetro.Engine.PageStructureAnalysis;
 
 
 namespace Alnonex.Gavia
@@ -510,7 +507,7 @@ namespace Alnonex.Gavia
 
         private void InternalInsertEntityType(EntityType newEntityType)
         {
-            _entityList.InsertItem(newEntityType, skipNameChecks:true);
+            _entityList.InsertItem(newEntityType, insertAtRootList:true);
         }
 
         public EntityType GetEntityTypeByName(string entityTypeName)
@@ -701,7 +698,7 @@ namespace Alnonex.Gavia
 
         private void InternalInsertFieldType(FieldType newFieldType)
         {
-            _fieldList.InsertItem(newFieldType, skipNameChecks:true);
+            _fieldList.InsertItem(newFieldType, insertAtRootList:true);
         }
 
         public FieldType GetFieldTypeByName(string fieldTypeName)
@@ -2165,13 +2162,13 @@ namespace Alnonex.Gavia
         {
             ResetDocument(document, preserveEntities: false);
             RunLayoutAnalysis(document);
-            RunContentLocators(document, ContentLocatorExtractionPhase.Initial);
+            RunContentLocators(document, ContentLocatorExtractionPhase.Phase1);
             MergeWordsIntoPhrase(document);
             RunSentenceSegmentation(document);
             RunPOSTagging(document);
             RunSpellChecking(document);
-            RunContentLocators(document, ContentLocatorExtractionPhase.Context);
-            RunContentLocators(document, ContentLocatorExtractionPhase.Standard);
+            RunContentLocators(document, ContentLocatorExtractionPhase.Phase2);
+            RunContentLocators(document, ContentLocatorExtractionPhase.Phase3);
             SaveContentLocatorMatchingResults(document);
             RunRoleDetection(document, useGroupedEntityTypes: false);
             RunForwardSearch(document);

@@ -464,7 +464,7 @@ namespace Alnonex.Gavia
 
             // First remove all referenced project items since we must first validate and maybe cancel the operation
             OwnerDocumentType.RemoveReferencedProjectItem(
-                ProjectItemType.RoleSchemaRoleName,
+                ProjectItemType.RoleName,
                 string.Format("{0}.{1}", _name, roleName),
                 true);
             _entityRoles.Remove(roleToRemove);
@@ -524,7 +524,7 @@ namespace Alnonex.Gavia
             _entityRoles.FirstOrDefault(e => e.Name.Equals(oldName)).Name = newName;
             ProjectItemInformation itemInformation = new ProjectItemInformation(oldName, newName, _name);
             _ownerDocumentType.AdjustReferencedProjectItem(
-                ProjectItemType.RoleSchemaRoleName, itemInformation, false);
+                ProjectItemType.RoleName, itemInformation, false);
             if (_entityRoleDetection != null)
             {
                 _entityRoleDetection.RenameEntityRole(oldName, newName);
@@ -786,7 +786,7 @@ namespace Alnonex.Gavia
                 {
                     if (progressCallback(
                             "Preparing training data", 
-                            TrainingProgressStatus.ProcessingDocument, 
+                            TrainingProgressStatus.PrepareDocuments, 
                             completed++,
                             total))
                     {
@@ -1188,7 +1188,7 @@ namespace Alnonex.Gavia
             StringBuilder sb = new StringBuilder();
             foreach (TextItem word in textItems)
             {
-                if (word.TextType == TextType.Numeric || word.TextType == TextType.PlainText)
+                if (word.TextType == TextType.Digits || word.TextType == TextType.Letters)
                 {
                     sb.Append(word.Text.ToLower());
                 }
@@ -1196,7 +1196,7 @@ namespace Alnonex.Gavia
                 {
                     foreach (Word phraseWord in (word as Phrase).Words)
                     {
-                        if (phraseWord.TextType == TextType.Numeric || phraseWord.TextType == TextType.PlainText)
+                        if (phraseWord.TextType == TextType.Digits || phraseWord.TextType == TextType.Letters)
                         {
                             sb.Append(phraseWord.Text.ToLower());
                         }

@@ -30,7 +30,7 @@ namespace Alnonex.Gavia
                         }
 
                         // Train Forms Registration
-                        Project railProject = FormsRegistration.TrainProjectInMemory(testPage.Image, trainingZones, layoutThreshold);
+                        Taldetro.Classification.Project railProject = FormsRegistration.TrainProjectInMemory(testPage.Image, trainingZones, layoutThreshold);
                         FormsRegistrationFeatureHighlighting formsRegistrationResult = FormsRegistration.ClassifyPageImage(railProject, refPage.Image); // Classify document image different from training OMR document and if there are differences list them
 
                         if (formsRegistrationResult != null)

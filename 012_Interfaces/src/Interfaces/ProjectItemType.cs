@@ -10,6 +10,8 @@ namespace Alnonex.Gavia
         ContentLocator = 5,
         ContentLocatorSubfield = 6,
         Dictionary = 7,
-        EntitySubfield = 8
+        EntitySubfield = 8,
+        regularExpression = 9,
+        regularExpressionDictionary = 10
     }
 }

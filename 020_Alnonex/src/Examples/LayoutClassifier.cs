@@ -9,8 +9,6 @@ using System.Collections.Generic;
 
 using Alnonex.Taldetro;
 using Taldetro.Classification.Layout.Properties;
-using Alnonex.Taldetro.Classification.Document;
-using Alnonex.Taldetro.Classification.Interfaces;
 using Alnonex.Taldetro.ImageProcessing;
 
 namespace Alnonex.Taldetro.Classification.Layout
@@ -444,7 +442,10 @@ namespace Alnonex.Taldetro.Classification.Layout
                 MinDocTypeClusterThreshold = this.MinDocTypeClusterThreshold,
                 MinimumMatchingAccuracy = this.MinimumMatchingAccuracy,
                 SaveFeatureHighlighting = this.SaveFeatureHighlighting,
-                DetectOrientation = this.DetectOrientation
+                DetectOrientation = this.DetectOrientation,
+                EnableFormsRegistration = this.EnableFormsRegistration,
+                IsResolutionIndependent = this.IsResolutionIndependent,
+                FormsRegistrationInputThreshold = this.FormsRegistrationInputThreshold
             };
         }
         #endregion
@@ -592,7 +593,7 @@ namespace Alnonex.Taldetro.Classification.Layout
                 bool effectiveDetectPageOrientation = DetectOrientation;
 
                 if (DetectOrientation &&
-					doc.Pages[pageIndex].RotationType != Alnonex.Taldetro.RotationType.Undefined)
+					doc.Pages[pageIndex].RotationType != Alnonex.Taldetro.RotationType.Unknown)
                 {
                     effectiveDetectPageOrientation = false;
                 }
@@ -726,23 +727,23 @@ namespace Alnonex.Taldetro.Classification.Layout
 
                 if (prevBestScore > previousResultItem.Confidence)
                 {
-                    previousResultItem.ClassificationStatus &= ~ClassificationStatus.VisualLayoutPageOrientationMask;
+                    previousResultItem.ClassificationStatus &= ~(ClassificationStatus.NoRotation | ClassificationStatus.Rotation90CW | ClassificationStatus.Rotation90CCW | ClassificationStatus.RotationUpsideDown);
                     previousResultItem.Confidence = prevBestScore;
-                    previousResultItem.ClassificationStatus |= ClassificationStatus.ProcessedVisualLayout;
+                    previousResultItem.ClassificationStatus |= ClassificationStatus.FromLayoutClassifier;
 
                     switch ((Alnonex.Taldetro.RotationType)bestScoreRotIndex)
                     {
-                        case Alnonex.Taldetro.RotationType.Rotate90CCW:
-                            previousResultItem.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated90CCW;
+                        case Alnonex.Taldetro.RotationType.Counterclockwise:
+                            previousResultItem.ClassificationStatus |= ClassificationStatus.Rotation90CCW;
                             break;
-                        case Alnonex.Taldetro.RotationType.Rotate180:
-                            previousResultItem.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated180;
+                        case Alnonex.Taldetro.RotationType.Upsidedown:
+                            previousResultItem.ClassificationStatus |= ClassificationStatus.RotationUpsideDown;
                             break;
-                        case Alnonex.Taldetro.RotationType.Rotate90CW:
-                            previousResultItem.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated90CW;
+                        case Alnonex.Taldetro.RotationType.Clockwise:
+                            previousResultItem.ClassificationStatus |= ClassificationStatus.Rotation90CW;
                             break;
-                        case Alnonex.Taldetro.RotationType.Rotate0:
-                            previousResultItem.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated0;
+                        case Alnonex.Taldetro.RotationType.NoRotation:
+                            previousResultItem.ClassificationStatus |= ClassificationStatus.NoRotation;
                             break;
                     }
 
@@ -863,22 +864,22 @@ namespace Alnonex.Taldetro.Classification.Layout
 
                                 if (newScore > item.Confidence)
                                 {
-                                    item.ClassificationStatus &= ~ClassificationStatus.VisualLayoutPageOrientationMask;
+                                    item.ClassificationStatus &= ~(ClassificationStatus.NoRotation | ClassificationStatus.Rotation90CW | ClassificationStatus.Rotation90CCW | ClassificationStatus.RotationUpsideDown);
                                     item.Confidence = newScore;
-                                    item.ClassificationStatus |= ClassificationStatus.ProcessedVisualLayout;
+                                    item.ClassificationStatus |= ClassificationStatus.FromLayoutClassifier;
 
                                     if (rotationIndex != 0)
                                     {
                                         switch ((Alnonex.Taldetro.RotationType)rotationIndex)
                                         {
-                                            case Alnonex.Taldetro.RotationType.Rotate90CCW:
-                                                item.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated90CCW;
+                                            case Alnonex.Taldetro.RotationType.Counterclockwise:
+                                                item.ClassificationStatus |= ClassificationStatus.Rotation90CCW;
                                                 break;
-                                            case Alnonex.Taldetro.RotationType.Rotate180:
-                                                item.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated180;
+                                            case Alnonex.Taldetro.RotationType.Upsidedown:
+                                                item.ClassificationStatus |= ClassificationStatus.RotationUpsideDown;
                                                 break;
-                                            case Alnonex.Taldetro.RotationType.Rotate90CW:
-                                                item.ClassificationStatus |= ClassificationStatus.VisualLayoutPageRotated90CW;
+                                            case Alnonex.Taldetro.RotationType.Clockwise:
+                                                item.ClassificationStatus |= ClassificationStatus.Rotation90CW;
                                                 break;
                                         }
                                     }
@@ -984,19 +985,19 @@ namespace Alnonex.Taldetro.Classification.Layout
                 {
                     if (bestScoreRotIndex == 0)
                     {
-                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.Processed | ClassificationStatus.ProcessedVisualLayout);
+                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.HasConfidence | ClassificationStatus.FromLayoutClassifier);
                     }
                     else if (bestScoreRotIndex == 1)
                     {
-                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.Processed | ClassificationStatus.ProcessedVisualLayout | ClassificationStatus.VisualLayoutPageRotated90CCW);
+                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.HasConfidence | ClassificationStatus.FromLayoutClassifier | ClassificationStatus.Rotation90CW);
                     }
                     else if (bestScoreRotIndex == 2)
                     {
-                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.Processed | ClassificationStatus.ProcessedVisualLayout | ClassificationStatus.VisualLayoutPageRotated180);
+                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.HasConfidence | ClassificationStatus.FromLayoutClassifier | ClassificationStatus.Rotation90CCW);
                     }
                     else if (bestScoreRotIndex == 3)
                     {
-                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.Processed | ClassificationStatus.ProcessedVisualLayout | ClassificationStatus.VisualLayoutPageRotated90CW);
+                        result.SetIndexedResult(documentType, prevBestScore, ClassificationStatus.HasConfidence | ClassificationStatus.FromLayoutClassifier | ClassificationStatus.RotationUpsideDown);
                     }
 
                     if (bestFeature != null && _saveFeatureHighlighting)
@@ -1135,7 +1136,7 @@ namespace Alnonex.Taldetro.Classification.Layout
                             {
                                 XmlDocumentTag xmlTag = (XmlDocumentTag)tag;
                                 
-                                if (xmlTag.TagType == XmlDocumentTagType.RectangularArea)
+                                if (xmlTag.TagType == XmlDocumentTagType.Image)
                                 {
                                     if (xmlTag.Top != 0 || xmlTag.Left != 0 || xmlTag.Width != 0 || xmlTag.Height != 0)
                                     {
@@ -1296,7 +1297,7 @@ namespace Alnonex.Taldetro.Classification.Layout
             ThumbnailSet thumbnailSet;
 
             double factorX = pageImage.XResolution / DefaultTileResolution;
-            double factorY = pageImage.XResolution / DefaultTileResolution;
+            double factorY = pageImage.YResolution / DefaultTileResolution;
 
             largeImageThumbnail.Deskew();
 
@@ -2325,7 +2326,7 @@ namespace Alnonex.Taldetro.Classification.Layout
             ThumbnailSet thumbnailSet;
 
             double factorX = currentImage.XResolution / DefaultTileResolution;
-            double factorY = currentImage.XResolution / DefaultTileResolution;
+            double factorY = currentImage.YResolution / DefaultTileResolution;
 
             largeImageThumbnail.Deskew();
 

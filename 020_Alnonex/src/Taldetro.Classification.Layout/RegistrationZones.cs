@@ -212,7 +212,7 @@ namespace Alnonex.Taldetro.Classification.Layout
         private void encodeImageBytes(MemoryStream ms)
         {
             Dictionary<ImageFilterProperty, int> prop = new Dictionary<ImageFilterProperty, int>();
-            if (Image.PixelFormat.PixelFormatType == PixelFormatEnum.Bitonal)
+            if (Image.PixelFormat.PixelFormatType == PixelFormatEnum.BlackWhite)
             {
                 prop.Add(ImageFilterProperty.CompressionLevel, 4);
             }
@@ -230,7 +230,7 @@ namespace Alnonex.Taldetro.Classification.Layout
                     }
             };
 
-            using (ImageEncoder enc = new ImageEncoder(ImageEncodingType.TIF
+            using (ImageEncoder enc = new ImageEncoder(ImageEncodingType.ImageEncodingTypeTiff
                 , imageFilterList
                 ))
             {

@@ -4917,6 +4917,8 @@ namespace Alnonex.Taldetro.Classification
 
             SimpleClassificationModule.Register();
             ParallelClassificationModule.Register();
+            Content.ContentClassifier.Register();
+            Layout.LayoutClassifier.Register();
 
             return true;
         }

@@ -51,6 +51,7 @@ namespace Alnonex.Pellelor.Documents
                     new XElement(XML_DOC_FIELDS_NODE,
                         new XElement(XML_DOC_FIELD_NODE, new XAttribute(XML_ATTRIBUTE_NAME, XML_ATTRIBUTE_VALUE_CONTRACT_ID), contractData.ExternalContractId),
                         new XElement(XML_DOC_FIELD_NODE, new XAttribute(XML_ATTRIBUTE_NAME, XML_ATTRIBUTE_VALUE_BUSINESS_UNIT_ID), contractData.ExternalBusinessUnitId),
+                        new XElement(XML_DOC_FIELD_NODE, new XAttribute(XML_ATTRIBUTE_NAME, XML_ATTRIBUTE_VALUE_BUSINESS_UNIT_NAME), contractData.BusinessUnitName),
                         new XElement(XML_DOC_FIELD_NODE, new XAttribute(XML_ATTRIBUTE_NAME, XML_ATTRIBUTE_VALUE_DOCUMENT_DATE), docDateString),
                         new XElement(XML_DOC_FIELD_NODE, new XAttribute(XML_ATTRIBUTE_NAME, XML_ATTRIBUTE_VALUE_CAPTURED_DATE), capDateString))));
 

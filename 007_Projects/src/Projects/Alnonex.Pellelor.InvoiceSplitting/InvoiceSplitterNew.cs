@@ -230,6 +230,7 @@ namespace Alnonex.Pellelor.InvoiceSplitting
                 if (firstPossibleSplitInfoRight != null)
                 {
                     firstPossibleSplitInfoRight.PageIndices.Add(pageIndex);
+                    firstPossibleSplitInfoRight.PageIndices.Sort();
                 }
             }
 

@@ -1,11 +1,6 @@
 using System;
 using Taldetro.TextMatching;
-using Taldetro.Classification.Interfaces;
-using Taldetro.Classification.Project;
-using Taldetro.Classification.Document;
 using Taldetro.Image;
-using Taldetro.Classification.Content;
-using Taldetro.Classification.Layout;
 
 namespace Alnonex.Gavia
 {

@@ -375,7 +375,7 @@ namespace Alnonex.Gavia
 		{
 			switch (itemType)
 			{
-				case ProjectItemType.qualifiedRole:
+				case ProjectItemType.RoleName:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName + "." + fieldResMapping.RoleName == 
@@ -385,7 +385,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.schema:
+				case ProjectItemType.RoleSchema:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName == itemName)
@@ -394,7 +394,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.entityType:
+				case ProjectItemType.EntityType:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.EntityTypeName == itemName)
@@ -413,7 +413,7 @@ namespace Alnonex.Gavia
 		{
 			switch (itemType)
 			{
-				case ProjectItemType.qualifiedRole:
+				case ProjectItemType.RoleName:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName + "." + fieldResMapping.RoleName == 
@@ -424,7 +424,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.schema:
+				case ProjectItemType.RoleSchema:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName == itemName)
@@ -433,7 +433,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.entityType:
+				case ProjectItemType.EntityType:
 					for (Int32 i = _fieldResultMappings.Count - 1; i >= 0; --i)
 					{
 						if (itemName == _fieldResultMappings[i].EntityTypeName)
@@ -442,12 +442,12 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.entityTypeGroup:
+				case ProjectItemType.EntitySubfield:
 					InitializeSubfields();
 					break;
 				case ProjectItemType.regularExpression:
 				case ProjectItemType.regularExpressionDictionary:
-				case ProjectItemType.dictionary:
+				case ProjectItemType.Dictionary:
 					break;
 			}
 		}
@@ -456,7 +456,7 @@ namespace Alnonex.Gavia
 		{
 			switch (itemType)
 			{
-				case ProjectItemType.qualifiedRole:
+				case ProjectItemType.RoleName:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName == renameInformation.ParentName &&
@@ -466,7 +466,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.schema:
+				case ProjectItemType.RoleSchema:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.RoleSchemaName == renameInformation.OldItemName)
@@ -475,7 +475,7 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.entityType:
+				case ProjectItemType.EntityType:
 					foreach (FieldResultMapping fieldResMapping in _fieldResultMappings)
 					{
 						if (fieldResMapping.EntityTypeName == renameInformation.OldItemName)
@@ -484,12 +484,12 @@ namespace Alnonex.Gavia
 						}
 					}
 					break;
-				case ProjectItemType.entityTypeGroup:
+				case ProjectItemType.EntitySubfield:
 					InitializeSubfields();
 					break;
 				case ProjectItemType.regularExpression:
 				case ProjectItemType.regularExpressionDictionary:
-				case ProjectItemType.dictionary:
+				case ProjectItemType.Dictionary:
 					break;
 			}
 		}

@@ -131,7 +131,7 @@ namespace Alnonex.Gavia
                 }
             }
             if (mappedEntities.Count == 0)
-                return TrainingResult.ErrorEntitiesNotMapped;
+                return TrainingResult.NoEntity;
 
             var subfieldMappedEntities = new Dictionary<string, string>();  // field/subfield, zone name
             var mappedSubfields = new HashSet<string>();
@@ -159,7 +159,7 @@ namespace Alnonex.Gavia
                 }
             }
             if (subfieldMappedEntities.Count == 0)
-                return TrainingResult.ErrorSubfieldsNotMapped;
+                return TrainingResult.NoField;
 
 
             // Create trained locations in PageLimitHelper
@@ -176,14 +176,14 @@ namespace Alnonex.Gavia
             var trainedLayoutPages = GetTraininedPages(trainingDocuments, subfieldMappedEntities, mappedSubfields, mappedEntities);
             if (trainedLayoutPages.Count == 0)
             {
-                return TrainingResult.ErrorNoListOfTrainingbuilt;
+                return TrainingResult.NoTrainedWords;
             }
 
             TrainingResult trainResult;
 
 
             var clusters1 = this.TrainDocuments_Pass1(trainedLayoutPages, progressCallback, out trainResult);
-            if (trainResult != TrainingResult.Success)
+            if (trainResult != TrainingResult.Ok)
             {
                 return trainResult;
             }
@@ -191,7 +191,7 @@ namespace Alnonex.Gavia
             FormsRegistration.MergeTrainingZones(clusters1, _classificationThreshold, zoneConflictInfos);
 
             trainResult = this.TrainDocuments_Pass2(clusters1, trainedLayoutPages.Count, progressCallback);
-            if (trainResult != TrainingResult.Success)
+            if (trainResult != TrainingResult.Ok)
             {
                 return trainResult;
             }
@@ -199,12 +199,12 @@ namespace Alnonex.Gavia
 
             trainResult = this.CreateConflictInformation(trainingDocuments, zoneConflictInfos, progressCallback);
 
-            if (trainResult != TrainingResult.Success)
+            if (trainResult != TrainingResult.Ok)
             {
                 return trainResult;
             }
 
-            return TrainingResult.Success;
+            return TrainingResult.Ok;
         }
 
 
@@ -455,7 +455,7 @@ namespace Alnonex.Gavia
                 {
                     switch (renameInformation.ChangeAction)
                     {
-                        case ProjectChangeAction.RenamedItem:
+                        case ProjectChangeAction.Rename:
                             {
                                 ZoneDefinition zd = _zoneDefinitions.FirstOrDefault(z => z.Name == renameInformation.OldItemName);
                                 if (zd != null)
@@ -465,7 +465,7 @@ namespace Alnonex.Gavia
                                 break;
                             }
 
-                        case ProjectChangeAction.AddItem:
+                        case ProjectChangeAction.Add:
                             if (!ContainsZoneName(renameInformation.NewItemName)) // avoid duplicate Zone names
                             {
                                 ZoneDefinition newZD = new ZoneDefinition(renameInformation.NewItemName);
@@ -473,7 +473,7 @@ namespace Alnonex.Gavia
                             }
                             break;
 
-                        case ProjectChangeAction.RemoveItem:
+                        case ProjectChangeAction.Delete:
                             {
                                 ZoneDefinition zd = _zoneDefinitions.FirstOrDefault(z => z.Name == renameInformation.OldItemName);
                                 if (zd != null)
@@ -483,7 +483,7 @@ namespace Alnonex.Gavia
                                 break;
                             }
 
-                        case ProjectChangeAction.MovedItem:
+                        case ProjectChangeAction.Move:
                             // to prevent other Zone Locators to get wrong indices, we ignore events from the same locator.
                             if (renameInformation.OldIndex >= 0 && renameInformation.OldIndex < _zoneDefinitions.Count
                                 && renameInformation.NewIndex >= 0 && renameInformation.NewIndex < _zoneDefinitions.Count)
@@ -500,7 +500,7 @@ namespace Alnonex.Gavia
 
         public ContentLocatorExtractionPhase ExtractionPhase
         {
-            get { return ContentLocatorExtractionPhase.Extraction; }
+            get { return ContentLocatorExtractionPhase.Phase1; }
         }
 
         public bool AllowMatchOverlapDefault  // default: false
@@ -730,7 +730,7 @@ namespace Alnonex.Gavia
             // create locator match for each text snippet
             for (int i = matchedWords.Count - 1; i >= 0; i--) // we just go through entire list instead of looking for the first one found it's faster
             {
-                if (matchedWords[i].TextType == TextType.eTTWhiteSpace)
+                if (matchedWords[i].TextType == TextType.WhiteSpace)
                 {
                     matchedWords.RemoveAt(i);
                 }
@@ -902,7 +902,7 @@ namespace Alnonex.Gavia
             var project = new Taldetro.Classification.Project();
 
             // setup classification module
-            var clsMod = project.AddClassificationModule("LayoutClassifier", ClassificationModuleType.Single);
+            var clsMod = project.AddClassificationModule("LayoutClassifier", ClassificationModuleType.SimpleClassificationModule);
             clsMod.AbsoluteThreshold = _classificationThreshold;
             clsMod.RelativeThreshold = 0;   // Disable this value.
 
@@ -911,7 +911,7 @@ namespace Alnonex.Gavia
             behavior.DetectOrientation = false;
             behavior.EnableFormsRegistration = true;
             behavior.HierarchicPatternMatching = true; // Hierarchic pattern matching has to be enabled.
-            behavior.LayoutMode = DocumentLayout.eFullPage;
+            behavior.LayoutMode = DocumentLayout.Form;
 
             clsMod.AddClassifier(behavior);
 
@@ -929,7 +929,7 @@ namespace Alnonex.Gavia
             module.AbsoluteThreshold = _classificationThreshold;
         }
 
-        private void ActiviateClassifierLicense(Project clsProject)
+        private void ActiviateClassifierLicense(Taldetro.Classification.Project clsProject)
         {
             if (clsProject != null)
             {
@@ -1010,7 +1010,7 @@ namespace Alnonex.Gavia
 
             Dictionary<int, TrainingLayoutCluster> clusters2 = new Dictionary<int, TrainingLayoutCluster>();
 
-            trainingResult = TrainingResult.Success;
+            trainingResult = TrainingResult.Ok;
             int cdi = 0;
             for (int i = 0; i < trainedLayoutPages.Count; i++)
             {
@@ -1030,7 +1030,7 @@ namespace Alnonex.Gavia
                     tempId = cdi;
                     clusters2[tempId] = new TrainingLayoutCluster(tempId, new List<TrainingLayoutPage> { page });
 
-                    if (_clsProject.AddDocumentType(tempId.ToString()).DocTypeID != tempId)
+                    if (_clsProject.AddDocumentType(tempId.ToString(), null).DocTypeID != tempId)
                     {
                         throw new System.ApplicationException("ZoneLocator: Invalid document type ID returned");
                     }
@@ -1047,9 +1047,9 @@ namespace Alnonex.Gavia
                 _clsProject.IncrementalTrainClassification(clsDocument);
 
                 if (progressCallback != null
-                    && progressCallback("Training zones", TrainingProgressStatus.Training, i, trainedLayoutPages.Count))
+                    && progressCallback("Training zones", TrainingProgressStatus.RunFeatureOptimization, i, trainedLayoutPages.Count))
                 {
-                    trainingResult = TrainingResult.ErrorCancelled;
+                    trainingResult = TrainingResult.Cancelled;
                 }
             }
 
@@ -1075,7 +1075,7 @@ namespace Alnonex.Gavia
                 LayoutPage lp = new LayoutPage(id, layoutPage);
                 _layoutPages.Add(lp);
 
-                if (_clsProject.AddDocumentType(id.ToString()).DocTypeID != id)
+                if (_clsProject.AddDocumentType(id.ToString(), null).DocTypeID != id)
                 {
                     throw new System.ApplicationException("ZoneLocator: Invalid document type ID returned");
                 }
@@ -1125,14 +1125,14 @@ namespace Alnonex.Gavia
                     _clsProject.IncrementalTrainClassification(document);
 
                     if (progressCallback != null
-                        && progressCallback("Training zones", TrainingProgressStatus.Training, k, trainPagesCount))
+                        && progressCallback("Training zones", TrainingProgressStatus.RunFeatureOptimization, k, trainPagesCount))
                     {
-                        return TrainingResult.ErrorCancelled;
+                        return TrainingResult.Cancelled;
                     }
                 }
             }
 
-            return TrainingResult.Success;
+            return TrainingResult.Ok;
         }
 
         private LayoutPageClsResult ClassifyPageImage(Image image, double threshold)
@@ -1182,9 +1182,9 @@ namespace Alnonex.Gavia
             for (int i = 0; i < trainingDocuments.Count; i++)
             {
                 if (progressCallback != null
-                    && progressCallback("Detecting training set conflicts", TrainingProgressStatus.CheckConflicts, i, trainingDocuments.Count))
+                    && progressCallback("Detecting training set conflicts", TrainingProgressStatus.RunFeatureOptimization, i, trainingDocuments.Count))
                 {
-                    return TrainingResult.ErrorCancelled;
+                    return TrainingResult.Cancelled;
                 }
 
                 Document trainingDoc = trainingDocuments[i];
@@ -1242,7 +1242,7 @@ namespace Alnonex.Gavia
                     trainingDoc.SaveConflictInfo(docConflictInfo);
                 }
             }
-            return TrainingResult.Success;
+            return TrainingResult.Ok;
         }
 
         private List<EntityLocation> GetTrainedLocationsFromDocument(Document trainingDoc, Dictionary<string, string> mappedFields, HashSet<string> mappedGroupFields, Dictionary<string, string> mappedEntityTypeNames)
@@ -1521,7 +1521,7 @@ namespace Alnonex.Gavia
                 }
                 else
                 {
-                    return MatchOverlapPriority.Medium;
+                    return MatchOverlapPriority.Normal;
                 }
             }
         }
@@ -1577,7 +1577,7 @@ namespace Alnonex.Gavia
 
             if (_ownerContentLocator != null && _ownerDocumentType != null)
             {
-                var renameInformation = new ProjectItemInformation(null, newName, this.ContentLocatorName, this, ProjectChangeAction.AddItem);
+                var renameInformation = new ProjectItemInformation(null, newName, this.ContentLocatorName, this, ProjectChangeAction.Add);
                 OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInformation, true);
             }
         }
@@ -1600,7 +1600,7 @@ namespace Alnonex.Gavia
             {
                 OwnerDocumentType.RemoveReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, string.Format("{0}.{1}", this.ContentLocatorName, zoneName), true);
 
-                var renameInformation = new ProjectItemInformation(zoneName, null, this.ContentLocatorName, this, ProjectChangeAction.RemoveItem);
+                var renameInformation = new ProjectItemInformation(zoneName, null, this.ContentLocatorName, this, ProjectChangeAction.Delete);
                 OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInformation, true);
             }
         }
@@ -1634,7 +1634,7 @@ namespace Alnonex.Gavia
             zd.Name = trimmedNewName;
             if (_ownerContentLocator != null && _ownerDocumentType != null)
             {
-                var renameInformation = new ProjectItemInformation(oldName, trimmedNewName, this.ContentLocatorName, this, ProjectChangeAction.RenamedItem);
+                var renameInformation = new ProjectItemInformation(oldName, trimmedNewName, this.ContentLocatorName, this, ProjectChangeAction.Rename);
                 OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInformation, true);
             }
         }

@@ -5,7 +5,6 @@ using System.IO.Packaging;
 using System.Text;
 using System.Xml.Serialization;
 using System.Xml;
-using Alnonex.Gavia.DB.Extensions;
 using Alnonex.Gavia.DB.DBEntities;
 using Alnonex.Gavia.DB;
 using System.Linq;
@@ -15,6 +14,7 @@ using System.Reflection;
 using Alnonex.Gavia;
 using Alnonex.Gavia.Integration;
 using Newtonsoft.Json;
+using DocTypeRemovedEventArgs = Alnonex.Taldetro.Classification.DocTypeRemovedEventArgs;
 
 namespace Alnonex.Gavia
 {
@@ -63,6 +63,14 @@ namespace Alnonex.Gavia
         #endregion Public Events
 
         #region Constructor/Destructor
+
+        /// <summary>
+        /// Registers the built-in content locator methods, which a project names by method name when it is loaded.
+        /// </summary>
+        static Project()
+        {
+            MethodRegistryHelper.RegisterAll();
+        }
 
         /// <summary>
         /// Creates an instance of the extraction project.
@@ -1279,7 +1287,7 @@ namespace Alnonex.Gavia
                 projectStream = new MemoryStream();
                 InternalSave(projectStream, true);
                 byte[] workingData = projectStream.ToArray();
-                byte[] workingHash = DBProject.ComputeHash(revisionData);
+                byte[] workingHash = DBProject.ComputeHash(workingData);
                 projectStream.Dispose();
                 projectStream = null;
 
@@ -1295,7 +1303,7 @@ namespace Alnonex.Gavia
                 else
                 {
                     DBProject workingProject = dbRepo.Select<DBProject>().Where(p => p.ID == commentRevision.ProjectID).FirstOrDefault();
-                    if (DBProject.AreEqualHashes(workingProject.DataHash, revisionHash))
+                    if (DBProject.AreEqualHashes(workingProject.DataHash, workingHash))
                         return;
 
                     workingProject.Data = workingData;
@@ -2339,7 +2347,7 @@ namespace Alnonex.Gavia
                     progressEvent = new MethodTrainingProgressEventArgs(documentType.CombinedDisplayName, currentMethodIndex, totalTrainableMethodCount);
                     progressEvent.DisplayMessage = "Loading training snippets...";
                     progressEvent.CurrentMethodName = contentLocator.Name;
-                    progressEvent.Status = TrainingProgressStatus.Ok;
+                    progressEvent.Status = TrainingProgressStatus.PrepareDocuments;
                     int counter = 0;
 
                     foreach (int snippetID in trainingSnippetIDs)
@@ -2372,7 +2380,7 @@ namespace Alnonex.Gavia
                 _trainingProgressEventArg.DisplayMessage = "Start training for content locator";
                 if (!String.IsNullOrEmpty(documentType.CombinedDisplayName))
                     _trainingProgressEventArg.CurrentDocumentType = documentType.CombinedDisplayName;
-                _trainingProgressEventArg.Status = TrainingProgressStatus.Ok;
+                _trainingProgressEventArg.Status = TrainingProgressStatus.PrepareDocuments;
                 OnTrainingProgress(this, _trainingProgressEventArg);
                 if (_trainingProgressEventArg.Cancel == true)
                     return false;
@@ -2421,7 +2429,7 @@ namespace Alnonex.Gavia
                     progressEvent = new MethodTrainingProgressEventArgs(documentType.CombinedDisplayName, currentMethodIndex, totalTrainableMethodCount);
                     progressEvent.DisplayMessage = "Loading training snippets...";
                     progressEvent.CurrentMethodName = roleSchema.Name;
-                    progressEvent.Status = TrainingProgressStatus.Ok;
+                    progressEvent.Status = TrainingProgressStatus.PrepareDocuments;
                     int counter = 0;
 
                     foreach (int snippetID in trainingSnippetIDs)
@@ -2452,7 +2460,7 @@ namespace Alnonex.Gavia
                 _trainingProgressEventArg.CurrentMethodName = roleSchema.Name;
                 _trainingProgressEventArg.DisplayMessage = "Start training for role schema";
                 _trainingProgressEventArg.CurrentDocumentType = documentType.CombinedDisplayName;
-                _trainingProgressEventArg.Status = TrainingProgressStatus.Ok;
+                _trainingProgressEventArg.Status = TrainingProgressStatus.PrepareDocuments;
                 OnTrainingProgress(this, _trainingProgressEventArg);
                 if (_trainingProgressEventArg.Cancel == true)
                     return false;
@@ -2514,7 +2522,7 @@ namespace Alnonex.Gavia
                 progressEvent = new MethodTrainingProgressEventArgs(documentType.CombinedDisplayName, currentMethodIndex, totalTrainableMethodCount);
                 progressEvent.DisplayMessage = "Loading training documents...";
                 progressEvent.CurrentMethodName = currentMethodName;
-                progressEvent.Status = TrainingProgressStatus.Ok;
+                progressEvent.Status = TrainingProgressStatus.PrepareDocuments;
                 OnTrainingProgress(this, progressEvent);
                 if (progressEvent.Cancel)
                     return false;

@@ -155,14 +155,14 @@ namespace Alnonex.Gavia
 			{
 				clsProject.AddFeatureLicense(1, "Gavia Zone Locator", "Alnonex GmbH", "", "<LICENSE_KEY>", "<LICENSE_SIGNATURE>");
 
-				IClassificationModule clsModule = clsProject.AddClassificationModule("LayoutClassifier", ClassificationModuleType.Document);
+				IClassificationModule clsModule = clsProject.AddClassificationModule("LayoutClassifier", ClassificationModuleType.SimpleClassificationModule);
 				{
 					clsModule.AbsoluteThreshold = layoutThreshold;
 					clsModule.RelativeThreshold = 0d;
 
 					LayoutClassifier layoutClassifier = new LayoutClassifier();
 					{
-						layoutClassifier.LayoutMode                = DocumentLayout.Best;
+						layoutClassifier.LayoutMode                = DocumentLayout.Form;
 						layoutClassifier.EnableFormsRegistration   = true;
 						layoutClassifier.FormsRegistrationInputThreshold = 0d;
 						layoutClassifier.DetectOrientation         = false;
@@ -170,7 +170,7 @@ namespace Alnonex.Gavia
 					clsModule.AddClassifier(layoutClassifier);
 				}
 
-				DocumentType docType = clsProject.AddDocumentType("MyDocType");
+				Taldetro.Classification.DocumentType docType = clsProject.AddDocumentType("MyDocType", null);
 				
 				Taldetro.Classification.Document clsTestDoc = new Taldetro.Classification.Document()
 				{

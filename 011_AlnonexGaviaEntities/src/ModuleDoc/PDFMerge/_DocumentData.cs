@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using Alnonex.Gavia;
-using Alnonex.Gavia.SupportCode;
 using Alnonex.Gavia.Integration;
 namespace Alnonex.Gavia
 {

@@ -569,7 +569,7 @@ namespace Alnonex.Gavia
 		{
 			if (_method == null)
 			{
-				return TrainingResult.Skipped;
+				return TrainingResult.MethodNotDefined;
 			}
 
 			return _method.Train(trainingDocuments, trainingSnippets, progressCallback);

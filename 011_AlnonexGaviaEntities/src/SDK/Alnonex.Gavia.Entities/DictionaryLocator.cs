@@ -202,7 +202,7 @@ namespace Alnonex.Gavia
 		/// <returns>Training result.</returns>
 		public TrainingResult Train(IList<Document> trainingDocuments, IList<Document> trainingSnippets, TrainingProgressCallback progressCallback)
 		{
-			return TrainingResult.Skipped;
+			return TrainingResult.Ok;
 		}
 
 		/// <summary>
@@ -396,7 +396,7 @@ namespace Alnonex.Gavia
 		{
 			get
 			{
-				return ContentLocatorExtractionPhase.Early;
+				return ContentLocatorExtractionPhase.Phase2;
 			}
 		}
 
@@ -468,7 +468,7 @@ namespace Alnonex.Gavia
 					Word prev = words[j - 1];
 					Word next = words[j + 1];
 
-					if (prev.TextType == TextType.Word &&
+					if (prev.TextType == TextType.Letters &&
 						 next.Text.ToLower() == "s")
 					{
 						phrase[phrase.Count - 1] = phrase[phrase.Count - 1] + "s";

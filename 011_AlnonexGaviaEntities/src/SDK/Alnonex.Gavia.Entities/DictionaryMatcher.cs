@@ -117,8 +117,8 @@ namespace Alnonex.Gavia
 
 			foreach (Word currentTextItem in words)
 			{
-				if (currentTextItem.TextType != TextType.Number &&
-						currentTextItem.TextType != TextType.Word &&
+				if (currentTextItem.TextType != TextType.Digits &&
+						currentTextItem.TextType != TextType.Letters &&
 						currentTextItem.Text != "'")
 				{
 					continue;

@@ -206,12 +206,12 @@ namespace Alnonex.Gavia
 					this.Name,
 					this._ownerOmrLocator.ContentLocatorName,
 					this._ownerOmrLocator, 
-					ProjectChangeAction.Modified);
+					ProjectChangeAction.Rename);
 
 				this._ownerOmrLocator.OwnerDocumentType.AdjustReferencedProjectItem(
-					ProjectItemType.OMRZone, 
+					ProjectItemType.ContentLocatorSubfield, 
 					itemInfo, 
-					updateDocuments: true);
+					recursive: true);
 			}
 
 			foreach (OMRLabelDefinition labelDef in _labelDefinitions)

@@ -1,4 +1,3 @@
-using Alnonex.Gavia.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +32,7 @@ namespace Alnonex.Gavia
 
         private static bool canUsePage(int pageIndex, int pagesInDocument, PageLimitation pageLimitation, int startPageCount, int endPageCount)
         {
-            if (pageLimitation == PageLimitation.None)
+            if (pageLimitation == PageLimitation.UseAllPages)
                 return true;
 
             if (startPageCount < 0 || endPageCount < 0)
@@ -63,7 +62,7 @@ namespace Alnonex.Gavia
                 page.SkipPage = false;
 
             // continue with inizialization
-            if (roleSchema.PageLimitation != PageLimitation.None)
+            if (roleSchema.PageLimitation != PageLimitation.UseAllPages)
                 initializePageLimits(document, roleSchema.StartPagesCount, roleSchema.EndPagesCount);
         }
 
@@ -85,7 +84,7 @@ namespace Alnonex.Gavia
             if (locator == null)
                 return;
 
-            if (locator.PageLimitation != PageLimitation.None)
+            if (locator.PageLimitation != PageLimitation.UseAllPages)
                 initializePageLimits(document, locator.StartPagesCount, locator.EndPagesCount);
         }
 
@@ -339,7 +338,7 @@ namespace Alnonex.Gavia
                                                         int startPageCount, int endPageCount, Func<Word, bool> isFirstWordTrained, ref bool mustSave)
         {
             // if not limitatation, there are no conflicts: exit
-            if (pageLimitation == PageLimitation.None)
+            if (pageLimitation == PageLimitation.UseAllPages)
                 return;
 
             foreach (Page page in document.Pages)
@@ -364,7 +363,7 @@ namespace Alnonex.Gavia
                                                         int startPageCount, int endPageCount, ref bool mustSave)
         {
             // if not limitatation, there are no conflicts: exit
-            if (pageLimitation == PageLimitation.None)
+            if (pageLimitation == PageLimitation.UseAllPages)
                 return;
 
             foreach (EntityLocation zone in zones)

@@ -802,7 +802,7 @@ namespace Alnonex.Gavia
             _trainingWasCanceled = false;
             if (_topicNames.Count == 0)
             {
-                return TrainingResult.TrainingResultErrorExtractionFieldDefinitionMissing;
+                return TrainingResult.NoField;
             }
             InitializeTrainingLabels(trainingDocuments);
 
@@ -872,10 +872,10 @@ namespace Alnonex.Gavia
 
             if (_trainingWasCanceled)
             {
-                return TrainingResult.TrainingResultAbortedByUser;
+                return TrainingResult.Cancelled;
             }
 
-            return TrainingResult.TrainingResultSuccess;
+            return TrainingResult.Ok;
         }
 
         private void CreateConflictInformation(List<PLDocumentConflictInfo> conflictInfos, string conflictGroupName, TrainingProgressCallback progressCallback)
@@ -885,7 +885,7 @@ namespace Alnonex.Gavia
             {
                 if (progressCallback != null)
                 {
-                    progressCallback("Detecting training set conflicts", TrainingProgressStatus.TrainingProgressStatusStarted,
+                    progressCallback("Detecting training set conflicts", TrainingProgressStatus.PrepareDocuments,
                                     conflictInfoIndex, conflictInfos.Count);
                 }
 
@@ -946,7 +946,7 @@ namespace Alnonex.Gavia
                             break;
                         }
 
-                        if (currWord.TextType == TextType.TextTypeAlpha)
+                        if (currWord.TextType == TextType.Letters)
                         {
                             // Check if the conflict was ignored previously by the user. In this case, do not create this
                             // actual conflict info.
@@ -1761,7 +1761,7 @@ namespace Alnonex.Gavia
                 word.AppendFullText(titleWords);
                 
                 // Only alpha words are taken into account for the heuristics
-                if (word.TextType == TextType.TextTypeAlpha)
+                if (word.TextType == TextType.Letters)
                 {
                     alphaWordCount++;
                     if (word.Text.Any(c => Char.IsLower(c)))
@@ -1805,7 +1805,7 @@ namespace Alnonex.Gavia
                     foreach (Word word in snippet.Words)
                     {
                         // Only alpha words are taken into account for the heuristics
-                        if (word.TextType == TextType.TextTypeAlpha)
+                        if (word.TextType == TextType.Letters)
                         {
                             titleWords.Append(" Abw");
                             titleWords.Append(word.Text);
@@ -1834,7 +1834,7 @@ namespace Alnonex.Gavia
                     foreach (Word word in snippet.Words)
                     {
                         // Only alpha words are taken into account for the heuristics
-                        if (word.TextType == TextType.TextTypeAlpha)
+                        if (word.TextType == TextType.Letters)
                         {
                             titleWords.Append(" Blw");
                             titleWords.Append(word.Text);
@@ -1861,7 +1861,7 @@ namespace Alnonex.Gavia
                 foreach (Word word in snippet.Words)
                 {
                     // Only alpha words are taken into account for the heuristics
-                    if (word.TextType == TextType.TextTypeAlpha)
+                    if (word.TextType == TextType.Letters)
                     {
                         if (word.Left < firstSnippet.Left)
                         {
@@ -2045,7 +2045,7 @@ namespace Alnonex.Gavia
             int retCount = 0;
             foreach (Word word in sentence.Words)
             {
-                if (word.TextType == TextType.TextTypeAlpha)
+                if (word.TextType == TextType.Letters)
                 {
                     retCount++;
                 }
@@ -2059,7 +2059,7 @@ namespace Alnonex.Gavia
             int retCount = 0;
             foreach (Word word in textSnippet.Words)
             {
-                if (word.TextType == TextType.TextTypeAlpha)
+                if (word.TextType == TextType.Letters)
                 {
                     retCount++;
                 }
@@ -2098,7 +2098,7 @@ namespace Alnonex.Gavia
             IClassificationModule mod =
                 retProject.AddClassificationModule(
                 "ContentClassifier",
-                ClassificationModuleType.ModuleTypeContentClassifier);
+                ClassificationModuleType.SimpleClassificationModule);
 
             mod.AbsoluteThreshold = 0.01;
             mod.RelativeThreshold = 0.0;
@@ -2286,7 +2286,7 @@ namespace Alnonex.Gavia
         {
             if (_progressCallback != null &&
                 _progressCallback(e.DisplayMessage,
-                TrainingProgressStatus.TrainingProgressStatusStarted,
+                TrainingProgressStatus.PrepareDocuments,
                 e.CurrentIndex, e.MaxValue))
             {
                 _trainingWasCanceled = true;
@@ -2467,7 +2467,7 @@ namespace Alnonex.Gavia
         /// <param name="renameInformation">The data about the modification.</param>
         public void AdjustReferencedProjectItem(ProjectItemType projectItemType, ProjectItemInformation renameInformation)
         {
-            if (projectItemType == ProjectItemType.ContentLocatorPhrase)
+            if (projectItemType == ProjectItemType.ContentLocatorSubfield)
             {
                 ContentLocator parentContentLocator = this._ownerContentLocator;
                 if (renameInformation.ParentName == parentContentLocator.Name)
@@ -2494,7 +2494,7 @@ namespace Alnonex.Gavia
                             }
                             break;
 
-                        case ProjectChangeAction.AddNew:
+                        case ProjectChangeAction.Add:
                             // It is possible to add multiple topics with the same name, but no sense to do this multiple times.
                             if (!ContainsTopicName(renameInformation.NewItemName))
                             {
@@ -2522,7 +2522,7 @@ namespace Alnonex.Gavia
             get
             {
                 // lexical entities have to be created first
-                return ContentLocatorExtractionPhase.ExtractInSecondPhase;
+                return ContentLocatorExtractionPhase.Phase2;
             }
         }
 
@@ -2834,7 +2834,7 @@ namespace Alnonex.Gavia
                     return _ownerContentLocator.MatchOverlapPriority;
                 }
 
-                return MatchOverlapPriority.FirstAnalyzed;
+                return MatchOverlapPriority.Normal;
             }
         }
 
@@ -2872,8 +2872,8 @@ namespace Alnonex.Gavia
             // Adjust subfield references
             if (_ownerContentLocator != null && _ownerDocumentType != null)
             {
-                ProjectItemInformation renameInfo = new ProjectItemInformation(null, newTopic, ContentLocatorName, this, ProjectChangeAction.AddNew);
-                OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorPhrase, renameInfo, true);
+                ProjectItemInformation renameInfo = new ProjectItemInformation(null, newTopic, ContentLocatorName, this, ProjectChangeAction.Add);
+                OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInfo, true);
             }
         }
 
@@ -2898,10 +2898,10 @@ namespace Alnonex.Gavia
             // Adjust subfield references
             if (_ownerContentLocator != null && _ownerDocumentType != null)
             {
-                OwnerDocumentType.RemoveReferencedProjectItem(ProjectItemType.ContentLocatorPhrase, string.Format("{0}.{1}", 
+                OwnerDocumentType.RemoveReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, string.Format("{0}.{1}", 
                     ContentLocatorName, topicName), true);
                 ProjectItemInformation renameInfo = new ProjectItemInformation(topicName, null, ContentLocatorName, this, ProjectChangeAction.Delete);
-                OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorPhrase, renameInfo, true);
+                OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInfo, true);
             }
         }
 
@@ -2955,7 +2955,7 @@ namespace Alnonex.Gavia
                 if (_ownerContentLocator != null && _ownerDocumentType != null)
                 {
                     ProjectItemInformation renameInfo = new ProjectItemInformation(oldName, modifiedNewName, ContentLocatorName, this, ProjectChangeAction.Rename);
-                    OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorPhrase, renameInfo, true);
+                    OwnerDocumentType.AdjustReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, renameInfo, true);
                 }
             }
         }
@@ -3299,8 +3299,8 @@ namespace Alnonex.Gavia
         {
             get 
             {
-                /// ParagraphLocator currently only supports the KnowledgeBaseMethodType.MultiPhaseCommon
-                return KnowledgeBaseMethodType.MultiPhaseCommon;
+                /// ParagraphLocator currently only supports the KnowledgeBaseMethodType.ContentLocator
+                return KnowledgeBaseMethodType.ContentLocator;
             }
         }
 
@@ -3337,7 +3337,7 @@ namespace Alnonex.Gavia
             TrainingResult result = Train(trainingDocuments, null, progressCallback);
             _createTrainingSnippets = false;
 
-            return result == TrainingResult.TrainingResultSuccess;
+            return result == TrainingResult.Ok;
         }
 
         IKnowledgeBaseMethod IKnowledgeBaseMethod.Clone()

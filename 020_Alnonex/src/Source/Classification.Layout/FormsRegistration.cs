@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 
-using Alnonex.Taldetro.Classification.Document;
 using Alnonex.Taldetro.ImageProcessing;
 
 namespace Alnonex.Taldetro.Classification.Layout
@@ -116,7 +115,7 @@ namespace Alnonex.Taldetro.Classification.Layout
     private static void correctZoneRotation(RotationType rotation, int pageWidth, int pageHeight, 
       ref int left, ref int top, ref int width, ref int height)
     {
-      if (rotation == RotationType.Type0 || rotation == RotationType.TypeGlobal)
+      if (rotation == RotationType.NoRotation || rotation == RotationType.Unknown)
         return;
 
       int l = left;
@@ -126,21 +125,21 @@ namespace Alnonex.Taldetro.Classification.Layout
 
       switch (rotation)
       {
-        case RotationType.Type90:
+        case RotationType.Clockwise:
           left = t;
           top = pageHeight - r;
           width = b - t;
           height = r - l;
           break;
 
-        case RotationType.Type270:
+        case RotationType.Counterclockwise:
           left = pageWidth - b;
           top = l;
           width = b - t;
           height = r - l;
           break;
 
-        case RotationType.Type180:
+        case RotationType.Upsidedown:
           left = pageWidth - r;
           top = pageHeight - b;
           width = r - l;
@@ -499,7 +498,7 @@ namespace Alnonex.Taldetro.Classification.Layout
         double pageSizeXmm;
         double pageSizeYmm;
 
-		    if (rotation==RotationType.Type90 || rotation==RotationType.Type270)
+		    if (rotation==RotationType.Clockwise || rotation==RotationType.Counterclockwise)
       {
         pageSizeYmm = pageImage.Width*_mmPerInch/pageImage.XResolution;
         pageSizeXmm = pageImage.Height*_mmPerInch/pageImage.YResolution;
@@ -619,13 +618,13 @@ namespace Alnonex.Taldetro.Classification.Layout
       if (classificationResult.Confidence < formsRegistrationInputThreshold)
         return null;
 
-      RotationType rotation = RotationType.Type0;
-      if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.NotAllowedRotation90Degrees))
-        rotation = RotationType.Type90;
-      else if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.NotAllowedRotation270Degrees))
-        rotation = RotationType.Type270;
-      else if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.NotAllowedRotation180Degrees))
-        rotation = RotationType.Type180;
+      RotationType rotation = RotationType.NoRotation;
+      if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.Rotation90CW))
+        rotation = RotationType.Clockwise;
+      else if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.Rotation90CCW))
+        rotation = RotationType.Counterclockwise;
+      else if (classificationResult.ClassificationStatus.HasFlag(ClassificationStatus.RotationUpsideDown))
+        rotation = RotationType.Upsidedown;
 
       var registration = registrationZones.Where(x=>x.DocTypeID==classificationResult.DocumentTypeId).FirstOrDefault();
       if (registration==null)

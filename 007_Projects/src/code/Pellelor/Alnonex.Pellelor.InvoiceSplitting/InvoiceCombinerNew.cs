@@ -113,7 +113,7 @@ namespace Alnonex.Pellelor.InvoiceSplitting
                         }
                     }
 
-                    var newSplit = new SplitDocumentInfo(split.PageIndices, split.ClassifiedDocTypeName, split.TotalAmount, split.Tag);
+                    var newSplit = new SplitDocumentInfo(new List<int>(split.PageIndices), split.ClassifiedDocTypeName, split.TotalAmount, split.Tag);
                     resultSplits.Add(newSplit);
                 }
             }

@@ -143,7 +143,7 @@ namespace Alnonex.Gavia
             {
                 return this._namedEntityTagger != null
                     ? _namedEntityTagger.TrainingFilter
-                    : SentenceTrainingFilter.TaggedParagraphs;
+                    : SentenceTrainingFilter.TrainTaggedParagraphsOnly;
             }
             set
             {
@@ -502,7 +502,7 @@ namespace Alnonex.Gavia
 
             if (_trainingWasCanceled)
             {
-                return TrainingResult.Cancel;
+                return TrainingResult.Cancelled;
             }
 
             // documents with merged sentences are reloaded
@@ -511,7 +511,7 @@ namespace Alnonex.Gavia
                 doc.Reload();
             }
 
-            return TrainingResult.Success;
+            return TrainingResult.Ok;
         }
 
         private Dictionary<string, string> GetEntityMapping()
@@ -547,8 +547,8 @@ namespace Alnonex.Gavia
         {
             foreach (Page page in trainingDocument.Pages)
             {
-                if (this.TrainingFilter == SentenceTrainingFilter.AllSentences ||
-                    (this.TrainingFilter == SentenceTrainingFilter.TaggedSentences &&
+                if (this.TrainingFilter == SentenceTrainingFilter.TrainAllSentences ||
+                    (this.TrainingFilter == SentenceTrainingFilter.TrainTaggedSentencesOnly &&
                     this.HasLabeledFields(page)))
                 {
                     Document snippetClone = trainingDocument.CreateDocumentFromPage(page.PageNumber);
@@ -648,7 +648,7 @@ namespace Alnonex.Gavia
         {
             switch (itemType)
             {
-                case ProjectItemType.NamedEntity:
+                case ProjectItemType.ContentLocatorSubfield:
                     if (renameInformation.ParentName == this._ownerContentLocator.Name &&
                         renameInformation.SourceItem != this)
                     {
@@ -678,7 +678,7 @@ namespace Alnonex.Gavia
 
                                 this._fieldNames.Add(renameInformation.NewItemName);
                                 break;
-                            case ProjectChangeAction.Remove:
+                            case ProjectChangeAction.Delete:
                                 // ignore if the old name does not exist
                                 if (this.ContainsFieldName(renameInformation.OldItemName))
                                 {
@@ -715,7 +715,7 @@ namespace Alnonex.Gavia
         {
             get
             {
-                return ContentLocatorExtractionPhase.FormatSearch;
+                return ContentLocatorExtractionPhase.Phase2;
             }
         }
         /// <summary>
@@ -784,7 +784,7 @@ namespace Alnonex.Gavia
                     return _ownerContentLocator.MatchOverlapPriority;
                 }
 
-                return MatchOverlapPriority.Confidence;
+                return MatchOverlapPriority.Normal;
             }
         }
 
@@ -818,7 +818,7 @@ namespace Alnonex.Gavia
                     null, newName, this.ContentLocatorName, this, ProjectChangeAction.Add);
 
                 OwnerDocumentType.AdjustReferencedProjectItem(
-                    ProjectItemType.NamedEntity,
+                    ProjectItemType.ContentLocatorSubfield,
                     pii,
                     true);
             }
@@ -850,15 +850,15 @@ namespace Alnonex.Gavia
             if (this._ownerContentLocator != null && this._ownerDocumentType != null)
             {
                 OwnerDocumentType.RemoveReferencedProjectItem(
-                    ProjectItemType.NamedEntity,
+                    ProjectItemType.ContentLocatorSubfield,
                     string.Format("{0}.{1}", this.ContentLocatorName, fieldName),
                     true);
 
                 ProjectItemInformation pii = new ProjectItemInformation(
-                    fieldName, null, this.ContentLocatorName, this, ProjectChangeAction.Remove);
+                    fieldName, null, this.ContentLocatorName, this, ProjectChangeAction.Delete);
 
                 OwnerDocumentType.AdjustReferencedProjectItem(
-                    ProjectItemType.NamedEntity,
+                    ProjectItemType.ContentLocatorSubfield,
                     pii,
                     true);
             }
@@ -929,7 +929,7 @@ namespace Alnonex.Gavia
                         ProjectChangeAction.Rename);
 
                     OwnerDocumentType.AdjustReferencedProjectItem(
-                        ProjectItemType.NamedEntity, 
+                        ProjectItemType.ContentLocatorSubfield, 
                         pii,
                         true);
                 }
@@ -1102,7 +1102,7 @@ namespace Alnonex.Gavia
             }
 
             // build label definition from the ordinal, canonical subfields
-            LabelDefinition labelDef = new LabelDefinition(LabelEncoding.BIO);
+            LabelDefinition labelDef = new LabelDefinition(LabelEncoding.BIOEncoding);
 
             foreach (string fieldNames in this._fieldNames)
             {
@@ -1128,7 +1128,7 @@ namespace Alnonex.Gavia
         {
             if (_progressCallback != null)
             {
-                if (_progressCallback(e.Message, TrainingProgressStatus.Delayed, e.Iteration, e.MaxCount))
+                if (_progressCallback(e.Message, TrainingProgressStatus.RunFeatureOptimization, e.Iteration, e.MaxCount))
                 {
                     _trainingWasCanceled = true;
                     e.CancelTraining = true;
@@ -1152,7 +1152,7 @@ namespace Alnonex.Gavia
                 if (progressCallback != null)
                 {
                     // progress reporting
-                    if (progressCallback(progressMessage, TrainingProgressStatus.Immediate,
+                    if (progressCallback(progressMessage, TrainingProgressStatus.PrepareDocuments,
                         i, trainingDocuments.Count))
                     {
                         _trainingWasCanceled = true;
@@ -1453,7 +1453,7 @@ namespace Alnonex.Gavia
         /// </summary>
         public KnowledgeBaseMethodType MethodType
         {
-            get { return KnowledgeBaseMethodType.Locator; }
+            get { return KnowledgeBaseMethodType.ContentLocator; }
         }
 
         /// <summary>
@@ -1497,7 +1497,7 @@ namespace Alnonex.Gavia
             TrainingResult result = this.Train(trainingDocuments, null, progressCallback);
             this._createTrainingSnippets = false;
 
-            return result == TrainingResult.Success;
+            return result == TrainingResult.Ok;
         }
 
         IKnowledgeBaseMethod IKnowledgeBaseMethod.Clone()

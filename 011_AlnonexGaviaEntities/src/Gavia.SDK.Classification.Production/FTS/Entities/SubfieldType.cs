@@ -1,6 +1,4 @@
-using Alnonex.Gavia.Data;
 using System.Collections.Concurrent;
-using Alnonex.Gavia.Interfaces;
 
 namespace Alnonex.Gavia
 {

@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using Alnonex.Gavia.Data;
-using Alnonex.Gavia.Document;
-using Alnonex.Gavia.Interfaces;
 
 namespace Alnonex.Gavia
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Taldetro.Classification.Content;
 
 using Alnonex.Gavia;
 
@@ -473,7 +472,7 @@ namespace Alnonex.Gavia
 					}
 					break;
 
-				case ProjectItemType.FieldRoleSchema:
+				case ProjectItemType.RoleSchema:
 					{
 						if (!_isDerived || !_useParentMapping)
 						{
@@ -512,7 +511,7 @@ namespace Alnonex.Gavia
 					}
 					break;
 
-				case ProjectItemType.EntityRoleValue:
+				case ProjectItemType.RoleName:
 					if (IsGroupedEntity)
 					{
 						foreach (EntityGroupInputSource groupInputSource in _inputSources)
@@ -554,7 +553,7 @@ namespace Alnonex.Gavia
 					}
 					break;
 
-				case ProjectItemType.FieldRoleSchema:
+				case ProjectItemType.RoleSchema:
 					{
 						if (_mappedRoleSchemas.Contains(itemName))
 						{
@@ -593,7 +592,7 @@ namespace Alnonex.Gavia
 					}
 					break;
 
-				case ProjectItemType.EntityRoleValue:
+				case ProjectItemType.RoleName:
 					if (IsGroupedEntity)
 					{
 						foreach (EntityGroupInputSource groupInputSource in _inputSources)
@@ -630,7 +629,7 @@ namespace Alnonex.Gavia
 							{
 								this.RefreshEntityTypeSubfields();
 								ProjectItemInformation info = new ProjectItemInformation(renameInformation.OldItemName, renameInformation.NewItemName);
-								_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntityGroupSourceItem, info, true);
+								_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntitySubfield, info, true);
 							}
 							else if (_sourceSubField == renameInformation.OldItemName)
 							{
@@ -641,7 +640,7 @@ namespace Alnonex.Gavia
 								{
 									this.RefreshEntityTypeSubfields();
 									ProjectItemInformation info = new ProjectItemInformation(renameInformation.OldItemName, renameInformation.NewItemName);
-									_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntityGroupSourceItem, info, true);
+									_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntitySubfield, info, true);
 								}
 							}
 						}
@@ -649,7 +648,7 @@ namespace Alnonex.Gavia
 					break;
 
 
-				case ProjectItemType.FieldRoleSchema:
+				case ProjectItemType.RoleSchema:
 					{
 						if (_mappedRoleSchemas.Contains(renameInformation.OldItemName))
 						{
@@ -692,7 +691,7 @@ namespace Alnonex.Gavia
 					}
 					break;
 
-				case ProjectItemType.EntityRoleValue:
+				case ProjectItemType.RoleName:
 					if (IsGroupedEntity)
 					{
 						foreach (EntityGroupInputSource groupInputSource in _inputSources)
@@ -766,7 +765,7 @@ namespace Alnonex.Gavia
 			this.AddEntityGroupSourceItemOnChildDocumentTypes(subfieldName, this._ownerDocumentType);
 
 			ProjectItemInformation info = new ProjectItemInformation(null, subfieldName);
-			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntityGroupSourceItem, info, true);
+			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntitySubfield, info, true);
 		}
 
 		private void AddEntityGroupSourceItemOnChildDocumentTypes(string subfieldName, DocumentType currentDocType)
@@ -817,7 +816,7 @@ namespace Alnonex.Gavia
 			this.RemoveEntityGroupSourceItemOnChildDocumentTypes(subfieldName, this._ownerDocumentType);
 
 			ProjectItemInformation info = new ProjectItemInformation(null, subfieldName);
-			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntityGroupSourceItem, info, true);
+			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntitySubfield, info, true);
 		}
 
 		private void RemoveEntityGroupSourceItemOnChildDocumentTypes(string subfieldName, DocumentType currentDocType)
@@ -874,7 +873,7 @@ namespace Alnonex.Gavia
 			this.RenameEntityGroupSourceItemOnChildDocumentTypes(oldName, newName, this._ownerDocumentType);
 
 			ProjectItemInformation renameInformation = new ProjectItemInformation(oldName, newName);
-			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntityGroupSourceItem, renameInformation, true);
+			_ownerDocumentType.AdjustReferencedProjectItem(ProjectItemType.EntitySubfield, renameInformation, true);
 		}
 
 		private void RenameEntityGroupSourceItemOnChildDocumentTypes(string oldName, string newName, DocumentType currentDocType)

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Taldetro.TextMatching;
-using Alnonex.Taldetro.Matching;
 
 using Alnonex.Gavia;
 

@@ -983,7 +983,7 @@ namespace Alnonex.Gavia
 
             switch ( changeInformation.ChangeAction )
             {
-                case ProjectChangeAction.Renamed:
+                case ProjectChangeAction.Rename:
                     if ( itemType == ProjectItemType.ContentLocatorSubfield &&
                          changeInformation.ParentName == owner.Name &&
                          !ReferenceEquals( changeInformation.SourceItem, this ) &&
@@ -992,7 +992,7 @@ namespace Alnonex.Gavia
                         InternalRenameField( changeInformation.OldItemName, changeInformation.NewItemName );
                     }
                     break;
-                case ProjectChangeAction.Added:
+                case ProjectChangeAction.Add:
                     if ( itemType == ProjectItemType.ContentLocatorSubfield &&
                          changeInformation.ParentName == owner.Name &&
                          !ReferenceEquals( changeInformation.SourceItem, this ) )
@@ -1008,7 +1008,7 @@ namespace Alnonex.Gavia
                         }
                     }
                     break;
-                case ProjectChangeAction.Removed:
+                case ProjectChangeAction.Delete:
                     if ( itemType == ProjectItemType.ContentLocatorSubfield &&
                          changeInformation.ParentName == owner.Name
                          && !ReferenceEquals( changeInformation.SourceItem, this ) )
@@ -1048,7 +1048,7 @@ namespace Alnonex.Gavia
         /// </summary>
         public ContentLocatorExtractionPhase ExtractionPhase
         {
-            get { return ContentLocatorExtractionPhase.LocatorPhase; }
+            get { return ContentLocatorExtractionPhase.Phase3; }
         }
 
         #endregion
@@ -1129,7 +1129,7 @@ namespace Alnonex.Gavia
 
         MatchOverlapPriority MatchOverlapPriority
         {
-            get { return _ownerContentLocator == null ? MatchOverlapPriority.LocatorPriority : _ownerContentLocator.MatchOverlapPriority; }
+            get { return _ownerContentLocator == null ? MatchOverlapPriority.Normal : _ownerContentLocator.MatchOverlapPriority; }
         }
 
         /// <summary>
@@ -1157,7 +1157,7 @@ namespace Alnonex.Gavia
 
             if ( _ownerContentLocator != null && _ownerDocumentType != null )
             {
-                ProjectItemInformation projectItemInfo = new ProjectItemInformation( null, newName, this.ContentLocatorName, this, ProjectChangeAction.Added );
+                ProjectItemInformation projectItemInfo = new ProjectItemInformation( null, newName, this.ContentLocatorName, this, ProjectChangeAction.Add );
                 _ownerDocumentType.AdjustReferencedProjectItem( ProjectItemType.ContentLocatorSubfield, projectItemInfo, true );
             }
             return field;
@@ -1184,7 +1184,7 @@ namespace Alnonex.Gavia
                     _ownerContentLocator.Name + "." + fieldName,
                     true );
 
-                ProjectItemInformation projectItemInfo = new ProjectItemInformation( fieldName, null, this.ContentLocatorName, this, ProjectChangeAction.Removed );
+                ProjectItemInformation projectItemInfo = new ProjectItemInformation( fieldName, null, this.ContentLocatorName, this, ProjectChangeAction.Delete );
                 _ownerDocumentType.AdjustReferencedProjectItem( ProjectItemType.ContentLocatorSubfield, projectItemInfo, true );
             }
         }
@@ -2138,9 +2138,9 @@ namespace Alnonex.Gavia
 
         private static bool isPossiblePhraseWord( Word word )
         {
-            if ( word.TextType == TextType.Comma ||
-                word.TextType == TextType.DoubleQuote ||
-                word.TextType == TextType.Hyphen ||
+            if ( word.TextType == TextType.Punctuation ||
+                word.TextType == TextType.Quote ||
+                word.TextType == TextType.Punctuation ||
                 word.TextType == TextType.Punctuation )
                 return false;
             return true;
@@ -2522,7 +2522,7 @@ namespace Alnonex.Gavia
             // fetch the relevant field types from the document type
             var entities = _ownerDocumentType.Entities.Where( e => e.SourceLocatorName == this.ContentLocatorName ).ToList();
             if ( entities.Count == 0 )
-                return TrainingResult.NoEntityTypes;
+                return TrainingResult.NoEntity;
             var fieldNames = new List<string>();
             foreach ( var fied in this._ownerDocumentType.Fields )
             {
@@ -2535,11 +2535,11 @@ namespace Alnonex.Gavia
                 }
             }
             if ( fieldNames.Count == 0 )
-                return TrainingResult.NoFieldTypes;
+                return TrainingResult.NoField;
 
             // then init the labels
             if ( !this.initializeTrainingLabels( trainingDocuments, fieldNames ) )
-                return TrainingResult.TrainingLabelError;
+                return TrainingResult.GeneralTrainingError;
 
             return TrainingResult.Ok;
         }
@@ -2756,7 +2756,7 @@ namespace Alnonex.Gavia
         /// </summary>
         public KnowledgeBaseMethodType MethodType
         {
-            get { return KnowledgeBaseMethodType.Regex; }
+            get { return KnowledgeBaseMethodType.ContentLocator; }
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Alnonex.Gavia.KB;
 using Alnonex.Gavia.Matching;
 
 namespace Alnonex.Gavia
@@ -332,9 +331,9 @@ namespace Alnonex.Gavia
         public TrainingResult Train(IList<Document> trainingDocuments, IList<Document> trainingSnippets, TrainingProgressCallback progressCallback)
         {
             TrainingResult tmpRes = initializeTrainingLabels(trainingDocuments);
-            if (tmpRes == TrainingResult.NoMappedEntityTypes 
-                || tmpRes == TrainingResult.NoEntityTypesWithSourceContentLocator
-                || (tmpRes == TrainingResult.NoMappedEntityRealStarts && (trainingSnippets == null || trainingSnippets.Count == 0)))
+            if (tmpRes == TrainingResult.NoEntity 
+                || tmpRes == TrainingResult.NoEntity
+                || (tmpRes == TrainingResult.NoTrainedWords && (trainingSnippets == null || trainingSnippets.Count == 0)))
             {
                 return tmpRes;
             }
@@ -540,7 +539,7 @@ namespace Alnonex.Gavia
 
         public ContentLocatorExtractionPhase ExtractionPhase
         {
-            get { return ContentLocatorExtractionPhase.Normal; }
+            get { return ContentLocatorExtractionPhase.Phase1; }
         }
         #endregion
 
@@ -985,7 +984,7 @@ namespace Alnonex.Gavia
             }
 
             if (mappedSingleFields.Count == 0) 
-                return TrainingResult.NoMappedEntityTypes;
+                return TrainingResult.NoEntity;
 
             HashSet<string> fieldTypeNames = new HashSet<string>();
             foreach (FieldType ft in _ownerDocumentType.Fields)
@@ -1014,12 +1013,12 @@ namespace Alnonex.Gavia
             }
 
             if (fieldTypeNames.Count == 0)
-                return TrainingResult.NoEntityTypesWithSourceContentLocator;
+                return TrainingResult.NoEntity;
 
             if (!InitializeTrainingLabels(trainingDocuments, fieldTypeNames, mappedGroupedFields, mappedSingleFields))
-                return TrainingResult.NoMappedEntityRealStarts;
+                return TrainingResult.NoTrainedWords;
 
-            return TrainingResult.Successful;
+            return TrainingResult.Ok;
         }
 
         /// <summary>
@@ -1141,7 +1140,7 @@ namespace Alnonex.Gavia
             }
             IsTrained = true;
 
-            return TrainingResult.Successful;
+            return TrainingResult.Ok;
 
         }
 
@@ -1358,7 +1357,7 @@ namespace Alnonex.Gavia
         public KnowledgeBaseMethodType MethodType
         {
             get {
-                return KnowledgeBaseMethodType.Indirect; 
+                return KnowledgeBaseMethodType.ContentLocator; 
             }
         }
 
@@ -1385,7 +1384,7 @@ namespace Alnonex.Gavia
             _trainingDocCountForKB = trainingDocuments.Count;
             TrainingResult tRes = Train(trainingDocuments, null, progressCallback);
             _createTrainingSnippets = false;
-            return (tRes == TrainingResult.Successful);
+            return (tRes == TrainingResult.Ok);
         }
 
         /// <summary>

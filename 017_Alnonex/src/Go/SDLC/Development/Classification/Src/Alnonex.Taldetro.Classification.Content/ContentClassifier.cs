@@ -594,7 +594,7 @@ namespace Alnonex.Taldetro.Classification.Content
 
             // Optimization classification result matrix
 
-            resultMatrices.Add(new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.SingleResult));
+            resultMatrices.Add(new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.Document));
 
             // Progress calculation
             int maxSteps = splitter.IterationCount * 7;
@@ -638,7 +638,7 @@ namespace Alnonex.Taldetro.Classification.Content
             }
 
             int maxFeatureCount = System.Math.Min(GetMaxObservedFeatureCount(clonedClassifiers), 10000);
-            resultMatrices[0] = new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.SingleResult);
+            resultMatrices[0] = new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.Document);
 
             int roundedMaxFeatureCount = ((maxFeatureCount + 999) / 1000) * 1000;
 
@@ -673,7 +673,7 @@ namespace Alnonex.Taldetro.Classification.Content
                 List<ClassificationResultMatrix> resultMatrices = new List<ClassificationResultMatrix>();
                 for (int i = 0; i < numEntropyTests; ++i)
                 {
-                    resultMatrices.Add(new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.SingleResult));
+                    resultMatrices.Add(new ClassificationResultMatrix(maxDocTypeID, ClassificationResultMatrixType.Document));
                 }
 
                 progressMsg = "Optimizing feature selectivity (max. feature count = " + currentFeatureCount + ")";
@@ -827,7 +827,7 @@ namespace Alnonex.Taldetro.Classification.Content
         {
             Project proj = new Project();
             string moduleName = ContentClassifier._classifierTypeName;
-            IClassificationModule module = proj.AddClassificationModule(moduleName, ClassificationModuleType.Complement);
+            IClassificationModule module = proj.AddClassificationModule(moduleName, ClassificationModuleType.SimpleClassificationModule);
             module.AbsoluteThreshold = absThreshold;
             module.RelativeThreshold = relThreshold;
             module.AddClassifier(contentClassifier);
