@@ -15,8 +15,10 @@ namespace Alnonex.Taldetro.ImageProcessing
         /// </summary>
         public const int CurrentStorageVersion = 2;
 
-        // Page content is searched within this share of the smaller thumbnail side around its trained place (at least 1 pixel).
+        // Page content is searched within 1/25 of the smaller thumbnail side around its trained place, 1 to 2 pixels
+        // (8 mm at the 6.25 dpi of the page thumbnails).
         private const int _shiftRangeDivisor = 25;
+        private const int _maxShift = 2;
 
         // Side of the square regions reported as layout features.
         private const int _featureSize = 8;
@@ -180,7 +182,7 @@ namespace Alnonex.Taldetro.ImageProcessing
                 }
             }
 
-            int range = Math.Max(1, Math.Min(Width, Height) / _shiftRangeDivisor);
+            int range = Math.Min(_maxShift, Math.Max(1, Math.Min(Width, Height) / _shiftRangeDivisor));
             double best = -1;
             int bestX = 0, bestY = 0;
             for (int r = 0; r <= range; r++)
