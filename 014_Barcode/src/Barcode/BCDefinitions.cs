@@ -41,40 +41,6 @@ namespace Alnonex.Taldetro.Barcode
         BC_DEFAULT_LINEAR = BC_UPC_A | BC_UPC_E | BC_CODE128 | BC_INTERLEAVED25 | BC_CODE39 | BC_INDUSTRIE25 | BC_CODABAR | BC_EAN8 | BC_EAN13 | BC_EAN128 | BC_CODE93 | BC_CODE93EXT
     }
 
-    /// <summary>The engine's status and error codes.</summary>
-    public enum BC_Errors
-    {
-        BC_OK = 0,
-        BC_NO_BARCODE = 1,
-        BC_RESOLUTION_LOW = 2,
-        BC_NO_ENDCODE = 3,
-        BC_WRONG_PARAMETERS = 4,
-        BC_MORE_BARCODES = 5,
-        BC_LOW_MEMORY = 6,
-        BC_NO_MEMORY = 7,
-        BC_INVALID_DIMENSION = 8,
-        BC_INVALID_OFFSET = 9,
-        BC_INVALID_FIELDSIZE = 10,
-        BC_INVALID_LENGTH = 11,
-        BC_EXISTS = 12,
-        BC_NOT_EXIST = 13,
-        BC_WRONG_VERSION = 14,
-        BC_ERRORCOR_FAIL = 15,
-        BC_INVALID_BMP = 16,
-        BC_GUESS = 17,
-        BC_GUESS_MULTI = 18,
-        BC_NO_SUCH_PAGE = 19,
-        BC_FOPEN_ERROR = 20,
-        BC_QSBCINI_NOT_EXISTS = 21,
-        BC_TOO_MANY_THREADS = 22,
-        DM_ERROR_WRONG_ECC = 256,
-        DM_ERROR_WRONG_CRC = 257,
-        DM_ERROR_TIMEOUT = 258,
-        DM_ERROR_STEP_LIMIT = 260,
-        DM_ERROR_ECC_FAILED = 264,
-        BC_ERROR = 2147483647 // 0x7FFFFFFF
-    }
-
     /// <summary>Read directions (one bit each, also the direction a barcode was read in) and search modes.</summary>
     [Flags]
     public enum BC_Orientations

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BC_Errors = PRISAVIA.BarcodeReader.BCErrors;
 
 namespace Alnonex.Taldetro.Barcode
 {

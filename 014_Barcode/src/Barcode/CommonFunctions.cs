@@ -9,6 +9,7 @@ using Microsoft.Win32.SafeHandles;
 using System.Security;
 using System.Security.Permissions;
 using System.Runtime.ConstrainedExecution;
+using BC_Errors = PRISAVIA.BarcodeReader.BCErrors;
 
 namespace Alnonex.Taldetro.Barcode
 {

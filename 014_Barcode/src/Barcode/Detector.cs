@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using QSBarDll_H;
+using BC_Errors = PRISAVIA.BarcodeReader.BCErrors;
 
 namespace Alnonex.Taldetro.Barcode
 {

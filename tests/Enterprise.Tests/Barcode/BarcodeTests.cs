@@ -9,6 +9,7 @@ using Alnonex.Taldetro.ImageProcessing;
 using PRISAVIA.BarcodeReader;
 using Xunit;
 using ZXing;
+using BC_Errors = PRISAVIA.BarcodeReader.BCErrors;
 
 namespace Enterprise.Tests.Barcode
 {
