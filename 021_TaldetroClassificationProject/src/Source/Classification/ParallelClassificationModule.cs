@@ -300,7 +300,7 @@ namespace Alnonex.Taldetro.Classification
         {
             get
             {
-                return _classifierList[0].GeneralClassifierType;
+                return _classifierList.Count > 0 ? _classifierList[0].GeneralClassifierType : GeneralClassifierType.Unknown;
             }
         }
 

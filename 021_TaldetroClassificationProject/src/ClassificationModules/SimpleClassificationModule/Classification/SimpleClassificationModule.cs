@@ -375,7 +375,7 @@ namespace Alnonex.Taldetro.Classification
             get
             {
                 // Since we ensure only one classifier engine per module this is acceptable
-                return _classifierList[0].GeneralClassifierType; 
+                return _classifierList.Count > 0 ? _classifierList[0].GeneralClassifierType : GeneralClassifierType.Unknown; 
             }
         }
 
