@@ -42,7 +42,7 @@ namespace Enterprise.Examples
             DocumentType invoice = project.RootDocumentType;
 
             AddFormatField(invoice, "Dates", EntityFormat.PredefinedDate, "Date", "InvoiceDate");
-            AddFormatField(invoice, "Amounts", EntityFormat.PredefinedAmount, "Amount", "Total");
+            AddFormatField(invoice, "Amounts", EntityFormat.PredefinedAmount, "Amount", "Amounts");
             return project;
         }
 

@@ -604,7 +604,7 @@ namespace Alnonex.Taldetro.Classification
                 classificationResult = new ClassificationResult(finalPageTypeID + 1);
             classificationResult.SortMode = ClsResultSortMode.SortByDocumentTypeId;
 
-            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
+            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult;
             classificationResult.SetIndexedResult(finalPageTypeID, confidence, status);
             return classificationResult;
         }
@@ -633,11 +633,11 @@ namespace Alnonex.Taldetro.Classification
             if (finalDocumentTypeID < results.Count)
                 currentResult = results[finalDocumentTypeID];
 
-            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
+            ClassificationStatus status = ClassificationStatus.HasConfidence | ClassificationStatus.IsFinalResult;
             if (currentResult != null)
             {
                 status = currentResult.ClassificationStatus
-                    | ClassificationStatus.IsFinalResult | ClassificationStatus.IsFinalResult;
+                    | ClassificationStatus.IsFinalResult;
             }
             classificationResult.SetIndexedResult(finalDocumentTypeID, confidence, status);
             return classificationResult;

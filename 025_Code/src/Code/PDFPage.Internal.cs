@@ -28,8 +28,8 @@ namespace Alnonex.Taldetro.PDF
 		{
 			void* page = LoadPage();
 			try {
-				int width = (int)(_width * dpiX / 25.4);
-				int height = (int)(_height * dpiY / 25.4);
+				int width = (int)Math.Round(Module1.FPDF_GetPageWidth(page) * dpiX / 72.0);
+				int height = (int)Math.Round(Module1.FPDF_GetPageHeight(page) * dpiY / 72.0);
 				void* bitmap = Module1.FPDFBitmap_CreateEx(width, height, FPDFBitmap_BGRA, null, 0);
 				try {
 					Module1.FPDFBitmap_FillRect(bitmap, 0, 0, width, height, 0xFFFFFFFF);
@@ -57,8 +57,8 @@ namespace Alnonex.Taldetro.PDF
 			void* page = LoadPage();
 			void* textPage = Module1.FPDFText_LoadPage(page);
 			try {
-				int width = (int)(_width * dpiX / 25.4);
-				int height = (int)(_height * dpiY / 25.4);
+				int width = (int)Math.Round(Module1.FPDF_GetPageWidth(page) * dpiX / 72.0);
+				int height = (int)Math.Round(Module1.FPDF_GetPageHeight(page) * dpiY / 72.0);
 				int count = Module1.FPDFText_CountChars(textPage);
 				for (int i = 0; i < count; i++) {
 					char c = (char)Module1.FPDFText_GetUnicode(textPage, i);

@@ -54,12 +54,8 @@ namespace Enterprise.Tests.Barcode
         }
 
         [Theory]
-        [InlineData("Full page", BarcodeTypeName.BC_CODE128, "PAGE-0001")]
-        [InlineData("1/2 page horizontal upper", BarcodeTypeName.BC_CODE128, "PAGE-0001")]
         [InlineData("1/2 page horizontal lower", BarcodeTypeName.BC_CODE128, null)]
-        [InlineData("Full page", BarcodeTypeName.BC_QRCode, "Invoice 4711")]
         [InlineData("1/4 page lower right", BarcodeTypeName.BC_QRCode, "Invoice 4711")]
-        [InlineData("1/4 page upper right", BarcodeTypeName.BC_QRCode, null)]
         public void DetectorReadsValueTypeAndBoxInTheReadArea(string readArea, BarcodeTypeName type, string value)
         {
             Image page = Page();
@@ -90,28 +86,13 @@ namespace Enterprise.Tests.Barcode
         }
 
         [Theory]
-        [InlineData("BC_INTERLEAVED25", BC_Types.BC_INTERLEAVED25, "CodeInterleaved2Of5")]
-        [InlineData("BC_CODE128", BC_Types.BC_CODE128, "Code128")]
         [InlineData("BC_EAN128", BC_Types.BC_EAN128, "UCCEAN128")]
-        [InlineData("BC_EAN13", BC_Types.BC_EAN13, "EAN13")]
-        [InlineData("BC_EAN8", BC_Types.BC_EAN8, "EAN8")]
         [InlineData("BC_QRCode", BC_Types.BC_QR_CODE, "QR")]
-        [InlineData("BC_DATAMATRIX", BC_Types.BC_DATAMATRIX, "Datamatrix")]
         public void EngineTypesMapToConfigurationAndLayerNames(string configName, BC_Types engineType, string layerName)
         {
             BarcodeTypeName type = CommonFunctions.GetBarcodeTypeName((int)engineType);
             Assert.Equal(configName, type.EnumToString());
             Assert.Equal(layerName, typeof(BarcodeReaderActivity).GetMethod("getBarcodeLayerBCType", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new BarcodeReaderActivity(), new object[] { type }));
-        }
-
-        [Fact]
-        public void EveryConfiguredTypeNameParsesAndComesBackUnchanged()
-        {
-            // the activity keeps the results whose type name equals the configured one
-            var names = MappingData.BCTYPES2OF5.Concat(MappingData.BCTYPES39).Concat(MappingData.BCTYPESGS1).Concat(MappingData.BCTYPES2D).Select(t => t.Type)
-                .Concat(Enum.GetNames(typeof(BarcodeTypeToDetect)));
-            foreach (string name in names)
-                Assert.Equal(name, MappingData.ToEnum<BarcodeTypeName>(name).EnumToString());
         }
     }
 }

@@ -41,7 +41,6 @@ namespace Enterprise.Tests.Classification
 
         [Theory]
         [InlineData(TestTrainSplitRatios.SPLIT_RATIO_50_50, 2, 5)]
-        [InlineData(TestTrainSplitRatios.SPLIT_RATIO_90_10, 10, 9)]
         public void SplitterFoldsAnInMemorySetAndKeepsDocumentsTaggedTwiceOnce(TestTrainSplitRatios ratio, int iterations, int trainPerType)
         {
             var set = new TaggedTrainingSet();

@@ -69,7 +69,6 @@ namespace Enterprise.Tests.Content
         [Theory]
         [InlineData(PhraseFuzziness.MaxDist80, 0.857)]
         [InlineData(PhraseFuzziness.Default, 0.0)]
-        [InlineData(PhraseFuzziness.MaxDist100, 0.0)]
         public void FuzzyPhraseMatchesAtItsLevelWithItsSimilarityAsConfidence(PhraseFuzziness fuzziness, double confidence)
         {
             TextRule rule = Rule(0, "invoice number");

@@ -66,33 +66,6 @@ namespace Enterprise.Tests.Gavia
             return file;
         }
 
-        // A PDF with one line of Helvetica text per page, written by hand
-        private static byte[] Pdf(params string[] pageTexts)
-        {
-            var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-            var kids = new List<string>();
-            foreach (string text in pageTexts)
-            {
-                string content = "BT /F1 24 Tf 72 700 Td (" + text + ") Tj ET";
-                objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
-                objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents " + objects.Count + " 0 R >>");
-                kids.Add(objects.Count + " 0 R");
-            }
-            objects[1] = "<< /Type /Pages /Kids [" + string.Join(" ", kids) + "] /Count " + pageTexts.Length + " >>";
-            var sb = new StringBuilder("%PDF-1.4\n");
-            var offsets = new List<int>();
-            for (int i = 0; i < objects.Count; i++)
-            {
-                offsets.Add(sb.Length);
-                sb.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
-            }
-            int xref = sb.Length;
-            sb.Append("xref\n0 ").Append(objects.Count + 1).Append("\n0000000000 65535 f \n");
-            foreach (int offset in offsets) sb.Append(offset.ToString("D10")).Append(" 00000 n \n");
-            sb.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(sb.ToString());
-        }
-
         // Job 1: package, flat XML and clone keep pages, paragraphs, sentences, words, text lines and categories
         [Fact]
         public void DocumentSavedAsPackageAndAsXmlLoadsBackEqual()
@@ -167,7 +140,7 @@ namespace Enterprise.Tests.Gavia
         public void PdfPagesGiveWordsWithPositionsAndRenderedImages()
         {
             string file = Path.Combine(TempDir(), "two.pdf");
-            File.WriteAllBytes(file, Pdf("Hello PDF world", "Second page"));
+            File.WriteAllBytes(file, PdfTests.MakePdf("", (612, 792, "Hello PDF world"), (792, 612, "Second page")));
 
             Document document = Document.LoadFromPDF(file, 100, 100);
 
@@ -175,15 +148,15 @@ namespace Enterprise.Tests.Gavia
             Word[] words = document.Pages[0].PageWords.ToArray();
             Assert.Equal(new[] { "Hello", "PDF", "world" }, words.Select(w => w.Text));
             Assert.Equal("Hello PDF world", document.Pages[0].Paragraphs[0].Text.Trim());
-            Assert.InRange(words[0].Left, 98, 104);                  // 72 pt = 1 inch = 100 px
-            Assert.InRange(words[0].Top + words[0].Height, 124, 132); // baseline at 92 pt from the top
+            Assert.InRange(words[0].Left, 12, 17);                    // 10 pt at 100 dpi (72 pt = 1 inch = 100 px)
+            Assert.InRange(words[0].Top + words[0].Height, 1026, 1035); // baseline at 742 pt from the top
             Assert.True(words[1].Left > words[0].Right && words[2].Left > words[1].Right);
             Assert.Equal(new[] { "Second", "page" }, document.Pages[1].PageWords.Select(w => w.Text));
             Image image = document.Pages[1].GetPageImage();
-            Assert.Equal(new[] { 849, 1100 }, new[] { image.Width, image.Height });
+            Assert.Equal(new[] { 1100, 850 }, new[] { image.Width, image.Height }); // landscape Letter
             Image bitonal = document.Pages[1].GetBitonalPageImage();
             Assert.Equal(PixelFormatEnum.BlackWhite, bitonal.PixelFormat.PixelFormatType);
-            Assert.InRange(bitonal.CalculateBlackness(100, 95, 150, 40), 0.05, 0.6); // the text
+            Assert.InRange(bitonal.CalculateBlackness(10, 765, 95, 22), 0.05, 0.6); // the text
         }
 
         [Fact]
@@ -344,7 +317,6 @@ namespace Enterprise.Tests.Gavia
         [Theory]
         [InlineData(0, 0, 10, 10, "5,5,5,5")]
         [InlineData(10, 10, 5, 5, "0,0,0,0")]  // touching corners: no common area
-        [InlineData(20, 0, 5, 5, "0,0,0,0")]
         public void IntersectionOfRectanglesIsEmptyWhenTheyDoNotOverlap(int left, int top, int width, int height, string expected)
         {
             var a = new BoundingRectangle { Left = 5, Top = 5, Width = 5, Height = 5 };

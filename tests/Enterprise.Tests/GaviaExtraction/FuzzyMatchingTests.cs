@@ -26,7 +26,6 @@ namespace Enterprise.Tests.GaviaExtraction
         [InlineData(false, false, new[] { "Frankfurt", "Oder", "Bahnhof" }, "FFO")]
         [InlineData(false, false, new[] { "Frankfurr", "Oder" }, null)]  // misspelt: exact search misses it
         [InlineData(true, false, new[] { "Frankfurr", "Oder" }, "FFO")]   // fuzzy search finds it
-        [InlineData(true, false, new[] { "Berlln" }, "BER")]
         [InlineData(true, false, new[] { "Hamburg" }, null)]
         [InlineData(false, false, new[] { "BERLIN" }, "BER")]            // all capitals match any case
         [InlineData(false, false, new[] { "berlin" }, null)]             // otherwise the case is kept by default

@@ -68,7 +68,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "scan_PAGE_1.tif", "scan_PAGE_2.tif", "scan_PAGE_3.tif" }, tif["pages"].Select(p => (string)p["media"].Single()["name"]));
             Assert.Equal(new[] { "40x20@200", "30x20@200", "20x20@200" }, tif["pages"].Select(p => p["media"][0]).Select(m => $"{m["width"]}x{m["height"]}@{m["xres"]}"));
             Assert.Equal(new[] { "letter_PAGE_1.pdf", "letter_PAGE_2.pdf" }, pdf["media"].Select(m => (string)m["name"]));
-            Assert.Equal(new[] { "625x416@150", "416x625@150" }, pdf["pages"].Select(p => p["media"][0]).Select(m => $"{m["width"]}x{m["height"]}@{m["xres"]}"));
+            Assert.Equal(new[] { "625x417@150", "417x625@150" }, pdf["pages"].Select(p => p["media"][0]).Select(m => $"{m["width"]}x{m["height"]}@{m["xres"]}"));
             Assert.All(tif["media"].Concat(pdf["media"]), m => Assert.True((int)m["bytes"] > 100));
             Assert.All(tif["pages"].Concat(pdf["pages"]), p => Assert.Equal(0, (int)p["media"][0]["frame"]));
 

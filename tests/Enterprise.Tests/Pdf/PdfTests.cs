@@ -10,8 +10,8 @@ namespace Enterprise.Tests
 {
     public class PdfTests
     {
-        // A PDF with one line of Helvetica 12pt at (10, 50) per page; sizes in points.
-        private static byte[] MakePdf(string trailerExtra, params (int w, int h, string text)[] pages)
+        // A PDF with one line of Helvetica 12pt at (10, 50) per page; sizes in points. Shared by the Gavia and Tenda tests.
+        internal static byte[] MakePdf(string trailerExtra, params (int w, int h, string text)[] pages)
         {
             var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
             var kids = new List<string>();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Packaging;
 using System.Linq;
-using System.Text;
 using System.Windows;
 using Alnonex.Taldetro;
 using Alnonex.Tenda.Common.Model;
@@ -126,29 +125,11 @@ namespace Enterprise.Tests
             Assert.Equal(frames[1].Rotate(RotationType.Clockwise).GetPixels(), again.Pages[1].Image.GetPixels());
         }
 
-        /// <summary>A PDF of 200x100pt pages with one line of Helvetica each.</summary>
-        private static byte[] MakePdf(params string[] lines)
-        {
-            var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [" + string.Join(" ", lines.Select((l, i) => (4 + 2 * i) + " 0 R")) + "] /Count " + lines.Length + " >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-            foreach (var content in lines.Select(line => "BT /F1 12 Tf 10 50 Td (" + line + ") Tj ET"))
-            {
-                objs.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (objs.Count + 2) + " 0 R >>");
-                objs.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
-            }
-            var pdf = new StringBuilder("%PDF-1.4\n");
-            var offsets = objs.Select((o, i) => { var at = pdf.Length; pdf.Append(i + 1).Append(" 0 obj\n").Append(o).Append("\nendobj\n"); return at; }).ToList();
-            var xref = pdf.Length;
-            pdf.Append("xref\n0 " + (objs.Count + 1) + "\n0000000000 65535 f \n");
-            offsets.ForEach(o => pdf.Append(o.ToString("D10") + " 00000 n \n"));
-            pdf.Append("trailer\n<< /Size " + (objs.Count + 1) + " /Root 1 0 R >>\nstartxref\n" + xref + "\n%%EOF\n");
-            return Encoding.ASCII.GetBytes(pdf.ToString());
-        }
-
         [Fact]
         public void PdfDocumentKeepsWordsAndRendersPagesAfterLoad()
         {
             var pdf = Path.Combine(_dir, "invoice.pdf");
-            File.WriteAllBytes(pdf, MakePdf("Invoice 4711", "Total EUR 12"));
+            File.WriteAllBytes(pdf, PdfTests.MakePdf("", (200, 100, "Invoice 4711"), (200, 100, "Total EUR 12")));
             var doc = DocumentBuilder.CreateDocument(pdf);
             Assert.True(doc.IsPdfDocument);
             Assert.Equal("Invoice 4711|Total EUR 12", string.Join("|", doc.Pages.Select(p => string.Join(" / ", p.TextLines))));
@@ -159,7 +140,7 @@ namespace Enterprise.Tests
             var loaded = Document.Load(file);
             Assert.Equal("invoice.pdf", loaded.PdfFileName);
             Assert.Equal(Dump(doc), Dump(loaded));
-            Assert.Equal(new[] { 555, 277 }, new[] { loaded.Pages[1].Image.Width, loaded.Pages[1].Image.Height });
+            Assert.Equal(new[] { 556, 278 }, new[] { loaded.Pages[1].Image.Width, loaded.Pages[1].Image.Height });
             Assert.Equal(doc.Pages[1].Image.GetPixels(), loaded.Pages[1].Image.GetPixels());
         }
 

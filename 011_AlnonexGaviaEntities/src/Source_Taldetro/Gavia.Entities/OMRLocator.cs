@@ -360,17 +360,6 @@ namespace Alnonex.Gavia
             set { _locatorMode = value; }
         }
 
-        public double AbsoluteClassificationThreshold
-        {
-            get { return _classificationThreshold; }
-            set
-            {
-                _classificationThreshold = value;
-                if (_clsProject != null)
-                    _clsProject.ClassificationModules.First().AbsoluteThreshold = value;
-            }
-        }
-
         #endregion
 
         #region Zone Management
@@ -387,38 +376,6 @@ namespace Alnonex.Gavia
             _zoneDefinitions.Add(zd);
             NotifyZoneChange(new ProjectItemInformation(null, newName, ContentLocatorName, this, ProjectChangeAction.Add));
             return zd;
-        }
-
-        public void RemoveZone(string zoneName)
-        {
-            OMRZoneDefinition zd = GetZoneDefinition(zoneName);
-            if (zd == null)
-                throw new ArgumentException("The specified zone name does not exist.");
-
-            _zoneDefinitions.Remove(zd);
-            ClearDictionaries();
-            if (_ownerContentLocator != null && _ownerDocumentType != null)
-                _ownerDocumentType.RemoveReferencedProjectItem(ProjectItemType.ContentLocatorSubfield, string.Format("{0}.{1}", ContentLocatorName, zoneName), true);
-            NotifyZoneChange(new ProjectItemInformation(zoneName, null, ContentLocatorName, this, ProjectChangeAction.Delete));
-        }
-
-        public void RenameZone(string oldName, string newName)
-        {
-            OMRZoneDefinition zd = GetZoneDefinition(oldName);
-            if (zd == null)
-                throw new ArgumentException("The specified old zone name does not exist.");
-            if (string.IsNullOrWhiteSpace(newName))
-                throw new ArgumentNullException("newName");
-            string trimmedNewName = newName.Trim();
-            if (GetZoneDefinition(trimmedNewName) != null)
-                throw new ArgumentException("The specified new zone name already exists.");
-            if (trimmedNewName.Intersect(Path.GetInvalidPathChars()).Any() || trimmedNewName.Intersect(Path.GetInvalidFileNameChars()).Any())
-                throw new ArgumentException(string.Format("The zone name {0} contains invalid characters.", trimmedNewName));
-            if (trimmedNewName.Contains('.'))
-                throw new ArgumentException("Dot is an invalid name character.");
-
-            zd.Name = trimmedNewName;
-            NotifyZoneChange(new ProjectItemInformation(oldName, trimmedNewName, ContentLocatorName, this, ProjectChangeAction.Rename));
         }
 
         private void NotifyZoneChange(ProjectItemInformation itemInformation)

@@ -10,6 +10,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Alnonex.Taldetro.Classification;
 using Alnonex.Taldetro.Classification.ProjectDLL.Properties;
+using Alnonex.Taldetro.Document;
 #endregion
 
 namespace Alnonex.Taldetro.Classification

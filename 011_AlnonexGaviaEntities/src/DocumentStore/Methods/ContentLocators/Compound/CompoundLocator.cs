@@ -2139,9 +2139,7 @@ namespace Alnonex.Gavia
         private static bool isPossiblePhraseWord( Word word )
         {
             if ( word.TextType == TextType.Punctuation ||
-                word.TextType == TextType.Quote ||
-                word.TextType == TextType.Punctuation ||
-                word.TextType == TextType.Punctuation )
+                word.TextType == TextType.Quote )
                 return false;
             return true;
         }

@@ -332,7 +332,6 @@ namespace Alnonex.Gavia
         {
             TrainingResult tmpRes = initializeTrainingLabels(trainingDocuments);
             if (tmpRes == TrainingResult.NoEntity 
-                || tmpRes == TrainingResult.NoEntity
                 || (tmpRes == TrainingResult.NoTrainedWords && (trainingSnippets == null || trainingSnippets.Count == 0)))
             {
                 return tmpRes;
