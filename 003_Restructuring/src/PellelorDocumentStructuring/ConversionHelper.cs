@@ -35,14 +35,12 @@ namespace PRISAVIA.DocumentStructuring
                 List<int> pages = new List<int>();
                 foreach (SplitDataPageMapping page in childDocData.Pages)
                 {
-                    int knownIndex = indexToGuidPagesMapping.FirstOrDefault(known => known.Value.PageId == page.PageId).Key;
-                    if (knownIndex == 0)
+                    if (!indexToGuidPagesMapping.Values.Contains(page))
                     {
                         indexNumber++;
                         indexToGuidPagesMapping.Add(indexNumber, page);
-                        knownIndex = indexNumber;
                     }
-                    pages.Add(knownIndex);
+                    pages.Add(indexNumber);
                 }
 
                 string splitName = GetIndexFieldValue(childDocData, splitNameIndexField);

@@ -71,7 +71,7 @@ namespace MIVONEX.Nop
                 pageCustomValuesMeasureResults.End();
 
                 // Setting Extensions
-                MIVONEXPerformanceMeasure pageExtensionsMeasureResults = pageMeasureResults.AddSubMeasurement(new MIVONEXPerformanceMeasure(MIVONEXPerformanceMeasure.CodeSegmetType.Page, page.ToString(), "Extensions", true, PerfMeassuringResults.TickOffset));
+                MIVONEXPerformanceMeasure pageExtensionsMeasureResults = pageMeasureResults.AddSubMeasurement(new MIVONEXPerformanceMeasure(MIVONEXPerformanceMeasure.CodeSegmetType.Page, page.ID.ToString(), "Extensions", true, PerfMeassuringResults.TickOffset));
                 MIVONEXPerformanceMeasure pageExtensionMeasureResults = pageExtensionsMeasureResults.AddSubMeasurement(new MIVONEXPerformanceMeasure(MIVONEXPerformanceMeasure.CodeSegmetType.Extension, page.ID.ToString() + "/" + typeof(TestExtension), "ALL", true, PerfMeassuringResults.TickOffset));
                 MIVONEXPerformanceMeasure pageExtensionAddMeasureResults = pageExtensionMeasureResults.AddSubMeasurement(new MIVONEXPerformanceMeasure(MIVONEXPerformanceMeasure.CodeSegmetType.Extension, page.ID.ToString() + "/" + typeof(TestExtension), "Add", true, PerfMeassuringResults.TickOffset));
                 TestExtension pageTestExtension = new TestExtension();

@@ -69,6 +69,7 @@ namespace Enterprise.Tests.Structuring
             Assert.Equal(new[] { "0:2,2", "0:2" }, root["childDocuments"].Select(PageCounts));
         }
 
+        /// <summary>The split data; a page is its id, or id@rotation.</summary>
         private static string SplitJson(Guid rootId, params string[][] children) => new JObject
         {
             ["IndexFields"] = new JArray(new JObject { ["Name"] = "Number", ["Value"] = "R-1" }),
@@ -76,7 +77,7 @@ namespace Enterprise.Tests.Structuring
             {
                 ["DocumentType"] = "Letter",
                 ["IndexFields"] = new JArray(new JObject { ["Name"] = "Number", ["Value"] = "N" + i, ["Confidence"] = 0.5 }),
-                ["Pages"] = new JArray(pages.Select(p => new JObject { ["PageId"] = p, ["ParentDocumentId"] = rootId }))
+                ["Pages"] = new JArray(pages.Select(p => new JObject { ["PageId"] = p.Split('@')[0], ["ParentDocumentId"] = rootId, ["Rotation"] = p.Contains("@") ? int.Parse(p.Split('@')[1]) : 0 }))
             }))
         }.ToString();
 
@@ -98,7 +99,7 @@ namespace Enterprise.Tests.Structuring
         public void JsonSplitDataCreatesTheChildrenAndArchivesTheJson()
         {
             Guid rootId = Guid.NewGuid();
-            JObject root = Run(@"{ ""StructureWithJSON"": true }", JsonDocument(rootId, SplitJson(rootId, new[] { Page(1), Page(2) }, new[] { Page(2), Page(3) })));
+            JObject root = Run(@"{ ""StructureWithJSON"": true }", JsonDocument(rootId, SplitJson(rootId, new[] { Page(1), Page(2) + "@180" }, new[] { Page(2), Page(3) })));
 
             Assert.Equal("3:2,2", PageCounts(root));
             Assert.Equal(new[] { "N0", "N1" }, root["childDocuments"].Select(c => (string)c["indexFields"][0]["value"]));
@@ -108,8 +109,9 @@ namespace Enterprise.Tests.Structuring
             Assert.Null(root["customValues"]["DSA_JSON"]);
             var copies = root["childDocuments"].SelectMany(c => c["pages"]).ToList();
             Assert.All(copies, p => Assert.True((bool)p["visible"]));
-            // page 2, which both children hold, is marked on its second copy
+            // page 2, which both children hold, is marked on its second copy, and each copy keeps its own rotation
             Assert.Equal(new[] { false, false, true, false }, copies.Select(p => p["customValues"]["DuplicatedFrom"] != null));
+            Assert.Equal(new[] { "None", "Rotate180", "None", "None" }, copies.Select(p => (string)p["flags"]));
         }
 
         [Fact]

@@ -26,8 +26,8 @@ namespace PRISAVIA.DocumentStructuring
             {
                 var sw_All = new DurationTimer();
                 var sw_Move = new DurationTimer();
-                var repeatedPageIndices = combinedSplitInfo.SplitDocumentInfos.SelectMany(docInfo => docInfo.PageIndices).GroupBy(index => index).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
-                var processedRepeatedPageMapping = new Dictionary<int, Guid>();
+                var repeatedPageIndices = combinedSplitInfo.SplitDocumentInfos.SelectMany(docInfo => docInfo.PageIndices).GroupBy(index => indexToGuidPagesMapping[index].PageId).Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+                var processedRepeatedPageMapping = new Dictionary<Guid, Guid>();
                 pageMoving = new List<DocumentMovingMapping>();
                 MIVONEXDocument childDocument = null;
                 foreach (var newDocInfo in combinedSplitInfo.SplitDocumentInfos)
@@ -118,15 +118,15 @@ namespace PRISAVIA.DocumentStructuring
                         if (!is_JSON_MODE) // JSON pages carry no visibility; MovePageToDocument has set it
                             movedPage.IsVisibile = indexToGuidPagesMapping[pageIndex].Visible;
 
-                        if (repeatedPageIndices.Contains(pageIndex))
+                        if (repeatedPageIndices.Contains(sourcePageID))
                         {
-                            if (processedRepeatedPageMapping.ContainsKey(pageIndex))
+                            if (processedRepeatedPageMapping.ContainsKey(sourcePageID))
                             {
-                                movedPage.AddCustomValue(_DocumentStructuringConfig.CustomValue_PageDuplicate, processedRepeatedPageMapping[pageIndex].ToString(), is_JSON_MODE);
+                                movedPage.AddCustomValue(_DocumentStructuringConfig.CustomValue_PageDuplicate, processedRepeatedPageMapping[sourcePageID].ToString(), is_JSON_MODE);
                             }
                             else
                             {
-                                processedRepeatedPageMapping.Add(pageIndex, movedPage.ID);
+                                processedRepeatedPageMapping.Add(sourcePageID, movedPage.ID);
                             }
                         }
 
