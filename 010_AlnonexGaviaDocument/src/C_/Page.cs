@@ -672,12 +672,12 @@ namespace Alnonex.Gavia
             if (string.IsNullOrEmpty(folder))
                 return System.IO.Path.GetFileName(file);
 
-            if (!folder.EndsWith(@"\"))
-                folder += @"\";
+            if (!folder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
+                folder += System.IO.Path.DirectorySeparatorChar;
 
             Uri fileToMakeRelative = new Uri(file);
 
-            return Uri.UnescapeDataString(new Uri(folder).MakeRelativeUri(fileToMakeRelative).OriginalString).Replace('/', '\\');
+            return Uri.UnescapeDataString(new Uri(folder).MakeRelativeUri(fileToMakeRelative).OriginalString).Replace('/', System.IO.Path.DirectorySeparatorChar);
         }
 
         private string MakeAbsoluteImagePath(string relImagePath)

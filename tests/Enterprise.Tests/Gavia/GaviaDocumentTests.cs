@@ -160,16 +160,18 @@ namespace Enterprise.Tests.Gavia
         }
 
         [Fact]
-        public void MultiPageTiffBecomesOnePagePerFrameAndKeepsItsPathInXml()
+        public void MultiPageTiffBecomesOnePagePerFrameAndKeepsItsPathInXmlAndPackage()
         {
             string dir = TempDir();
             var gray = new Image(40, 30, 100, 100, PixelFormatEnum.Gray8);
             for (int i = 0; i < 600; i++) gray.GetPixels()[i] = 255; // upper half white, lower half black
-            string tif = WriteTiff(dir, BoxDetectionTests.Bitonal(620, 420, 100, BoxDetectionTests.Grid()), gray);
+            string tif = WriteTiff(Directory.CreateDirectory(Path.Combine(dir, "scans")).FullName, BoxDetectionTests.Bitonal(620, 420, 100, BoxDetectionTests.Grid()), gray);
 
             Document document = Document.LoadFromImageFile(tif);
             document.SaveXML(Path.Combine(dir, "doc.xml"));
             Document fromXml = Document.LoadFromXml(Path.Combine(dir, "doc.xml"));
+            document.Save(Path.Combine(dir, "doc.gdoc")); // the TIFF stands in a subfolder of the package's folder
+            Document fromPackage = Document.Load(Path.Combine(dir, "doc.gdoc"));
 
             Assert.Equal(2, document.Pages.Count);
             Assert.Equal(new[] { 620, 420 }, new[] { document.Pages[0].GetPageImage().Width, document.Pages[0].GetPageImage().Height });
@@ -178,6 +180,7 @@ namespace Enterprise.Tests.Gavia
             Assert.Equal(new[] { 0.0, 1.0 }, new[] { bitonal.CalculateBlackness(0, 0, 40, 15), bitonal.CalculateBlackness(0, 15, 40, 15) });
             Assert.Equal(tif, fromXml.Pages[1].DefaultImagePath);
             Assert.Equal(PixelFormatEnum.Gray8, fromXml.Pages[1].GetPageImage().PixelFormat.PixelFormatType);
+            Assert.Equal(PixelFormatEnum.Gray8, fromPackage.Pages[1].GetPageImage().PixelFormat.PixelFormatType);
         }
 
         // Job 3: OCR words into structure and layout analysis

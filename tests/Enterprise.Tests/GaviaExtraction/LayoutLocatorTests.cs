@@ -86,10 +86,16 @@ namespace Enterprise.Tests.GaviaExtraction
             var project = new Project();
             IContentLocatorMethod method = MethodFactory.CreateContentLocatorMethod(methodName);
             (method as ZoneLocator)?.AddZone("Express");
-            (method as OMRLocator)?.AddZone("Express");
+            if (method is OMRLocator omr) // with labels too: a refused layout licence leaves them untrained
+            {
+                omr.LocatorMode = OMRLocatorMode.LayoutAndLabels;
+                omr.AddZone("Express").AddLabel("Express delivery");
+            }
             ExtractionTests.AddLocator(project.RootDocumentType, "Express", method, "Express");
+            Document training = FormDocument(true, "Express");
+            project.RootDocumentType.RunLayoutAnalysis(training);
 
-            var e = Assert.ThrowsAny<Exception>(() => method.Train(new[] { FormDocument(true, "Express") }, null, null));
+            var e = Assert.ThrowsAny<Exception>(() => method.Train(new[] { training }, null, null));
             Assert.Equal("The layout classifier has no valid license.", e.Message);
             Assert.Null(ExtractedField(project, true));
         }

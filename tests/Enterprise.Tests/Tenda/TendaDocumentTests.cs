@@ -135,10 +135,10 @@ namespace Enterprise.Tests
             Assert.Equal("Invoice 4711|Total EUR 12", string.Join("|", doc.Pages.Select(p => string.Join(" / ", p.TextLines))));
             doc.AddField(Table());
 
-            var file = Path.Combine(_dir, "invoice.document");
+            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "saved")).FullName, "invoice.document"); // not beside the PDF
             doc.Save(file);
             var loaded = Document.Load(file);
-            Assert.Equal("invoice.pdf", loaded.PdfFileName);
+            Assert.Equal(Path.Combine("..", "invoice.pdf"), loaded.PdfFileName);
             Assert.Equal(Dump(doc), Dump(loaded));
             Assert.Equal(new[] { 556, 278 }, new[] { loaded.Pages[1].Image.Width, loaded.Pages[1].Image.Height });
             Assert.Equal(doc.Pages[1].Image.GetPixels(), loaded.Pages[1].Image.GetPixels());

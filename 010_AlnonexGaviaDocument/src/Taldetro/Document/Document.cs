@@ -1458,11 +1458,11 @@ namespace Alnonex.Gavia
 			}
 			if( !Path.IsPathRooted( file ) || String.IsNullOrEmpty( folder ) )
 				return file;
-			if( !folder.EndsWith( "\\" ) )
-				folder += "\\";
+			if( !folder.EndsWith( Path.DirectorySeparatorChar.ToString() ) )
+				folder += Path.DirectorySeparatorChar;
 			Uri fullPath = new Uri( file );
 			Uri relPath = new Uri( folder ).MakeRelativeUri( fullPath );
-			return Uri.UnescapeDataString( relPath.OriginalString ).Replace( '/', '\\' );
+			return Uri.UnescapeDataString( relPath.OriginalString ).Replace( '/', Path.DirectorySeparatorChar );
 		}
 
 		/// <summary>

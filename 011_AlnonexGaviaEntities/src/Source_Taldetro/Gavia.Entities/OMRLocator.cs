@@ -122,11 +122,11 @@ namespace Alnonex.Gavia
             if (trainedPages.Count == 0)
                 return TrainingResult.NoTrainedWords;
 
-            if (_locatorMode != OMRLocatorMode.Layout)
-                TrainLabels(trainingDocuments, trainedPages);
-
             if (_locatorMode == OMRLocatorMode.Labels)
+            {
+                TrainLabels(trainingDocuments, trainedPages);
                 return TrainingResult.Ok;
+            }
 
             TrainingResult trainResult;
             List<TrainingLayoutOMRCluster> clusters = TrainDocuments_Pass1(trainedPages, progressCallback, out trainResult);
@@ -139,6 +139,10 @@ namespace Alnonex.Gavia
             trainResult = TrainDocuments_Pass2(clusters, trainedPages.Count, progressCallback);
             if (trainResult != TrainingResult.Ok)
                 return trainResult;
+
+            // LayoutAndLabels: the labels only after the layout pass, so that a refused layout licence leaves the locator untrained
+            if (_locatorMode != OMRLocatorMode.Layout)
+                TrainLabels(trainingDocuments, trainedPages);
 
             return CreateConflictInformation(trainingDocuments, conflictInfos, progressCallback);
         }

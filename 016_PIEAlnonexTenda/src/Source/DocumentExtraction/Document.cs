@@ -252,8 +252,12 @@ namespace Alnonex.Tenda.Extraction
             get { return _documentFolder; } 
             internal set 
             {
+                // a relative PdfFileName is rebased to the new folder, as the page image file names are
+                string pdfFileName = _documentFolder != null && !string.IsNullOrEmpty(PdfFileName) && !Path.IsPathRooted(PdfFileName) ? Path.Combine(_documentFolder, PdfFileName) : null;
                 _documentFolder = value;
                 UpdateDocumentFolderForPageFilenames();
+                if (pdfFileName != null)
+                    PdfFileName = pdfFileName;
             }
         }
 
