@@ -8,7 +8,8 @@ namespace Enterprise.Examples
 {
     // classify <training folder> <document>...: reads the training folder (one subfolder per document type, text or PDF
     // documents) into a document set, builds a classification project with a content classifier, trains it, saves the
-    // project, loads it back and prints the document type and confidence of each given document.
+    // project, loads it back and prints the document type and confidence of each given document. The content classifier
+    // runs under feature licence 2, for which no key is in the tree: training ends in its licence error, which is printed.
     public static class ClassifyExample
     {
         public static int Run(string[] args)
@@ -38,7 +39,15 @@ namespace Enterprise.Examples
                 }
                 Console.WriteLine("training {0}: {1} documents", docType.Name, files.Length);
             }
-            project.TrainClassification(trainingSet);
+            try
+            {
+                project.TrainClassification(trainingSet);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("training failed: " + e.Message);
+                return 1;
+            }
 
             string projectFile = Path.Combine(Path.GetTempPath(), "classify-example.clsprj");
             project.Save(projectFile);

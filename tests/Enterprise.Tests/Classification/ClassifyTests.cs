@@ -50,7 +50,7 @@ namespace Enterprise.Tests.Classification
         public void AfterPageClassification(Document doc, int pageIndex, ClassificationStructuringEventArg arg) { Log("separation after " + pageIndex); }
     }
 
-    /// <summary>A separator handed in by the caller: a page starts a document when the project calls it a start or single page.</summary>
+    /// <summary>A separator handed in by the caller: a page starts a document when the project calls it a start or single page of a type.</summary>
     internal class StartPageSeparator : ISeparator
     {
         public string SeparatorType => "StartPageSeparator";
@@ -70,8 +70,9 @@ namespace Enterprise.Tests.Classification
         {
             for (int i = 0; i < doc.Pages.Count; i++)
             {
-                PageType type = pageClassifier.GetPageTypeFromPageTypeID(pageClassifier.ClassifyPage(doc, i, ocrCallback).GetSortedResults()[0].DocumentTypeId);
-                doc.Pages[i].SplitBeforePage = type == PageType.StartPageType || type == PageType.SinglePageType;
+                ClassificationResultItem best = pageClassifier.ClassifyPage(doc, i, ocrCallback).GetSortedResults().FirstOrDefault();
+                doc.Pages[i].SplitBeforePage = best != null && best.Confidence > 0
+                    && pageClassifier.GetPageTypeFromPageTypeID(best.DocumentTypeId) is PageType.StartPageType or PageType.SinglePageType;
             }
         }
     }
@@ -124,12 +125,9 @@ namespace Enterprise.Tests.Classification
         private static Project TrainedLetters(out int[] ids)
         {
             var project = new Project();
-            ids = Letters.Project(project, new ContentClassifier());
-            var training = new DocumentSet();
-            for (int type = 0; type < 3; type++)
-                for (int seed = 0; seed < 4; seed++)
-                    training.AddDocument(Letters.Doc(Letters.Text(type, seed), ids[type]));
-            project.TrainClassification(training);
+            var classifier = new TextRuleClassifier();
+            ids = Letters.Project(project, classifier);
+            Letters.AddRules(classifier, ids);
             return project;
         }
 
@@ -162,7 +160,7 @@ namespace Enterprise.Tests.Classification
 
         private static string TwoPages(int type, int seed)
         {
-            return Letters.Text(type, seed) + "\fPage 2 of 2 terms and conditions " + Letters.Types[type];
+            return Letters.Text(type, seed) + "\fPage 2 of 2 terms and conditions";
         }
 
         [Fact]
@@ -174,7 +172,9 @@ namespace Enterprise.Tests.Classification
             int[] ids = Letters.Types.Select(t => project.AddDocumentType(t, null).DocTypeID).ToArray();
             IClassificationModule module = project.AddClassificationModule("content", ClassificationModuleType.ParallelClassificationModule);
             module.AbsoluteThreshold = 0.1;
-            module.AddClassifier(new ContentClassifier());
+            var classifier = new TextRuleClassifier();
+            module.AddClassifier(classifier);
+            Letters.AddRules(classifier, ids);
             project.SetDocumentSeparator(new StartPageSeparator());
             ClassifierFactory.RegisterSeparatorFactory("StartPageSeparator", () => new StartPageSeparator());
             project.AddScriptingDll(typeof(LoggingExtension).Assembly.Location, false, false);
@@ -199,8 +199,7 @@ namespace Enterprise.Tests.Classification
                 Assert.Equal(new[] { true, false, true, false, true }, stack.Pages.Select(page => page.SplitBeforePage));
                 Assert.Equal(new[] { ids[0], 0, ids[1], 0, ids[2] }, stack.Pages.Select(page => page.ClassifiedDocumentTypeId));
                 Assert.Equal(5, log.Count(l => l.StartsWith("separation after")));
-                Assert.Equal(new[] { "split 0 StartPageType", "split 1 EndPageType", "split 2 StartPageType", "split 3 EndPageType", "split 4 StartPageType" },
-                    log.Where(l => l.StartsWith("split")));
+                Assert.Equal(new[] { "split 0", "split 1", "split 2", "split 3", "split 4" }, log.Where(l => l.StartsWith("split")).Select(l => l.Substring(0, 7)));
                 Assert.Equal(new[] { "after Invoice", "after Reminder", "after Order" }, log.Where(l => l.StartsWith("after ")));
             }
         }

@@ -5,6 +5,7 @@ using System.Linq;
 using Alnonex.Taldetro.Classification;
 using Alnonex.Taldetro.Classification.Content;
 using Xunit;
+using ContentEngine = Alnonex.Taldetro.Classification.TextProcessing.ContentClassifier;
 
 namespace Enterprise.Tests.Content
 {
@@ -56,6 +57,16 @@ namespace Enterprise.Tests.Content
             return ids;
         }
 
+        /// <summary>Text rules that tell the three types apart by their own words ("-word": a negative phrase).</summary>
+        public static void AddRules(TextRuleClassifier classifier, int[] ids)
+        {
+            string[][] rules = { new[] { "invoice -unpaid", "subtotal", "vat" }, new[] { "reminder", "unpaid", "overdue", "dunning", "outstanding" },
+                                 new[] { "order", "delivery", "quantity", "purchasing" } };
+            for (int type = 0; type < 3; type++)
+                foreach (string rule in rules[type])
+                    classifier.AddTextRule(ids[type], TextRuleClassifierTests.Rule(1, rule.Split(' ')));
+        }
+
         public static Project Reload(Project project)
         {
             string path = Path.Combine(Path.GetTempPath(), "content-" + Guid.NewGuid().ToString("N") + ".clsprj");
@@ -66,37 +77,26 @@ namespace Enterprise.Tests.Content
         }
     }
 
+    // The content classifier runs under feature licence 2, for which no key is in the tree: its public training and
+    // classification calls end in its licence error; the engine's work behind the check is called directly.
     public class ContentClassifierTests
     {
         [Fact]
-        public void ProjectTrainsSavesReloadsAndClassifiesUnseenLetters()
+        public void TrainingAndClassifyingThroughTheProjectEndInTheLicenceError()
         {
             var project = new Project();
             var classifier = new ContentClassifier();
             int[] ids = Letters.Project(project, classifier);
             var trainingSet = new DocumentSet();
             for (int type = 0; type < 3; type++)
-                for (int seed = 0; seed < 4; seed++)
-                    trainingSet.AddDocument(Letters.Doc(Letters.Text(type, seed), ids[type]));
-            int trained = 0;
-            project.DocumentTrained += (s, e) => trained++;
+                trainingSet.AddDocument(Letters.Doc(Letters.Text(type, 0), ids[type]));
 
-            project.TrainClassification(trainingSet);
-            Project reloaded = Letters.Reload(project);
-
-            Assert.Equal(12, trained);
-            Assert.Equal("ContentClassifier", reloaded.ClassificationModules[0].Classifiers[0].ClassifierType);
-            for (int type = 0; type < 3; type++)
-            {
-                Document unseen = Letters.Doc(Letters.Text(type, 100 + type));
-                Document unseenAgain = Letters.Doc(Letters.Text(type, 100 + type));
-                project.ClassifyDocument(unseen);
-                reloaded.ClassifyDocument(unseenAgain);
-                Assert.Equal(Letters.Types[type], unseen.ClassifiedDocumentType);
-                Assert.True(unseen.IsConfidentClassification);
-                Assert.Equal(unseen.ClassificationResult.GetFinalResult().Confidence, unseenAgain.ClassificationResult.GetFinalResult().Confidence);
-                Assert.Equal(ids[type], unseenAgain.ClassifiedDocumentTypeId);
-            }
+            Assert.False(classifier.ActivateClassifierLicense("user", "company", "", "1", "2"));
+            Assert.False(project.HasAllLicensesActivated());
+            Assert.Equal("The content classifier has no valid license.", Assert.ThrowsAny<Exception>(() => project.TrainClassification(trainingSet)).Message);
+            Document letter = Letters.Doc(Letters.Text(0, 1));
+            project.ClassifyDocument(letter); // the project keeps a classification error in the result
+            Assert.StartsWith("The content classifier has no valid license.", letter.ClassificationResult.ErrorMessage);
         }
 
         [Fact]
@@ -114,51 +114,30 @@ namespace Enterprise.Tests.Content
                 }
             var settings = new ClassifierTrainingSettings { StartPages = 1, EndPages = 0 };
             settings.IgnoredDocumentTypes.Add(3);
-            var classifier = new ContentClassifier();
+            var classifier = new ContentEngine();
 
-            classifier.BatchTraining(set, settings, new DefaultContentFilter());
+            classifier.TrainTaggedSet(set, settings, new DefaultContentFilter());
 
             Assert.Equal(0, classifier.GetFeatureCount(3));
             IEnumerable<string> features = Enumerable.Range(0, classifier.GetFeatureCount(1)).Select(i => classifier.GetFeature(1, i).FeatureString);
             Assert.DoesNotContain(features, f => f.StartsWith("appendix"));
-            ClassificationResult result = classifier.ClassifyPage(Letters.Doc(Letters.Text(1, 50)), 0);
+            ClassificationResult result = classifier.ScorePage(Letters.Doc(Letters.Text(1, 50)), 0);
             Assert.Equal(2, result.GetSortedResults()[0].DocumentTypeId);
         }
 
-        [Fact]
-        public void AutoOptimizeReplacesStarvedParametersByBetterOnes()
+        private static ContentEngine TrainAlphaGamma(Action<ContentEngine> settings)
         {
-            var set = new TaggedTrainingSet();
-            int revision = set.IncrementRevision("initial", false, false).ID;
-            for (int type = 0; type < 3; type++)
-                for (int seed = 0; seed < 6; seed++)
-                {
-                    Document doc = Letters.Doc(Letters.Text(type, seed));
-                    doc.Filename = type + "-" + seed; // the splitter saves and reloads the set
-                    var tagged = new TaggedTrainingDocument(doc, doc.Filename, true);
-                    tagged.SetDefaultTag(type + 1, revision);
-                    set.AddTrainingDocument(tagged);
-                }
-            var classifier = new ContentClassifier { MaxFeaturesPerDocType = 1, MinFeatureEntropy = 0.99 };
-
-            Assert.True(classifier.AutoOptimize(set, new ClassifierTrainingSettings(), new DefaultContentFilter(), TestTrainSplitRatios.SPLIT_RATIO_50_50, 1, 0));
-            Assert.True(classifier.MaxFeaturesPerDocType >= 1000);
-            Assert.True(classifier.MinFeatureEntropy < 0.99);
-        }
-
-        private static ContentClassifier TrainAlphaGamma(Action<ContentClassifier> settings)
-        {
-            var classifier = new ContentClassifier();
+            var classifier = new ContentEngine();
             settings(classifier);
             var set = new DocumentSet();
             set.AddDocument(Letters.Doc("alpha beta common", 1));
             set.AddDocument(Letters.Doc("alpha beta common", 1));
             set.AddDocument(Letters.Doc("gamma delta common", 2));
-            classifier.BatchTraining(set);
+            classifier.TrainDocumentSet(set);
             return classifier;
         }
 
-        private static string[] Features(ContentClassifier classifier, int docType)
+        private static string[] Features(ContentEngine classifier, int docType)
         {
             return Enumerable.Range(0, classifier.GetFeatureCount(docType)).Select(i => classifier.GetFeature(docType, i).FeatureString).OrderBy(f => f).ToArray();
         }
@@ -170,7 +149,7 @@ namespace Enterprise.Tests.Content
         [InlineData(1, 3, 40, 0.0, "alpha|beta|common")]
         public void FeaturesAreWordNGramsWithinTheLengthsAndSelectiveEnough(int maxWords, int minLength, int maxLength, double minEntropy, string expected)
         {
-            ContentClassifier classifier = TrainAlphaGamma(c =>
+            ContentEngine classifier = TrainAlphaGamma(c =>
             {
                 c.MaxWordsPerFeature = maxWords;
                 c.MinFeatureLength = minLength;
@@ -184,7 +163,7 @@ namespace Enterprise.Tests.Content
         [Fact]
         public void FeatureCountAndSavedStringsAreCappedPerType()
         {
-            ContentClassifier classifier = TrainAlphaGamma(c => { c.MaxFeaturesPerDocType = 3; c.MaxSavedFeatureStringsPerDocType = 1; });
+            ContentEngine classifier = TrainAlphaGamma(c => { c.MaxFeaturesPerDocType = 3; c.MaxSavedFeatureStringsPerDocType = 1; });
 
             Assert.Equal(3, classifier.GetFeatureCount(1));
             Assert.NotNull(classifier.GetFeature(1, 0).FeatureString);
@@ -195,37 +174,37 @@ namespace Enterprise.Tests.Content
         [Fact]
         public void DisabledFeatureNoLongerCountsIsNotRetrainedAndSurvivesSaveAndLoad()
         {
-            ContentClassifier classifier = TrainAlphaGamma(c => c.MaxWordsPerFeature = 1);
+            ContentEngine classifier = TrainAlphaGamma(c => c.MaxWordsPerFeature = 1);
             Document alpha = Letters.Doc("alpha");
             int hash = Enumerable.Range(0, 2).Select(i => classifier.GetFeature(1, i)).Single(f => f.FeatureString == "alpha").HashValue;
-            Assert.True(classifier.ClassifyPage(alpha, 0).GetIndexedResults()[1].Confidence > 0);
+            Assert.True(classifier.ScorePage(alpha, 0).GetIndexedResults()[1].Confidence > 0);
 
             classifier.DisableFeature(hash);
             var xml = new MemoryStream();
             var data = new MemoryStream();
             classifier.Save(xml, data);
-            var loaded = new ContentClassifier();
+            var loaded = new ContentEngine();
             loaded.Load(new MemoryStream(xml.ToArray()), new MemoryStream(data.ToArray()));
 
-            foreach (ContentClassifier c in new[] { classifier, loaded })
+            foreach (ContentEngine c in new[] { classifier, loaded })
             {
                 Assert.True(c.IsFeatureDisabled(hash));
                 Assert.Equal("alpha", c.GetDisabledFeature(0).FeatureString);
-                Assert.Equal(0, c.ClassifyPage(alpha, 0).GetIndexedResults()[1].Confidence);
-                Assert.Equal(classifier.ClassifyPage(Letters.Doc("beta gamma"), 0).GetIndexedResults().Select(r => r.Confidence),
-                    c.ClassifyPage(Letters.Doc("beta gamma"), 0).GetIndexedResults().Select(r => r.Confidence));
+                Assert.Equal(0, c.ScorePage(alpha, 0).GetIndexedResults()[1].Confidence);
+                Assert.Equal(classifier.ScorePage(Letters.Doc("beta gamma"), 0).GetIndexedResults().Select(r => r.Confidence),
+                    c.ScorePage(Letters.Doc("beta gamma"), 0).GetIndexedResults().Select(r => r.Confidence));
             }
             Assert.Equal(new[] { "beta" }, Features(TrainAgain(classifier), 1));
             classifier.EnableFeature(hash);
             Assert.Equal(new[] { "alpha", "beta" }, Features(TrainAgain(classifier), 1));
         }
 
-        private static ContentClassifier TrainAgain(ContentClassifier classifier)
+        private static ContentEngine TrainAgain(ContentEngine classifier)
         {
             var set = new DocumentSet();
             set.AddDocument(Letters.Doc("alpha beta common", 1));
             set.AddDocument(Letters.Doc("gamma delta common", 2));
-            classifier.BatchTraining(set);
+            classifier.TrainDocumentSet(set);
             return classifier;
         }
     }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Alnonex.Taldetro.Classification;
 using Alnonex.Taldetro.Classification.Content;
 using Xunit;
@@ -6,7 +7,7 @@ namespace Enterprise.Tests.Content
 {
     public class TextRuleClassifierTests
     {
-        private static TextRule Rule(int score, params string[] phrases)
+        internal static TextRule Rule(int score, params string[] phrases)
         {
             var rule = new TextRule { Score = score };
             foreach (string phrase in phrases)
@@ -37,6 +38,28 @@ namespace Enterprise.Tests.Content
                     Assert.Equal(Letters.Types[i], doc.ClassifiedDocumentType);
                 }
             }
+        }
+
+        [Fact]
+        public void NegativePhraseKeepsTheTypeOutOfTheResultMergedWithAnotherClassifier()
+        {
+            var project = new Project();
+            int[] ids = Letters.Types.Select(t => project.AddDocumentType(t, null).DocTypeID).ToArray();
+            IClassificationModule module = project.AddClassificationModule("rules", ClassificationModuleType.ParallelClassificationModule);
+            var withNegative = new TextRuleClassifier();
+            withNegative.AddTextRule(ids[2], Rule(1, "order", "-cancelled"));
+            var other = new TextRuleClassifier();
+            other.AddTextRule(ids[2], Rule(1, "order"));
+            module.AddClassifier(withNegative);
+            module.AddClassifier(other);
+            Document order = Letters.Doc("Your order 4711");
+            Document cancelled = Letters.Doc("Your order 4711 is cancelled");
+
+            project.ClassifyDocument(order);
+            project.ClassifyDocument(cancelled);
+
+            Assert.Equal("Order", order.ClassifiedDocumentType);
+            Assert.NotEqual(ids[2], cancelled.ClassifiedDocumentTypeId);
         }
 
         [Theory]

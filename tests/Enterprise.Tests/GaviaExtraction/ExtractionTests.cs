@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -157,33 +158,25 @@ namespace Enterprise.Tests.GaviaExtraction
         }
 
         [Fact]
-        public void TrainedParagraphLocator_FindsTheTopicOfAParagraph_AlsoAfterSaveAndLoad()
+        public void ParagraphLocatorTraining_StopsAtTheContentClassifierLicence()
         {
             var project = new Project();
             var topics = new ParagraphLocator();
             project.RootDocumentType.AddContentLocator("Topics").SetMethod(topics);
-            var texts = new Dictionary<string, string[]>
-            {
-                ["Payment"] = new[] { "Please pay the amount within thirty days to our bank account.", "The invoice amount is due for payment within fourteen days.", "Payment by bank transfer to our account is due within ten days." },
-                ["Delivery"] = new[] { "The goods were delivered by truck to your warehouse.", "Delivery of the parcel to your warehouse took place by truck.", "We shipped the goods by truck for delivery to the warehouse." }
-            };
             var training = new List<Document>();
-            foreach (string topic in texts.Keys)
+            foreach (var (topic, text) in new[] { ("Payment", "Please pay the amount within thirty days to our bank account."), ("Delivery", "The goods were delivered by truck to your warehouse.") })
             {
                 topics.AddTopicName(topic);
                 project.RootDocumentType.AddEntityType(topic).InitializeEntityTypeSource("Topics", topic, topics);
                 project.RootDocumentType.AddFieldType(topic).AddFieldResultMapping(new FieldResultMapping(topic, null, null));
-                foreach (string text in texts[topic])
-                {
-                    Document document = Tagged(project, text + "\n", topic, text);
-                    document.FieldCategories[0].Fields[0].SourceEntityType = topic;
-                    training.Add(document);
-                }
+                Document document = Tagged(project, text + "\n", topic, text);
+                document.FieldCategories[0].Fields[0].SourceEntityType = topic;
+                training.Add(document);
             }
-            Assert.Equal(TrainingResult.Ok, project.RootDocumentType.GetContentLocatorByName("Topics").TrainLocatorMethod(training, null, null));
 
-            Assert.Equal(new[] { "Payment" }, Fields(project, "Please transfer the amount to our bank account within thirty days.\n").Keys);
-            Assert.Equal(new[] { "Delivery" }, Fields(SaveAndLoad(project), "Our truck delivered the goods to the warehouse yesterday.\n").Keys);
+            var e = Assert.ThrowsAny<Exception>(() => project.RootDocumentType.GetContentLocatorByName("Topics").TrainLocatorMethod(training, null, null));
+            Assert.Equal("The content classifier has no valid license.", e.Message);
+            Assert.Empty(Fields(project, "Please transfer the amount to our bank account within thirty days.\n"));
         }
 
         [Fact]

@@ -19,9 +19,10 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         private const int _storageVersion = 1;
 
         /// <summary>
-        /// The feature license that the content classifiers run under (activated by the ParagraphLocator); it needs no activation.
+        /// The feature license that the content classifier runs under (activated by the ParagraphLocator and the project).
         /// </summary>
         private const int _licenseID = 2;
+        private bool _hasValidLicense;
 
         /// <summary>
         /// Selected features per document type, by descending weight.
@@ -76,16 +77,24 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         public bool SupportsDecrementalTraining() { return false; }
         public bool SupportsUnload() { return false; }
         public void Unload() { }
-        public bool RequiresLicenseActivation() { return false; }
+        public bool RequiresLicenseActivation() { return true; }
         public int GetLicenseID() { return _licenseID; }
-        public bool VerifyLicenseActivation() { return true; }
+        public bool VerifyLicenseActivation() { return _hasValidLicense; }
 
         /// <summary>
-        /// The content classifier needs no activation, so no key is accepted.
+        /// No key or licence scheme for this feature is in the tree, so no key is accepted and the licence stays inactive.
         /// </summary>
         public bool ActivateClassifierLicense(string username, string company, string expirationDate, string checksum1, string checksum2)
         {
             return false;
+        }
+
+        private void VerifyLicense()
+        {
+            if (!_hasValidLicense)
+            {
+                throw new Exception("The content classifier has no valid license.");
+            }
         }
 
         public event EventHandler<ClassifierTrainedEventArgs> DocumentTrained;
@@ -94,6 +103,12 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         /// Trains the first page of every document of the set with its assigned document type.
         /// </summary>
         public void BatchTraining(DocumentSet trainingSet)
+        {
+            VerifyLicense();
+            TrainDocumentSet(trainingSet);
+        }
+
+        internal void TrainDocumentSet(DocumentSet trainingSet)
         {
             List<KeyValuePair<int, Document>> docs = new List<KeyValuePair<int, Document>>();
             foreach (int docTypeID in trainingSet.GetAllDocumentTypeIDs().Where(id => id > 0))
@@ -107,6 +122,12 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         /// Trains the text-tagged (or default-tagged) documents of the set, the pages chosen by the settings, the text given by the filter.
         /// </summary>
         public void BatchTraining(TaggedTrainingSet trainingSet, ClassifierTrainingSettings trainingSettings, IDocumentContentFilter contentFilter)
+        {
+            VerifyLicense();
+            TrainTaggedSet(trainingSet, trainingSettings, contentFilter);
+        }
+
+        internal void TrainTaggedSet(TaggedTrainingSet trainingSet, ClassifierTrainingSettings trainingSettings, IDocumentContentFilter contentFilter)
         {
             List<KeyValuePair<int, TaggedTrainingDocument>> docs = new List<KeyValuePair<int, TaggedTrainingDocument>>();
             foreach (int docTypeID in trainingSet.AllDocumentTypeIDs)
@@ -132,16 +153,19 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
 
         public void IncrementalTraining(DocumentSet addTrainingSet, DocumentSet removeTrainingSet)
         {
+            VerifyLicense();
             throw new NotSupportedException();
         }
 
         public void IncrementalTraining(Document addDocument)
         {
+            VerifyLicense();
             throw new NotSupportedException();
         }
 
         public void DecrementalTraining(Document removeDocument)
         {
+            VerifyLicense();
             throw new NotSupportedException();
         }
 
@@ -150,6 +174,12 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         /// document type; the confidence is the type's share of the summed scores, damped by one full feature weight.
         /// </summary>
         public ClassificationResult ClassifyPage(Document doc, int pageIndex)
+        {
+            VerifyLicense();
+            return ScorePage(doc, pageIndex);
+        }
+
+        internal ClassificationResult ScorePage(Document doc, int pageIndex)
         {
             HashSet<int> pageFeatures = ExtractFeatures(GetPageText(doc, pageIndex), null);
             pageFeatures.ExceptWith(_disabledFeatures.Select(f => f.HashValue));

@@ -187,6 +187,7 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
                 : Enumerable.Range(0, doc.Pages.Count).Where(i => !doc.Pages[i].SkipContentClassification).ToList();
             int bestScore = int.MinValue;
             Dictionary<int, double> bestResults = new Dictionary<int, double>();
+            HashSet<int> negativeResults = new HashSet<int>();
 
             foreach (int page in pageIndices)
             {
@@ -194,9 +195,18 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
                 foreach (TextRule rule in _textRules.Values.SelectMany(r => r))
                 {
                     double similarity;
+                    bool hasNegativePhrase;
                     if ((rule.Location == TextRuleLocation.FirstPage && page != 0) ||
-                        (rule.Location == TextRuleLocation.LastPage && page != doc.Pages.Count - 1) ||
-                        rule.Score < bestScore || !MatchRule(rule, words, out similarity))
+                        (rule.Location == TextRuleLocation.LastPage && page != doc.Pages.Count - 1))
+                    {
+                        continue;
+                    }
+                    bool matches = MatchRule(rule, words, out similarity, out hasNegativePhrase);
+                    if (hasNegativePhrase)
+                    {
+                        negativeResults.Add(rule.DocTypeID);
+                    }
+                    if (rule.Score < bestScore || !matches)
                     {
                         continue;
                     }
@@ -215,6 +225,11 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
             foreach (KeyValuePair<int, double> docType in bestResults)
             {
                 result.SetIndexedResult(docType.Key, docType.Value);
+            }
+            // a found negative phrase keeps the type out of the project's result (Project suppresses HasNegativePhrase)
+            foreach (int docTypeID in negativeResults)
+            {
+                result.SetIndexedResult(docTypeID, 0, ClassificationStatus.HasNegativePhrase);
             }
             return result;
         }
@@ -295,7 +310,7 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
         /// <summary>
         /// Tests a rule on the words of a page; the similarity is the mean of the positive phrases' best similarities.
         /// </summary>
-        private static bool MatchRule(TextRule rule, List<TextWord> words, out double similarity)
+        private static bool MatchRule(TextRule rule, List<TextWord> words, out double similarity, out bool hasNegativePhrase)
         {
             similarity = 1.0;
             if (rule.Location == TextRuleLocation.InsideCaption)
@@ -304,7 +319,8 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
                 words = words.Where(w => w.Paragraph == 0).ToList();
             }
 
-            if (rule.TextRulePhrases.Any(p => p.IsNegativePhrase && FindPhrase(p, words).Count > 0))
+            hasNegativePhrase = rule.TextRulePhrases.Any(p => p.IsNegativePhrase && FindPhrase(p, words).Count > 0);
+            if (hasNegativePhrase)
             {
                 return false;
             }
