@@ -13,9 +13,9 @@ namespace PRISAVIA.BarcodeReader
             new Typeclass("BC_INDUSTRIE25", "Industrial"),
             new Typeclass("BC_25_IATA", "IATA"),
             new Typeclass("BC_25_3MATRIX", "3 Matrix"),
-            new Typeclass("BC_25_BCDMATRIX" , "3 Datalogik"),
-            new Typeclass("BC_25_INVERTIERT", "BCD Matrix"),
-            new Typeclass("BC_INTERLEAVED25", "Inverted")
+            new Typeclass("BC_25_3DATALOGIC" , "3 Datalogik"),
+            new Typeclass("BC_25_BCDMATRIX", "BCD Matrix"),
+            new Typeclass("BC_25_INVERTIERT", "Inverted")
         };
 
         public static readonly List<Typeclass> BCTYPES39 = new List<Typeclass>()
