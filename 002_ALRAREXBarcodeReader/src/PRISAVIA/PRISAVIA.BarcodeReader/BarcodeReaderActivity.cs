@@ -193,7 +193,7 @@ namespace PRISAVIA.BarcodeReader
         private bool IsPageinRange(int startPageIndex, int endPageIndex, int pageIndex)
         {
             bool isInRange = false;
-            if (startPageIndex == 0 && endPageIndex == 0)
+            if (startPageIndex == 0 && endPageIndex < 0)
             {
                 return true;
             }
