@@ -269,7 +269,7 @@ namespace PRISAVIA.DocumentStructuring
             {
                 result = parentDocument.ChildDocuments.Where(doc => doc.ID == pageMovingData.ParentDocumentId).FirstOrDefault();
                 if (result == null)
-                    result = parentDocument.ParentDocument.ChildDocuments.Where(doc => doc.ID == pageMovingData.ParentDocumentId).FirstOrDefault();
+                    result = ConversionHelper.GetDocumentFromGuid(OLDSTGHelper.GetParentNodeFromLevel(parentDocument, 1), pageMovingData.ParentDocumentId);
             }
 
             return result;
@@ -282,8 +282,12 @@ namespace PRISAVIA.DocumentStructuring
             {
                 foreach (var tmpPageIndex in indexToGuidPagesMapping)
                 {
-                    Guid tmpPageID = indexToGuidPagesMapping[tmpPageIndex.Value.PageIndex].PageId;
-                    pageIDnew = indexToGuidPagesMapping[tmpPageIndex.Value.PageIndex];
+                    Guid tmpPageID = tmpPageIndex.Value.PageId;
+                    if (tmpPageIndex.Value.PageIndex == pageIndex)
+                    {
+                        pageIDnew = tmpPageIndex.Value;
+                        break;
+                    }
                 }
             }
 
