@@ -39,8 +39,10 @@ namespace PRISAVIA.DocumentStructuring
                     {
                         indexNumber++;
                         indexToGuidPagesMapping.Add(indexNumber, page);
+                        pages.Add(indexNumber);
                     }
-                    pages.Add(indexNumber);
+                    else
+                        pages.Add(indexToGuidPagesMapping.First(kv => EqualityComparer<SplitDataPageMapping>.Default.Equals(kv.Value, page)).Key);
                 }
 
                 string splitName = GetIndexFieldValue(childDocData, splitNameIndexField);
@@ -145,7 +147,7 @@ namespace PRISAVIA.DocumentStructuring
             }
             foreach (int index in indexToGuidPagesMapping.Keys)
             {
-                if (indexToGuidPagesMapping[index] != null &&
+                if (indexToGuidPagesMapping[index] != null && movedDocument != null &&
                          movedDocument.ID == indexToGuidPagesMapping[index].ParentDocumentId)
                 {
                     movedDocument = parentDocument;
@@ -162,7 +164,7 @@ namespace PRISAVIA.DocumentStructuring
             }
 
             if (movedDocument == null)
-                movedDocument = GetDocumentFromGuid(GetParentNode(parentDocument), indexToGuidPagesMapping[0].ParentDocumentId);
+                movedDocument = GetDocumentFromGuid(GetParentNode(parentDocument), indexToGuidPagesMapping[indexToGuidPagesMapping.Keys.Min()].ParentDocumentId);
 
             return movedDocument;
         }
@@ -184,7 +186,7 @@ namespace PRISAVIA.DocumentStructuring
         {
             var oldMIVONEXHelper = new OLDSTGHelper();
 
-            return OLDSTGHelper.GetParentNodeFromLevel(currentDocument, 0);
+            return OLDSTGHelper.GetParentNodeFromLevel(currentDocument, 1);
         }
     }
 }
