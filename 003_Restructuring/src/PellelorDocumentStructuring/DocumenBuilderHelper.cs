@@ -30,6 +30,9 @@ namespace PRISAVIA.DocumentStructuring
             }
 
             dictDocBuilder = AddDocumentForProcessing(documentToProcess, dictDocBuilder, level, WorkWithDocument);
+
+            foreach (MIVONEXDocument childDocument in documentToProcess.ChildDocuments)
+                IterateAllChildDocs(childDocument, dictDocBuilder);
         }
 
         public Dictionary<DocBuilderInfo, List<MIVONEXPage>> RetrieveDocumentsForStructuring(MIVONEXDocument documentToProcess)
@@ -52,8 +55,11 @@ namespace PRISAVIA.DocumentStructuring
                     if (dictDocBuilder == null)
                         dictDocBuilder = new Dictionary<DocBuilderInfo, List<MIVONEXPage>>();
 
-                    dictTemp.LastOrDefault().Key.SourceDocumentLevel = levelFromCurrentDocument;
-                    dictDocBuilder.Add(dictTemp.LastOrDefault().Key, dictTemp.LastOrDefault().Value);
+                    foreach (var entry in dictTemp)
+                    {
+                        entry.Key.SourceDocumentLevel = levelFromCurrentDocument;
+                        dictDocBuilder.Add(entry.Key, entry.Value);
+                    }
                 }
             }
 
