@@ -129,12 +129,12 @@ namespace PRISAVIA.DocumentStructuring
                 switch (dataType)
                 {
                     case DtoMIVONEXDataType.Number:
-                        var doubleVal = Convert.ToDouble(indexFieldValue);
+                        double doubleVal;
                         GetValueWithCultureInfoFormated(indexFieldValue, out doubleVal);
                         indexField.FieldValue.Set(doubleVal);
                         break;
                     case DtoMIVONEXDataType.Decimal:
-                        var decimalVal = Convert.ToDecimal(indexFieldValue);
+                        decimal decimalVal;
                         GetValueWithCultureInfoFormated(indexFieldValue, out decimalVal);
                         indexField.FieldValue.Set(decimalVal);
                         break;
@@ -444,7 +444,7 @@ namespace PRISAVIA.DocumentStructuring
                 if (currentlevel > selectedLevel)
                 {
                     //find the correct target document
-                    newPositionDocument = GetParentNodeFromLevel(parentDocument, currentlevel).AppendChild(new MIVONEXDocument()) as MIVONEXDocument;
+                    newPositionDocument = GetParentNodeFromLevel(parentDocument, selectedLevel).AppendChild(new MIVONEXDocument()) as MIVONEXDocument;
                     movePages = true;
                 }
             }
