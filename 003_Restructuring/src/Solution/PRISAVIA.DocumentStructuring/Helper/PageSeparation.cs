@@ -88,7 +88,7 @@ namespace PRISAVIA.DocumentStructuring
         }
         public Dictionary<DocBuilderInfo, List<MIVONEXPage>> GetDocbuilder()
         {
-            if (_DocBuilderInfo != null)
+            if (_DocBuilderInfo != null && _PageListInDocBuilderInfo.Count > 0 && !_DictDocBuilder.ContainsKey(_DocBuilderInfo))
             {
                 _DictDocBuilder.Add(_DocBuilderInfo, _PageListInDocBuilderInfo);
             }
@@ -177,7 +177,10 @@ namespace PRISAVIA.DocumentStructuring
                 case END_SEQUENCE:
                     //letzte Albumseite -> diese noch ergänzen, anchliessend Docbuilder fertig & zur Liste zufügen
                     AddPageInfoToDocBuilder(page, sequenceArt, false, visible);
-                    _DictDocBuilder.Add(_DocBuilderInfo, _PageListInDocBuilderInfo);
+                    if (_DocBuilderInfo != null)
+                    {
+                        _DictDocBuilder.Add(_DocBuilderInfo, _PageListInDocBuilderInfo);
+                    }
                     _DocBuilderInfo = new DocBuilderInfo();
                     _PageListInDocBuilderInfo = new List<MIVONEXPage>();
                     _EndPositionDetected = true;
@@ -205,7 +208,7 @@ namespace PRISAVIA.DocumentStructuring
         private void StartNewSequence(MIVONEXPage page, string sequenceArt, bool visible)
         {
             //neue Kapsel -> neuer Docbuilder
-            if (_EndPositionDetected || _DocBuilderInfo != null)
+            if (_DocBuilderInfo != null && _PageListInDocBuilderInfo.Count > 0)
             {
                 _DictDocBuilder.Add(_DocBuilderInfo, _PageListInDocBuilderInfo);
             }
