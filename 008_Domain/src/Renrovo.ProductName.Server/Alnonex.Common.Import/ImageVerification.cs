@@ -13,7 +13,7 @@ namespace Alnonex.Common.Import
             VerificationInfo retval = new VerificationInfo();
             try
             {
-                using (BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open)))
+                using (BinaryReader reader = new BinaryReader(File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
                     retval.IsValid = true;
                 }
@@ -70,7 +70,7 @@ namespace Alnonex.Common.Import
             FileStream fileStream = null;
             try
             {
-                fileStream = System.IO.File.Open(filename, FileMode.Open);
+                fileStream = System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.Read);
                 using (PDFDocument doc = new PDFDocument(fileStream))
                 {
                     fileStream = null;
