@@ -103,19 +103,19 @@ namespace Alnonex.Common.Import
 	            {
                     case DualStreamFilenameMapping.SameFilename:
                         matchingSecondaryStreamFile = allFilenames
-                            .Where(x => x.ToUpper().Contains($"{filenameWOExtension.ToUpper()}.{_activityConfig.SecondMediaType}"))
+                            .Where(x => Path.GetFileName(x).ToUpper().StartsWith($"{filenameWOExtension.ToUpper()}.{_activityConfig.SecondMediaType}"))
                             .FirstOrDefault();
                         break;
                     case DualStreamFilenameMapping.Filename_Plus_1:
                         string filenameP1 = NextFile(filenameWOExtension);
                         matchingSecondaryStreamFile = allFilenames
-                            .Where(x => x.ToUpper().Contains($"{filenameP1.ToUpper()}.{_activityConfig.SecondMediaType}"))
+                            .Where(x => Path.GetFileName(x).ToUpper().StartsWith($"{filenameP1.ToUpper()}.{_activityConfig.SecondMediaType}"))
                             .FirstOrDefault();
                         break;
                     case DualStreamFilenameMapping.Filename_Minus_1:
                         string filenameM1 = PreviousFile(filenameWOExtension);
                         matchingSecondaryStreamFile = allFilenames
-                            .Where(x => x.ToUpper().Contains($"{filenameM1.ToUpper()}.{_activityConfig.SecondMediaType}"))
+                            .Where(x => Path.GetFileName(x).ToUpper().StartsWith($"{filenameM1.ToUpper()}.{_activityConfig.SecondMediaType}"))
                             .FirstOrDefault();
                         break;
                     default:
