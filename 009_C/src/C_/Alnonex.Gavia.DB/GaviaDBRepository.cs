@@ -20,6 +20,7 @@ namespace Alnonex.Gavia.DB
 
         private string _connectionString;
         private static string _provider;
+        private string _repositoryProvider;
 
         public DbConnection Connection
         { get { return _connection; } }
@@ -58,6 +59,7 @@ namespace Alnonex.Gavia.DB
 
             _commandTimeout = 500;
             _provider = provider;
+            _repositoryProvider = provider;
             _initializer = initializer;
 
             _context = createContext();
@@ -79,7 +81,7 @@ namespace Alnonex.Gavia.DB
 
         public GaviaDBRepository Clone()
         {
-            return new GaviaDBRepository(_connectionString, _provider, false);
+            return new GaviaDBRepository(_connectionString, _repositoryProvider, false);
         }
 
         public static bool CheckDatabaseExists(string connectionString)
@@ -110,10 +112,10 @@ namespace Alnonex.Gavia.DB
 
         private GaviaDBContext createContext()
         {
-            DbProviderFactory providerFactory = DbProviderFactories.GetFactory(_provider);
+            DbProviderFactory providerFactory = DbProviderFactories.GetFactory(_repositoryProvider);
             _connection = providerFactory.CreateConnection();
             _connection.ConnectionString = _connectionString;
-            return new GaviaDBContext(_connection, _provider, _initializer)
+            return new GaviaDBContext(_connection, _repositoryProvider, _initializer)
             {
                 Database = { CommandTimeout = _commandTimeout },
             };
@@ -478,8 +480,9 @@ namespace Alnonex.Gavia.DB
         public void Delete<TItem>(TItem item, bool mustSave) where TItem : class, new()
         {
             DbSet<TItem> dbSet = GetDbSet(typeof(TItem)).GetValue(_context, null) as DbSet<TItem>;
-            if (_context.Entry(item) != null)
-                dbSet.Remove(item);
+            if (_context.Entry(item).State == EntityState.Detached)
+                dbSet.Attach(item);
+            dbSet.Remove(item);
 
             if (mustSave)
                 _context.SaveChanges();
