@@ -634,7 +634,7 @@ namespace Alnonex.Gavia.DB {
           sqlCon.Close();
         }
         string quotedName = databaseName.Replace("]", "]]");
-        using (SqlConnection sqlCon = new SqlConnection(CreateConnectionString(string.Empty))) {
+        using (SqlConnection sqlCon = new SqlConnection(string.Format("Data Source=(LocalDB)\\{0};Integrated Security=True;Connection Timeout={1}", _localDBDefaultVersion, _connectionTimeout))) {
           sqlCon.Open();
           new SqlCommand(string.Format("ALTER DATABASE [{0}] SET OFFLINE WITH ROLLBACK IMMEDIATE \n\r exec sp_detach_db @dbname = [{1}]", quotedName, quotedName), sqlCon).ExecuteNonQuery();
           sqlCon.Close();
@@ -700,6 +700,7 @@ namespace Alnonex.Gavia.DB {
       }
       result = new Revision(rev);
       _selectedRevision = result;
+      _isNewDatabase = false;
       return result;
     }
 
