@@ -76,6 +76,7 @@ namespace Alnonex.Gavia
         internal ConflictItem(XmlTextReader reader)
         {
             string nodeName = reader.Name;
+            _wordID = -1;
 
             bool success = false;
             success = reader.MoveToFirstAttribute();
