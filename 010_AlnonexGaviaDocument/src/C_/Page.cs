@@ -268,6 +268,11 @@ namespace Alnonex.Gavia
             _defaultImagePath = imageFilename;
             _defaultImageFrameIndex = imageFrameIndex;
 
+            _pageImage = null;
+            _weakRefPageImage = null;
+            _weakRefBitonalPageImage = null;
+            _hasBitonalInPackage = false;
+
             _rotationType = RotationType.Unknown;
         }
 
@@ -521,6 +526,7 @@ namespace Alnonex.Gavia
             }
 
             _rotationType = RotationType.Unknown;
+            _hasBitonalInPackage = false;
             _weakRefBitonalPageImage = null;
             _weakRefPageImage = null;
 

@@ -421,6 +421,9 @@ namespace Alnonex.Taldetro.Classification
             _defaultImagePath = imageFilename;
             _defaultImageFrameIndex = imageFrameIndex;
 
+            _defaultImage = null;
+            _weakRefImage = null;
+
             _rotationType = RotationType.Unknown;
         }
 
