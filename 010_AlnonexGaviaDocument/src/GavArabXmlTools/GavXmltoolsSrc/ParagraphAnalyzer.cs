@@ -3629,7 +3629,7 @@ namespace Alnonex.Gavia
 					}
 
 					//Check if rotated
-					if (bottom - top > right - left)
+					if (textline.Bottom - textline.Top > textline.Right - textline.Left)
 					{
 						vert++;
 					}
