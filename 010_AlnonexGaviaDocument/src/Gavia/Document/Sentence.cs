@@ -464,8 +464,8 @@ namespace Alnonex.Gavia
 			}
 
 			//// Update source sentence
-			TextItem lastItem = _textItems.Last();
-			_textLength = lastItem.WordOffset + lastItem.Text.Length;
+			TextItem lastItem = _textItems.LastOrDefault();
+			_textLength = (lastItem == null) ? 0 : lastItem.WordOffset + lastItem.Text.Length;
 
 			/// Create new sentence
 			splittedSentence = new Sentence(textItems, words, SentenceOffset + splitPosition);
@@ -714,6 +714,7 @@ namespace Alnonex.Gavia
 				mergedSentence.SentenceType = firstSentence.SentenceType;
 
 			}
+			mergedSentence.updateMergedSentence(firstSentence.SentenceOffset);
 			return mergedSentence;
 		}
 
@@ -751,7 +752,31 @@ namespace Alnonex.Gavia
 			}
 
 			mergedSentence.SentenceType = mainSentence.SentenceType;
+			mergedSentence.updateMergedSentence(mainSentence.SentenceOffset);
+			mergedSentence._sentenceOffset -= mergedSentence._textLength - mainSentence.TextLength;
 			return mergedSentence;
+		}
+
+		private void updateMergedSentence(int sentenceOffset)
+		{
+			int offset = 0;
+			foreach (var item in _textItems)
+			{
+				item.OwnerSentence = this;
+				item.WordOffset = offset;
+				offset += item.Text.Length;
+			}
+			_textLength = offset;
+
+			offset = 0;
+			foreach (var word in _words)
+			{
+				word.OwnerSentence = this;
+				word.SetWordOffset(offset);
+				offset += word.TotalTextLength;
+			}
+
+			_sentenceOffset = sentenceOffset;
 		}
 
 
