@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Xml;
 
 
@@ -363,7 +364,14 @@ namespace Alnonex.Gavia
 			for (int index = 0; index < _textItems.Count; index++)
 			{
 				TextItem existingItem = _textItems[index];
-				TextLine thisTextLine = existingItem.OwnerTextSnippet.OwnerTextLine;
+				TextLine thisTextLine = (existingItem.OwnerTextSnippet == null) ? null : existingItem.OwnerTextSnippet.OwnerTextLine;
+
+				if (thisTextLine == null)
+				{
+					// sort after items that have no text line
+					insertIndex = index + 1;
+					continue;
+				}
 
 				if (parentTextLineOfItemToAdd != thisTextLine)
 				{					
@@ -431,15 +439,15 @@ namespace Alnonex.Gavia
 			writer.WriteStartElement(XML_ELEMENT_LOCATION);
 
 			// Save the display page index
-			writer.WriteAttributeString(XML_ATTRIBUTE_DISPLAY_PAGE_INDEX, _displayPageIndex.ToString());
+			writer.WriteAttributeString(XML_ATTRIBUTE_DISPLAY_PAGE_INDEX, _displayPageIndex.ToString(CultureInfo.InvariantCulture));
 
 			// save the zone data if present
 			if (_width != -1)
 			{
-				writer.WriteAttributeString(XML_ATTRIBUTE_LEFT, _left.ToString());
-				writer.WriteAttributeString(XML_ATTRIBUTE_TOP, _top.ToString());
-				writer.WriteAttributeString(XML_ATTRIBUTE_WIDTH, _width.ToString());
-				writer.WriteAttributeString(XML_ATTRIBUTE_HEIGHT, _height.ToString());
+				writer.WriteAttributeString(XML_ATTRIBUTE_LEFT, _left.ToString(CultureInfo.InvariantCulture));
+				writer.WriteAttributeString(XML_ATTRIBUTE_TOP, _top.ToString(CultureInfo.InvariantCulture));
+				writer.WriteAttributeString(XML_ATTRIBUTE_WIDTH, _width.ToString(CultureInfo.InvariantCulture));
+				writer.WriteAttributeString(XML_ATTRIBUTE_HEIGHT, _height.ToString(CultureInfo.InvariantCulture));
 			}
 
 			// Save out the text items

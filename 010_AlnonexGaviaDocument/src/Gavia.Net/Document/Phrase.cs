@@ -335,10 +335,10 @@ namespace Alnonex.Gavia
 				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ENTITY_TYPE, _trainedEntityType);
 			}
 			if (_trainedRoleID != -2) {
-				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE, _trainedRoleID.ToString());
+				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE, _trainedRoleID.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 			if (_trainedRoleWordCount != 0) {
-				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE_WORDCOUNT, _trainedRoleWordCount.ToString());
+				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE_WORDCOUNT, _trainedRoleWordCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}
 
 			if (_phraseWords != null && _phraseWords.Count > 0) {
