@@ -431,7 +431,7 @@ namespace Alnonex.Gavia
 
             this.InitializeSubfields(subfieldNames);
 
-            foreach (Subfield oldSubfield in olds)
+            foreach (Subfield oldSubfield in olds ?? new List<Subfield>())
             {
                 Subfield newSubfield = null;
 
@@ -570,6 +570,7 @@ namespace Alnonex.Gavia
             newField.Confidence = this.Confidence;
             newField.ExternalID = this.ExternalID;
             newField.SourceEntityType = this.SourceEntityType;
+            newField.TrainingSubfieldName = this.TrainingSubfieldName;
             newField.IsConfirmed = this.IsConfirmed;
             newField.ChangeStatus = this.ChangeStatus;
             newField.OwnerCategory = this.OwnerCategory;
@@ -599,6 +600,7 @@ namespace Alnonex.Gavia
                     if (oldSf != null)
                     {
                         newSf.Text = oldSf.Text;
+                        newSf.SourceEntityType = oldSf.SourceEntityType;
 
                         foreach (EntityLocation el in oldSf.Locations)
                         {
