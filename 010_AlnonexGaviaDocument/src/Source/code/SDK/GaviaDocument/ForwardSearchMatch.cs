@@ -141,7 +141,13 @@ namespace Alnonex.Gavia
         /// </returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = RoleSchema == null ? 0 : RoleSchema.GetHashCode();
+                hash = (hash * 397) ^ (Role == null ? 0 : Role.GetHashCode());
+                hash = (hash * 397) ^ (Words == null ? 0 : Words.Count);
+                return hash;
+            }
         }
     }
 }
