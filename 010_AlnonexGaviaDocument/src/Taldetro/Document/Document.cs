@@ -70,7 +70,7 @@ namespace Alnonex.Gavia
 		string _pdfFilename;
 		double _defaultPdfXResolution;
 		double _defaultPdfYResolution;
-
+		bool _isFlatXmlSource; // flag that indicates, that _filename refers to a flat xml file rather than a package
 
 		/// <summary>
 		/// Constructs a new document instance
@@ -344,6 +344,7 @@ namespace Alnonex.Gavia
 			Document document = new Document();
 			document._documentBaseFolder = System.IO.Path.GetDirectoryName( filename );
 			document._filename = filename;
+			document._isFlatXmlSource = true;
 			using( XmlTextReader reader = new XmlTextReader( filename ) ) {
 				document.internalLoadXml( reader );
 			}
@@ -525,6 +526,7 @@ namespace Alnonex.Gavia
 				SaveIntoPackage( package );
 			}
 			_filename = path;
+			_isFlatXmlSource = false;
 		}
 
 		/// <summary>
@@ -1537,7 +1539,7 @@ namespace Alnonex.Gavia
 					}
 				}
 			}
-			else if( !String.IsNullOrEmpty( _filename ) ) {
+			else if( !String.IsNullOrEmpty( _filename ) && !_isFlatXmlSource ) {
 				using( Package package = Package.Open( _filename, FileMode.Open, FileAccess.Read, FileShare.Read ) ) {
 					foreach( Page page in _readOnlyPages ) {
 						page.internalLoadOcrWords( package );
@@ -1575,7 +1577,7 @@ namespace Alnonex.Gavia
 					SaveOCRWordsIntoDB( dbRepo, this._documentGuid );
 				}
 			}
-			else if( !String.IsNullOrEmpty( _filename ) ) {
+			else if( !String.IsNullOrEmpty( _filename ) && !_isFlatXmlSource ) {
 				using( Package package = Package.Open( _filename, FileMode.Open ) ) {
 					foreach( Page page in _readOnlyPages ) {
 						page.InternalSaveOCRWords( package );
@@ -1749,6 +1751,7 @@ namespace Alnonex.Gavia
 				clone = Document.Load( ms, this._documentBaseFolder );
 			}
 			clone._filename = this._filename;
+			clone._isFlatXmlSource = this._isFlatXmlSource;
 			if( String.IsNullOrEmpty( this._filename ) ) {
 				clone._displayFilename = this._displayFilename;
 			}

@@ -618,6 +618,14 @@ namespace Alnonex.Taldetro.Classification
                 newDocument = Document.Load(tempStream);
             }
 
+            // The copy may live in another directory: keep the absolute PDF path, Save makes it relative to the copy
+            if (!string.IsNullOrEmpty(_pdfFileName))
+            {
+                newDocument._pdfFileName = _pdfFileName;
+                for (int i = 0; i < newDocument.Pages.Count; i++)
+                    newDocument.Pages[i].SetImageProvider(newDocument, i, _pdfFileName);
+            }
+
             // Reset state if we loaded document to memory temporaries
             if (documentWasUnloaded)
                 this.Unload();
