@@ -504,6 +504,7 @@ namespace Alnonex.Gavia
 		{
 			_followingWhitespaces = whiteSpaces;
 			_splitSentenceAfterWord = false;
+			_trainedRoleID = EmptyRoleID;
 		}//Constructor with wordOffset
 		
 		public Word(string text, TextType textType, int wordOffset) : this(text, textType, wordOffset, new List<TextItem>()) {}
@@ -683,11 +684,11 @@ namespace Alnonex.Gavia
 			}//if
 			if (_trainedRoleID != EmptyRoleID)
 			{
-				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE, _trainedRoleID.ToString());
+				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE, _trainedRoleID.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}//if
 			if (_trainedRoleWordCount != 0)
 			{
-				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE_WORDCOUNT, _trainedRoleWordCount.ToString());
+				writer.WriteAttributeString(XML_ATTRIBUTE_TRAINED_ROLE_WORDCOUNT, _trainedRoleWordCount.ToString(System.Globalization.CultureInfo.InvariantCulture));
 			}//if
 
 			if ((_followingWhitespaces != null) && (_followingWhitespaces.Count > 0))
