@@ -1521,7 +1521,7 @@ namespace Alnonex.Gavia
                             else
                             {
                                 // No street term found, return with the street 2 only.
-                                candidate.StreetFieldIndex = candidate.Subfields.Count;
+                                candidate.StreetFieldIndex = candidate.Subfields.Count - 1;
                                 return true;
                             }
                         }
@@ -2172,7 +2172,7 @@ namespace Alnonex.Gavia
                         }
                         else
                         {
-                            candidate.StreetFieldIndex = candidate.Subfields.Count;
+                            candidate.StreetFieldIndex = candidate.Subfields.Count - 1;
                             return !this._street1Field.IsFieldRequired;
                         }
                     }
