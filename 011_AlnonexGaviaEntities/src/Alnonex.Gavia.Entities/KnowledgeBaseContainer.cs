@@ -100,7 +100,7 @@ namespace Alnonex.Gavia
         {
             _kbFilename = kbFilename;
 
-            using (Package package = Package.Open(kbFilename, FileMode.Open))
+            using (Package package = Package.Open(kbFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 LoadKnowledgeBaseStatistics(package);
             }
@@ -116,7 +116,7 @@ namespace Alnonex.Gavia
         /// <param name="stream"></param>
         public KnowledgeBaseContainer(Stream stream)
         {
-            using (Package package = Package.Open(stream, FileMode.Open))
+            using (Package package = Package.Open(stream, FileMode.Open, FileAccess.Read))
             {
                 LoadKnowledgeBaseStatistics(package);
             }
@@ -242,7 +242,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a stream but this function requires a filename. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(_kbFilename, FileMode.Open))
+            using (Package package = Package.Open(_kbFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 LoadMethodProperties(package, kbMethod);
             }
@@ -273,7 +273,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a filename but this function uses a stream. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(stream, FileMode.Open))
+            using (Package package = Package.Open(stream, FileMode.Open, FileAccess.Read))
             {
                 LoadMethodProperties(package, kbMethod);
             }
@@ -305,7 +305,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a stream but this function requires a filename. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(_kbFilename, FileMode.Open))
+            using (Package package = Package.Open(_kbFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 LoadExtractionPatterns(package, kbMethod, fieldIDMapping,kbid);
             }
@@ -343,7 +343,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a filename but this function uses a stream. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(stream, FileMode.Open))
+            using (Package package = Package.Open(stream, FileMode.Open, FileAccess.Read))
             {
                 LoadExtractionPatterns(package, kbMethod, fieldIDMapping,kbid);
             }
@@ -368,7 +368,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a stream but this function requires a filename. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(_kbFilename, FileMode.Open))
+            using (Package package = Package.Open(_kbFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 LoadTrainingSnippets(package, callback);
             }
@@ -398,7 +398,7 @@ namespace Alnonex.Gavia
                 throw new InvalidOperationException("This instance was created with a filename but this function uses a stream. This function call is not allowed in the current status.");
             }
 
-            using (Package package = Package.Open(stream, FileMode.Open))
+            using (Package package = Package.Open(stream, FileMode.Open, FileAccess.Read))
             {
                 LoadTrainingSnippets(package, callback);
             }
@@ -428,8 +428,8 @@ namespace Alnonex.Gavia
                         {
                             throw new System.IO.InvalidDataException("Invalid training snippet length in knowledge base file");
                         }
-                        byte[] trainingSnippet = new byte[length];
-                        if (reader.Read(trainingSnippet, 0, length) != length)
+                        byte[] trainingSnippet = reader.ReadBytes(length);
+                        if (trainingSnippet.Length != length)
                         {
                             throw new System.IO.InvalidDataException("Unexpected end of stream while reading training snippetes");
                         }
@@ -811,7 +811,12 @@ namespace Alnonex.Gavia
             {
                 // read in all of the bytes
                 content = new byte[stream.Length];
-                stream.Read(content, 0, content.Length);
+                int offset = 0;
+                int bytesRead;
+                while (offset < content.Length && (bytesRead = stream.Read(content, offset, content.Length - offset)) > 0)
+                {
+                    offset += bytesRead;
+                }
             }
             else
             {
