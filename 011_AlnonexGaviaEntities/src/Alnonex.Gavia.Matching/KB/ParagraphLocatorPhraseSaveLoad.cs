@@ -7,7 +7,7 @@ namespace Alnonex.Gavia
     {
         public ParagraphLocatorPhrase( string phraseString )
         {
-            _phraseString = phraseString;
+            PhraseString = phraseString;
             DateCreated = DateTime.Now;
             DateLastUsed = DateCreated;
         }
@@ -61,6 +61,7 @@ namespace Alnonex.Gavia
             set
             {
                 _phraseString = value;
+                UpdateHashCode();
             }
         }
 
@@ -84,7 +85,7 @@ namespace Alnonex.Gavia
             }
             set
             {
-                _trainingConflictLevel = 0;
+                _trainingConflictLevel = value;
             }
         }
 
@@ -97,7 +98,7 @@ namespace Alnonex.Gavia
             }
             set
             {
-                _usageConflictCount = 0;
+                _usageConflictCount = value;
             }
         }
 
