@@ -2131,7 +2131,12 @@ namespace Alnonex.Gavia
             if (stream.CanSeek)
             {
                 var result = new byte[stream.Length];
-                stream.Read(result, 0, result.Length);
+                int offset = 0;
+                int read;
+                while (offset < result.Length && (read = stream.Read(result, offset, result.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
 
                 return unicodeEncoding.GetString(result);
             }
@@ -4810,6 +4815,8 @@ namespace Alnonex.Gavia
                                 string entityTypeName = string.Empty;
                                 foreach (FieldResultMapping mapping in newFieldType.FieldResultMappings)
                                 {
+                                    if (string.IsNullOrEmpty(mapping.EntityTypeName) || !ContainsEntityTypeName(mapping.EntityTypeName))
+                                        continue;
                                     EntityType entityType = GetEntityTypeByName(mapping.EntityTypeName);
                                     if (entityType.SubFieldExists(newSubfieldName))
                                     {
@@ -4865,6 +4872,8 @@ namespace Alnonex.Gavia
                                         string entityTypeName = string.Empty;
                                         foreach (FieldResultMapping mapping in newFieldType.FieldResultMappings)
                                         {
+                                            if (string.IsNullOrEmpty(mapping.EntityTypeName) || !ContainsEntityTypeName(mapping.EntityTypeName))
+                                                continue;
                                             EntityType entityType = GetEntityTypeByName(mapping.EntityTypeName);
                                             if (entityType.SubFieldExists(newSubfieldName))
                                             {
