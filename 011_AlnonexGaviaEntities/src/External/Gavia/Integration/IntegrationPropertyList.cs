@@ -25,7 +25,7 @@ namespace Alnonex.Gavia.Integration
                 foreach(var propDef in generalPropertyList)
                 {
                     var newProperty = new IntegrationProperty(propDef);
-                    if (oldValues.ContainsKey(newProperty.PropertyID))
+                    if (newProperty.PropertyID != null && oldValues.ContainsKey(newProperty.PropertyID))
                         newProperty.CopyValue(oldValues[newProperty.PropertyID]);
                     if (propertyDataList != null)
                     {
@@ -44,7 +44,7 @@ namespace Alnonex.Gavia.Integration
                 foreach (var propDef in fieldPropertyList)
                 {
                     var newProperty = new IntegrationProperty(propDef);
-                    if (oldValues.ContainsKey(newProperty.PropertyID))
+                    if (newProperty.PropertyID != null && oldValues.ContainsKey(newProperty.PropertyID))
                         newProperty.CopyValue(oldValues[newProperty.PropertyID]);
                     if (propertyDataList != null)
                     {
