@@ -2730,7 +2730,12 @@ namespace Alnonex.Taldetro.Classification
             {
                 // Import byte[] stream from disk (unicode format).
                 streamContent = new Byte[stream.Length];
-                stream.Read(streamContent, 0, streamContent.Length);
+                int offset = 0;
+                int read;
+                while (offset < streamContent.Length && (read = stream.Read(streamContent, offset, streamContent.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
             }
             else
             {

@@ -432,6 +432,8 @@ namespace Alnonex.Gavia
 
             // Remove assigned LanguageAlgorithm
             _languageAlgorithms.Remove(languageKey);
+            if (languageKey == _defaultLanguage)
+                _defaultLanguage = "";
         }
 
         /// <summary>
@@ -1746,7 +1748,10 @@ namespace Alnonex.Gavia
             if (stream.CanSeek)
             {
                 xmlData = new byte[stream.Length];
-                stream.Read(xmlData, 0, xmlData.Length);
+                int offset = 0;
+                int read;
+                while (offset < xmlData.Length && (read = stream.Read(xmlData, offset, xmlData.Length - offset)) > 0)
+                    offset += read;
             }
             else
             {
@@ -2313,7 +2318,8 @@ namespace Alnonex.Gavia
             {
                 foreach (DocumentType childDocType in documentType.ChildDocumentTypes)
                 {
-                    TrainDocumentType(childDocType, null, recursive, ref currentMethodIndex, totalTrainableMethodCount);
+                    if (!TrainDocumentType(childDocType, null, recursive, ref currentMethodIndex, totalTrainableMethodCount))
+                        return false;
                 }
             }
 
@@ -2389,7 +2395,7 @@ namespace Alnonex.Gavia
             //Call training of content locator
             contentLocator.TrainLocatorMethod(trainingDocuments, usedTrainingDocuments, TrainingProgressCallback);
 
-            return true;
+            return _trainingProgressEventArg == null || !_trainingProgressEventArg.Cancel;
         }
 
         private bool TrainingProgressCallback(String progressMessage, TrainingProgressStatus status, int progressIndex, int maxProgressCount)
@@ -2556,6 +2562,8 @@ namespace Alnonex.Gavia
 
                 documents.HasLocalTrainingDocuments = true;
             }
+            if (!aggregateTrainset)
+                documents.ChildTrainingDocuments.Clear();
             if (aggregateTrainset)
             {
                 // Load all training documents of child document types as well
