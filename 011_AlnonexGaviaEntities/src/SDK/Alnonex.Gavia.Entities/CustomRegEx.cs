@@ -134,7 +134,7 @@ namespace Alnonex.Gavia
 					{
 						if (_regex2 == null)
 						{
-							_regex2 = CreateRegularExpression(@"\b" + _regExFormat + @"\b");
+							_regex2 = CreateRegularExpression(@"\b(?:" + _regExFormat + @")\b");
 						}
 					}
 				}
@@ -309,7 +309,7 @@ namespace Alnonex.Gavia
 			}
 			set
 			{
-				_trainingConflictLevel = 0;
+				_trainingConflictLevel = value;
 			}
 		}
 
@@ -324,7 +324,7 @@ namespace Alnonex.Gavia
 			}
 			set
 			{
-				_usageConflictCount = 0;
+				_usageConflictCount = value;
 			}
 		}
 
