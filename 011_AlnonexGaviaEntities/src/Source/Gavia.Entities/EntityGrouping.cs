@@ -1056,7 +1056,7 @@ namespace Alnonex.Gavia
             {
                 EntityGroupItem item1 = groupItems[index1];
                 EntityLocation location1 = item1.SourceEntity.Locations.FirstOrDefault();
-                if (location1.IsInZoneMode)
+                if (location1 == null || location1.IsInZoneMode)
                 {
                     continue;
                 }
@@ -1071,7 +1071,7 @@ namespace Alnonex.Gavia
                     }
 
                     EntityLocation location2 = item2.SourceEntity.Locations.FirstOrDefault();
-                    if (location2.IsInZoneMode)
+                    if (location2 == null || location2.IsInZoneMode)
                     {
                         continue;
                     }
