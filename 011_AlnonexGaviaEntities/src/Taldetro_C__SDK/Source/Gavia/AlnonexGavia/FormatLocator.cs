@@ -1500,7 +1500,7 @@ namespace Alnonex.Gavia
             {
                 if (_readOnlyCustomRegEx[i].KBID == KBID)
                 {
-                    RemoveFormatAt(i);
+                    _customRegEx.RemoveAt(i);
                     nrRemovedItems++;
                 }
             }
