@@ -423,7 +423,7 @@ namespace Alnonex.Gavia
                     _subFields.Add(new EntityTypeSubField(this, source.Name));
                 }
             }
-            else if (!String.IsNullOrEmpty(this.SourceLocatorName) && _ownerDocumentType != null)
+            else if (!(_isDerived && _useParentSource) && !String.IsNullOrEmpty(this.SourceLocatorName) && _ownerDocumentType != null)
             {
                 IContentLocatorMethod contentLocatorMethod = _ownerDocumentType.GetContentLocatorByName(this.SourceLocatorName).Method;
                 if (contentLocatorMethod != null)
@@ -782,6 +782,7 @@ namespace Alnonex.Gavia
 		private void InternalAddEntityGroupSourceItem(string subfieldName)
 		{
 			_inputSources.Add(new EntityGroupInputSource(this, subfieldName));
+			this.RefreshEntityTypeSubfields();
 		}
 
 		public void RemoveEntityGroupSourceItemByIndex(int subfieldIndex)
