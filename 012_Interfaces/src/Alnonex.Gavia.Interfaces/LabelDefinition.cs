@@ -160,6 +160,18 @@ namespace Alnonex.Gavia
         return false;
       }
 
+      // flat labels are stored without any prefix
+      if (LabelEncoding.FlatEncoding == _labelEncoding)
+      {
+        if (_flatLabelMap.ContainsKey(encodedLabel))
+        {
+          flatLabelname = encodedLabel;
+          return true;
+        }
+
+        return false;
+      }
+
       // two characters + something
       if (encodedLabel.Length < 3)
       {
@@ -231,7 +243,7 @@ namespace Alnonex.Gavia
       flatLabelName = string.Empty;
       subtype = LabelSubType.Default;
 
-      if (encodedLabelID < 1 || encodedLabelID >= _encodedLabels.Count)
+      if (encodedLabelID < (LabelEncoding.FlatEncoding == _labelEncoding ? 0 : 1) || encodedLabelID >= _encodedLabels.Count)
       {
         return false;
       }
