@@ -64,8 +64,10 @@ namespace Alnonex.Taldetro.Barcode
             {
                 _Fielname = filename;
                 
-                System.Drawing.Bitmap mBitmap = new System.Drawing.Bitmap(_Fielname);
-                memoryPointer = CommonFunctions.BitmapToDib(mBitmap);
+                using (System.Drawing.Bitmap mBitmap = new System.Drawing.Bitmap(_Fielname))
+                {
+                    memoryPointer = CommonFunctions.BitmapToDib(mBitmap);
+                }
                 
                 dllResults = Detector.Run(memoryPointer, barcodeReaderInputParam, _qsLicence, _qsLicenceFile);
             }
@@ -92,8 +94,10 @@ namespace Alnonex.Taldetro.Barcode
             IntPtr memoryPointer = IntPtr.Zero;
             try
             {
-                System.Drawing.Bitmap bitmapClone = new System.Drawing.Bitmap(memoryStream);
-                memoryPointer = CommonFunctions.BitmapToDib(bitmapClone);
+                using (System.Drawing.Bitmap bitmapClone = new System.Drawing.Bitmap(memoryStream))
+                {
+                    memoryPointer = CommonFunctions.BitmapToDib(bitmapClone);
+                }
                 
                 dllResults = Detector.Run(memoryPointer, barcodeReaderInputParam, _qsLicence, _qsLicenceFile);
             }
@@ -120,7 +124,10 @@ namespace Alnonex.Taldetro.Barcode
             IntPtr memoryPointer = IntPtr.Zero;
             try
             {
-                memoryPointer = CommonFunctions.BitmapToDib(BitmapConversion.ToBitmap(image));
+                using (System.Drawing.Bitmap bitmap = BitmapConversion.ToBitmap(image))
+                {
+                    memoryPointer = CommonFunctions.BitmapToDib(bitmap);
+                }
                 dllResults = Detector.Run(memoryPointer, barcodeReaderInputParam, _qsLicence, _qsLicenceFile);
             }
             finally
