@@ -43,6 +43,10 @@ namespace Alnonex.Taldetro.Barcode
             if (PixelSize == 1)
             {
                 PaletteByteSize = 8;
+                palette = new byte[8];
+                palette[4] = 255;
+                palette[5] = 255;
+                palette[6] = 255;
             }
             else if (PixelSize == 8)
             {
