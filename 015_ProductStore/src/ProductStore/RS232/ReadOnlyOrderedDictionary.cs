@@ -66,7 +66,12 @@ namespace Alnonex.Tenda.Common {
 
         public TValue this[TKey key]
         {
-            get { return (TValue) _dictionary[key]; }
+            get
+            {
+                if (!_dictionary.Contains(key))
+                    throw new KeyNotFoundException();
+                return (TValue) _dictionary[key];
+            }
         }
 
         TValue IDictionary<TKey, TValue>.this[TKey key]
@@ -206,7 +211,7 @@ namespace Alnonex.Tenda.Common {
 
         bool IDictionary.IsReadOnly
         {
-            get { return _dictionary.IsReadOnly; }
+            get { return true; }
         }
 
         ICollection IDictionary.Keys
