@@ -94,7 +94,7 @@ namespace Alnonex.Tenda.Common.Model
             string storageTag;
             if (model.GetStorageFolder() != null)
             {
-                storageTag = "/" + model.GetStorageFolder() + "/" +
+                storageTag = "/" + model.GetStorageFolder() + "/" + model.GetStorageTag() +
                               (appendGuid ? "_" + Guid.NewGuid().ToString() : "");
             }
             else
