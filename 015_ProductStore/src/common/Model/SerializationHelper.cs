@@ -348,10 +348,10 @@ namespace Alnonex.Tenda.Common.Model
 
             if (typeof(IList).IsAssignableFrom(type))
             {
-                var list = (IList)Activator.CreateInstance(type, true);
+                var list = type.IsArray ? new ArrayList() : (IList)Activator.CreateInstance(type, true);
                 if (reader.IsEmptyElement)
                 {
-                    return list;
+                    return type.IsArray ? ((ArrayList)list).ToArray(type.GetElementType()) : list;
                 }
                 var depth = reader.Depth;
                 reader.Read();
@@ -372,7 +372,7 @@ namespace Alnonex.Tenda.Common.Model
                         reader.Read();
                     }
                 }
-                return list;
+                return type.IsArray ? ((ArrayList)list).ToArray(type.GetElementType()) : list;
             }
 
             var text = new StringBuilder();
