@@ -286,6 +286,8 @@ namespace Alnonex.Tenda.Extraction
             }
             PageCount = pageCount;
 
+            DetachRowListeners(InternalHeaders);
+            DetachRowListeners(InternalFooters);
             InternalHeaders.Clear();
             InternalFooters.Clear();
             for (var page = 0; page < pageCount; page++)
@@ -293,6 +295,8 @@ namespace Alnonex.Tenda.Extraction
                 InternalHeaders.Add(new TableRow());
                 InternalFooters.Add(new TableRow());
             }
+            AttachRowListeners(InternalHeaders);
+            AttachRowListeners(InternalFooters);
             StartPageIndex = 0;
             EndPageIndex = pageCount - 1;
         }
