@@ -68,6 +68,14 @@ namespace Alnonex.Tenda.Extraction.Util
                         //Read Start Item
                         reader.MoveToContent();
 
+                        if (reader.IsEmptyElement)
+                        {
+                            //Empty Item holds a null entry
+                            data.Add(null);
+                            reader.Read();
+                            continue;
+                        }
+
                         reader.Read();
                         //Start Object
 
