@@ -41,7 +41,8 @@ namespace Alnonex.Tenda.Extraction.Util
                 string pathOut = path;
                 Stream stream = null;
                 stream = streamProvider.GetWriteStream(pathOut, true, out pathOut, !dontGenerateGuidButOverwrite);
-                imageEncoder.Save(stream);
+                using (stream)
+                    imageEncoder.Save(stream);
                 return pathOut;
 
             }
