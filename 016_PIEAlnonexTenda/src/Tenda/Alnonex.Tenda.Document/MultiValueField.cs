@@ -135,7 +135,7 @@ namespace Alnonex.Tenda.Extraction
         /// </summary>
         public void Clear()
         {
-            foreach (SimpleField field in _readOnlySubFields.Values)
+            foreach (SimpleField field in SubFields.Values)
             {
                 field.Clear();
             }
@@ -155,8 +155,8 @@ namespace Alnonex.Tenda.Extraction
             {
                 throw new ArgumentNullException("targetField");
             }
-            List<SimpleField> list = new List<SimpleField>(_readOnlySubFields.Count);
-            foreach(var field in _readOnlySubFields.Values) {
+            List<SimpleField> list = new List<SimpleField>(SubFields.Count);
+            foreach(var field in SubFields.Values) {
                 list.Add(field.Clone());
             }
             targetField.SetSubFields(list);
