@@ -249,9 +249,19 @@ namespace Alnonex.Taldetro.Classification.TextProcessing
             TextRuleClassifier clone = new TextRuleClassifier { InstanceName = InstanceName, SaveFeatureHighlighting = SaveFeatureHighlighting };
             foreach (KeyValuePair<int, List<TextRule>> rules in _textRules)
             {
-                clone._textRules[rules.Key] = new List<TextRule>(rules.Value);
+                clone._textRules[rules.Key] = rules.Value.Select(CloneRule).ToList();
             }
             return clone;
+        }
+
+        private static TextRule CloneRule(TextRule rule)
+        {
+            TextRule copy = new TextRule { Distance = rule.Distance, Location = rule.Location, Score = rule.Score, DocTypeID = rule.DocTypeID };
+            foreach (TextRulePhrase phrase in rule.TextRulePhrases)
+            {
+                copy.AddTextRulePhrase(phrase.Text, phrase.IsNegativePhrase, phrase.Fuzziness);
+            }
+            return copy;
         }
 
         public void Save(Stream xmlPropertyStream, Stream binaryDataStream)
