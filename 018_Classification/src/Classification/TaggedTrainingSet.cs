@@ -354,9 +354,8 @@ namespace Alnonex.Taldetro.Classification
 
 			FileSystemStreamProvider provider = new FileSystemStreamProvider();
 
-			foreach (int key in _sortedTrainingDocuments.Keys)
 			{
-				ICollection<TaggedTrainingDocument> documents = GetTrainingDocuments(key);
+				ICollection<TaggedTrainingDocument> documents = AllDocuments;
 				foreach (TaggedTrainingDocument taggedDocument in documents)
 				{
 					int assignedDocTypeID = taggedDocument.GetFirstAssignedDocTypeID();
