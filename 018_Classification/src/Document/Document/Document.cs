@@ -104,6 +104,10 @@ namespace Alnonex.Taldetro.Classification
         {
             get
             {
+                if (_documentBasePath != null)
+                    return _documentBasePath;
+                if (_documentIdentifier == null)
+                    return null;
                 string documentDirectory = Path.GetDirectoryName(_documentIdentifier.ToString());
                 return documentDirectory;
             }
@@ -332,6 +336,10 @@ namespace Alnonex.Taldetro.Classification
                     _pages.Add(_wrappedDocument.Pages[i]);
                 _arePagesModified = false;
                 _isLoaded = true;
+            }
+            else
+            {
+                _isLoaded = false;
             }
         }
 
@@ -602,7 +610,8 @@ namespace Alnonex.Taldetro.Classification
                 {
                     for (int i = 0; i < _pages.Count; i++)
                     {
-                        AddPageImageToEncoder(binarizeImageCallback, encoder, i);
+                        if (_pages[i].HasPageImage())
+                            AddPageImageToEncoder(binarizeImageCallback, encoder, i);
                     }
                     encoder.Save(sourceImageFilename);
                 }
@@ -734,6 +743,8 @@ namespace Alnonex.Taldetro.Classification
                     }
                 }
             }
+
+            _documentBasePath = documentBasePath1;
 
             using (Package package = Package.Open(path, FileMode.Create))
             {
@@ -1297,9 +1308,10 @@ namespace Alnonex.Taldetro.Classification
 
         Image IImageProvider.LoadPageImage(int pageIndex, string documentTag)
         {
-            if (_streamProvider != null && !isIdentifierNullOrEmpty())
+            IDocumentStreamProvider streamProvider = _streamProvider ?? new FileSystemStreamProvider();
+            if (!string.IsNullOrEmpty(documentTag))
             {
-                using (Stream stream = _streamProvider.GetDocumentInputStream(documentTag))
+                using (Stream stream = streamProvider.GetDocumentInputStream(documentTag))
                 {
                     try
                     {
@@ -1313,7 +1325,7 @@ namespace Alnonex.Taldetro.Classification
                     }
                     finally
                     {
-                        _streamProvider.AfterInputStreamClosed(documentTag);
+                        streamProvider.AfterInputStreamClosed(documentTag);
                     }
                 }
             }
