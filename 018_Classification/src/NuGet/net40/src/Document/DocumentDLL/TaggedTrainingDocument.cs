@@ -302,7 +302,8 @@ namespace Alnonex.Taldetro.Classification
                 AssignmentAdded(this, new DocTypeAssignmentChangedEventArgs(newTag.DocumentTypeID));
             #endregion
 
-            _lastRevisionID = newTag.RevisionID;
+            if (newTag.RevisionID > _lastRevisionID)
+                _lastRevisionID = newTag.RevisionID;
             _lastRevisionTags = null;
         }
 
