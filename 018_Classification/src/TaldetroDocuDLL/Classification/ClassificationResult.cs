@@ -145,6 +145,8 @@ namespace Alnonex.Taldetro.Classification
                 // We do not copy the entire object reference, as the item inside _clsResultItems should always be considered immutable
                 _clsResultItems.Add(new ClassificationResultItem(clsItem.DocumentTypeId, clsItem.Confidence, clsItem.ClassificationStatus));
             }
+
+            ErrorMessage = other.ErrorMessage;
         }
 
         /// <summary>
