@@ -106,8 +106,20 @@ namespace Alnonex.Taldetro.Classification
          }
          if (_trainDocScale > 0 && _testDocScale > 0)
          {
+            // one position per document key (its position in the first type list holding it), so a document listed
+            // under several types is split the same way for all of them
+            Dictionary<string, int> keyIndex = new Dictionary<string, int>();
+            foreach (int docId in _totalDocumentSet.AllDocumentTypeIDs.Where(id => id != -1))
+            {
+               foreach (var x in _totalDocumentSet.GetTrainingDocuments(docId).Select((d, n) => new { d.Key, n }))
+               {
+                  if (!keyIndex.ContainsKey(x.Key))
+                     keyIndex.Add(x.Key, x.n);
+               }
+            }
             for (int i = 0; i < _iterationCount; i++)
             {
+               HashSet<string> testedKeys = new HashSet<string>();
                DocumentSet testSet = new DocumentSet();
                TaggedTrainingSet trainSet = new TaggedTrainingSet(_trainingSetBasePath);
                foreach (int docId in _totalDocumentSet.AllDocumentTypeIDs)
@@ -117,12 +129,13 @@ namespace Alnonex.Taldetro.Classification
                      List<TaggedTrainingDocument> list = _totalDocumentSet.GetTrainingDocuments(docId).ToList();
                      for (int j = 0; j < list.Count; j++)
                      {
-                        if ((j + i) % _iterationCount == 0)
+                        int pos = keyIndex[list[j].Key];
+                        if ((pos + i) % _iterationCount == 0)
                         {
                            Document doc = list[j].OriginalDocument;
                            if (doc.AssignedDocumentTypeId == 0 && list[j].Tags.Count > 0)
                               doc.AssignedDocumentTypeId = list[j].Tags[0].DocumentTypeID;
-                           if (doc.AssignedDocumentTypeId > 0)
+                           if (doc.AssignedDocumentTypeId > 0 && testedKeys.Add(list[j].Key))
                            {
                               testSet.AddDocument(doc);
                               _totalTestSet.AddDocument(doc);
