@@ -919,22 +919,24 @@ namespace Alnonex.Taldetro.Classification.Layout
                     double newScore = 0.0;
 
                     // BEGIN: search for best score for a simple matching without pattern shifting
-                    newFeatures = new List<ImageProcessing.LayoutFeature>();
+                    List<ImageProcessing.LayoutFeature> rotBestFeatures = null;
                     for (int rotIdx = 0; rotIdx < thumbnailSet.Thumbnail6DPI_00.Count; rotIdx++)
                     {
+                        newFeatures = new List<ImageProcessing.LayoutFeature>();
                         double rotScore = ctut.MatchFullPage(thumbnailSet.Thumbnail6DPI_00[rotIdx], convert(_layoutMode), _minMatchingAccuracy, ref shiftX, ref shiftY, newFeatures);
 
                         if (rotScore > newScore)
                         {
                             newScore = rotScore;
                             bestScoreRotIndex = rotIdx;
+                            rotBestFeatures = newFeatures;
                         }
                     }
 
                     if (newScore > prevBestScore)
                     {
                         prevBestScore = newScore;
-                        bestFeature = newFeatures;
+                        bestFeature = rotBestFeatures;
                     }
 
                     if (_bAdvancedShiftCorrection)
@@ -1607,6 +1609,8 @@ namespace Alnonex.Taldetro.Classification.Layout
             {
                 largeImageThumbnail.Deskew();
             }
+
+            this._isTrainedResolutionIndependent = this._isResolutionIndependent;
 
             ThumbnailSet thumbnailSet = CreateThumbnailSet(largeImageThumbnail, false);
 
@@ -2498,7 +2502,12 @@ namespace Alnonex.Taldetro.Classification.Layout
             if (stream.CanSeek)
             {
                 byte[] dataBytes = new byte[stream.Length];
-                stream.Read(dataBytes, 0, dataBytes.Length);
+                int offset = 0;
+                int read;
+                while (offset < dataBytes.Length && (read = stream.Read(dataBytes, offset, dataBytes.Length - offset)) > 0)
+                {
+                    offset += read;
+                }
 
                 return encoding.GetString(dataBytes);
             }
