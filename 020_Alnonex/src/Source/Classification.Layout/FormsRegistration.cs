@@ -523,7 +523,7 @@ namespace Alnonex.Taldetro.Classification.Layout
         TileSizesY = formsRegistration.GetTilesSizesY();
 
         // In case of parallel processing with shared zones we should get thumbnails in thread safe way
-        if (MovingProjectionLarge == null)
+        if (MovingProjectionLarge == null || MovingProjectionsSmall == null || TileSizesX == null || TileSizesY == null)
         {
           lock (formsRegistration)
           {
