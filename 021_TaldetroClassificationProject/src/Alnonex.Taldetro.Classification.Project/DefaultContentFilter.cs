@@ -69,7 +69,11 @@ namespace Alnonex.Taldetro.Classification {
             foreach (ITrainingTag tag in doc.Tags) {
                 XmlDocumentTag textTag = tag as XmlDocumentTag;
                 if (textTag != null && textTag.TagType == XmlDocumentTagType.Text && (int)textTag.PageIndex == pageIndex) {
-                    sb.Append(pageText, (int)textTag.StartOffset, (int)textTag.TextLength);
+                    if ((int)textTag.TextLength == -1) {
+                        sb.Append(pageText);
+                    } else {
+                        sb.Append(pageText, (int)textTag.StartOffset, (int)textTag.TextLength);
+                    }
                     sb.AppendLine();
                     sb.AppendLine();
                 }
