@@ -674,6 +674,8 @@ namespace Alnonex.Taldetro.Classification
             {
                 _moduleMappingItems = null;
             }
+            _pageIDLookupDictionary = null;
+            _docIDLookupDictionary = null;
         }
         #endregion
         /// <summary>
