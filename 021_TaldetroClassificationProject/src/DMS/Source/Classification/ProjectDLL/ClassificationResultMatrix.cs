@@ -471,7 +471,7 @@ namespace Alnonex.Taldetro.Classification
                 int assignedDocsWithClassification = _totalRow.AssignedDocumentsCounter - _rows[0].AssignedDocumentsCounter;
                 if (assignedDocsWithClassification > 0)
                 {
-                    return (double)_totalRow.ExportedCounter / _totalRow.AssignedDocumentsCounter;
+                    return (double)_totalRow.ExportedCounter / assignedDocsWithClassification;
                 }
                 return 0.0;
             }
@@ -584,7 +584,7 @@ namespace Alnonex.Taldetro.Classification
         {
             double imported;
             ResultMatrixRow row = _rows[documentTypeID];
-            imported = (double)row.ImportedCounter / row.AssignedDocumentsCounter;
+            imported = row.AssignedDocumentsCounter > 0 ? (double)row.ImportedCounter / row.AssignedDocumentsCounter : 0;
             return imported;
         }
 
@@ -597,7 +597,7 @@ namespace Alnonex.Taldetro.Classification
         {
             double exported;
             ResultMatrixRow row = _rows[documentTypeID];
-            exported = (double)row.ExportedCounter / row.AssignedDocumentsCounter;
+            exported = row.AssignedDocumentsCounter > 0 ? (double)row.ExportedCounter / row.AssignedDocumentsCounter : 0;
             return exported;
         }
 
