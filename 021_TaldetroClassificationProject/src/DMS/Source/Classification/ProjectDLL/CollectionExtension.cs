@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 
@@ -25,7 +26,13 @@ namespace Alnonex.Taldetro.Classification
             var sorted = collection.OrderBy(x => x).ToList();
             for (int i = 0; i < sorted.Count(); i++)
             {
-                collection.Move(collection.IndexOf(sorted[i]), i);
+                int j = i;
+                while (!EqualityComparer<T>.Default.Equals(collection[j], sorted[i]))
+                {
+                    j++;
+                }
+
+                collection.Move(j, i);
             }
         }
     }
