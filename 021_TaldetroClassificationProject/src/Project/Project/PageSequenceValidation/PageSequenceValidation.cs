@@ -433,6 +433,10 @@ namespace Alnonex.Taldetro.Classification
                 {
                     return true;
                 }
+                else if (previousPageValues[pageValueIndex] == -5)
+                {
+                    return pageValueIndex == 0 || CanApplyPreviousPageList(pageDataList, previousPageIndex, previousPageValues, pageValueIndex - 1);
+                }
                 else
                 {
                     return false;
@@ -507,6 +511,10 @@ namespace Alnonex.Taldetro.Classification
                 if (followingPageValues[pageValueIndex] == -4)
                 {
                     return true;
+                }
+                else if (followingPageValues[pageValueIndex] == -5)
+                {
+                    return pageValueIndex == followingPageValues.Count - 1 || CanApplyFollowingPageList(pageDataList, followingPageIndex, followingPageValues, pageValueIndex + 1);
                 }
                 else
                 {
