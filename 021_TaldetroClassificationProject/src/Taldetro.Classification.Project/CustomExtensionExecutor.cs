@@ -456,6 +456,8 @@ namespace Alnonex.Taldetro.Classification
             lock (this)
             {
                 Assembly scriptingAssembly = GetScriptingAssembly();
+                if (scriptingAssembly == null)
+                    return;
 
                 Type documentScriptingType = GetDocumentScriptingType(scriptingAssembly);
                 if (documentScriptingType != null)
@@ -580,7 +582,7 @@ namespace Alnonex.Taldetro.Classification
                 {
                     int length = (int)customCodeDllStream.Length;
                     this._scriptingDLL = new byte[length];
-                    customCodeDllStream.Read(this._scriptingDLL, 0, length);
+                    ReadAll(customCodeDllStream, this._scriptingDLL);
                 }
             }
             Uri urlCustomPDB = new Uri(CustomCodePdbURL, UriKind.Relative);
@@ -590,8 +592,20 @@ namespace Alnonex.Taldetro.Classification
                 {
                     int length = (int)customCodePdbStream.Length;
                     this._scriptingDebugInfo = new byte[length];
-                    customCodePdbStream.Read(this._scriptingDebugInfo, 0, length);
+                    ReadAll(customCodePdbStream, this._scriptingDebugInfo);
                 }
+            }
+        }
+
+        private static void ReadAll(Stream stream, byte[] buffer)
+        {
+            int offset = 0;
+            while (offset < buffer.Length)
+            {
+                int read = stream.Read(buffer, offset, buffer.Length - offset);
+                if (read <= 0)
+                    break;
+                offset += read;
             }
         }
         #endregion
@@ -834,7 +848,7 @@ namespace Alnonex.Taldetro.Classification
 
 		    if ((isPageMode && _pageClassificationEvents == null)
 		        || (!isPageMode && _documentClassificationEvents == null))
-                return WorkflowStatus.ContinueClassification;
+                return clsOutput.IsClassified ? WorkflowStatus.StopClassification : WorkflowStatus.ContinueClassification;
 
             WorkflowStatus wfStatus = WorkflowStatus.ContinueClassification;
             if (clsOutput.IsClassified)
