@@ -38,7 +38,7 @@ namespace Alnonex.Taldetro.Classification.Integration {
 
                     IntegrationProperty newProperty = new IntegrationProperty(definition);
 
-                    if(oldProperties.ContainsKey(newProperty.PropertyID))
+                    if(newProperty.PropertyID != null && oldProperties.ContainsKey(newProperty.PropertyID))
                     {
                         newProperty.CopyValue(oldProperties[newProperty.PropertyID]);
                     }
@@ -67,7 +67,7 @@ namespace Alnonex.Taldetro.Classification.Integration {
 
                     IntegrationProperty newProperty = new IntegrationProperty(definition);
 
-                    if(oldProperties.ContainsKey(newProperty.PropertyID))
+                    if(newProperty.PropertyID != null && oldProperties.ContainsKey(newProperty.PropertyID))
                     {
                         newProperty.CopyValue(oldProperties[newProperty.PropertyID]);
                     }
