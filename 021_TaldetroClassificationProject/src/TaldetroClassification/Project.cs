@@ -1064,6 +1064,10 @@ namespace Alnonex.Taldetro.Classification
                     if (!_name2DocTypeMap.ContainsKey(docTypeName) && !_ID2DocTypeMap.ContainsKey(idx.Value))
                     {
                         AddDocumentType(docTypeName, docTypeId, null);
+                        if (docTypeId > _maxDocTypeID)
+                        {
+                            _maxDocTypeID = docTypeId;
+                        }
                     }
                 }
             }
