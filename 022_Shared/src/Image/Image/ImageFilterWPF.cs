@@ -359,6 +359,9 @@ namespace Alnonex.Taldetro
                 case ImageEncodingType.ImageEncodingTypeGif:
                     encoder = new GifBitmapEncoder();
                     break;
+                case ImageEncodingType.ImageEncodingTypeWmp:
+                    encoder = new WmpBitmapEncoder();
+                    break;
                 default:
                     break;
             }
