@@ -347,7 +347,7 @@ namespace Alnonex.Taldetro
                     for (int inRow = 0; inRow < inputHeight; inRow++)
                     {
                         byte* lpSrc = &lpInput[inRow * inputStride];
-                        byte* lpDst = &lpOutput[(outputHeight - 1 - inRow) * inputStride + (outputWidth / 8) - 1];
+                        byte* lpDst = &lpOutput[(outputHeight - 1 - inRow) * outputStridePlusPad + (outputWidth / 8) - 1];
 
                         for (int w = 0; w < inputWidth; w += 8)
                         {
@@ -365,7 +365,7 @@ namespace Alnonex.Taldetro
                     for (int h = 0; h < inputHeight; h++)
                     {
                         byte* lpSrc = &lpInput[h * inputStride];
-                        byte* lpDst = &lpOutput[(outputHeight - 1 - h) * inputStride + (outputWidth / 8)];
+                        byte* lpDst = &lpOutput[(outputHeight - 1 - h) * outputStridePlusPad + (outputWidth / 8)];
 
                         var first = BitReversal(*lpSrc++);
                         *lpDst-- = (byte)(first << (8 - offset));
