@@ -157,8 +157,8 @@ namespace Alnonex.Taldetro
 			int frgExtracted = frgTemp & maskLeft & maskRight;			// extract foreground bits
 
 			byte backgroundMask = (byte)_leftBits[bitPositionLeft];		// Bits to the right of bitPositionLeft are cleared, bits to the left are set.
-			byte backgroundMask2 = (byte)_rightBits[bitPositionRight];
-			return (byte)((backgroundByte & backgroundMask & backgroundMask2) | frgExtracted); // mask background
+			byte backgroundMask2 = (byte)_leftZeroes[bitPositionRight];
+			return (byte)((backgroundByte & (backgroundMask | backgroundMask2)) | frgExtracted); // mask background
 		}
 	}
 }
