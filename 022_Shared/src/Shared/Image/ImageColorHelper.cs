@@ -252,7 +252,7 @@ namespace Alnonex.Taldetro
 
 		public static unsafe double GetBlacknessGrayscale(byte[] imageData, int inputStride, int x, int y, int width, int height)
 		{
-			uint blackness = 0;
+			ulong blackness = 0;
 			fixed (byte* pimageData = &imageData[0])
 			{
 				for (int i = 0; i < height; ++i)
@@ -270,7 +270,7 @@ namespace Alnonex.Taldetro
 
 		public static unsafe double GetBlacknessRgb24(byte[] imageData, int inputStride, int x, int y, int width, int height)
 		{
-			uint blackness = 0;
+			ulong blackness = 0;
 			fixed (byte* pimageData = &imageData[0])
 			{
 				for (int i = 0; i < height; ++i)
@@ -290,7 +290,7 @@ namespace Alnonex.Taldetro
 
 		public static unsafe double GetBlacknessRgb32(byte[] imageData, int inputStride, int x, int y, int width, int height)
 		{
-			uint blackness = 0;
+			ulong blackness = 0;
 			fixed (byte* pimageData = &imageData[0])
 			{
 				for (int i = 0; i < height; ++i)
