@@ -77,6 +77,8 @@ namespace Alnonex.Taldetro.ImageFilter
     /// </returns>
     public int GetFrameCount(Stream stream)
     {
+      stream.Position = 0; // Reset the stream position
+
       using (Tiff tif = Tiff.ClientOpen("in-memory-framecount", "r", stream, new MyTiffStream()))
       {
         if (tif == null)
