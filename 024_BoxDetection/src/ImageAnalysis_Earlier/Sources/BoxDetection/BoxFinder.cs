@@ -175,7 +175,7 @@ namespace Alnonex.Taldetro.LineAnalysis
 			s = (-s1_y * (p0_x - p2_x) + s1_x * (p0_y - p2_y)) / (-s2_x * s1_y + s1_x * s2_y);
 			t = (s2_x * (p0_y - p2_y) - s2_y * (p0_x - p2_x)) / (-s2_x * s1_y + s1_x * s2_y);
 
-			if (s >= 0 - horTolerance && s <= 1 + horTolerance && t >= 0 - verTolerance && t <= 1 + verTolerance)
+			if (s >= 0 - verTolerance && s <= 1 + verTolerance && t >= 0 - horTolerance && t <= 1 + horTolerance)
 			{
 				// Collision detected
 				i_x = p0_x + (t * s1_x);
