@@ -151,7 +151,7 @@ namespace Alnonex.Taldetro.PDF
 		private void SaveToFile_Internal(string path, SaveFlags flags)
 		{
 			FileStream stream = null;
-			using (stream = File.OpenWrite(path))
+			using (stream = File.Open(path, FileMode.Create, FileAccess.Write))
 			{
 				SaveToStream_Internal(stream, flags);
 			}
