@@ -108,12 +108,12 @@ namespace Taldetro.TextMatching
 
             // Matrix row buffer. We only need a single row since we can represent the rest of the
             // rows in a triangular matrix.
-            var rowBuffer = new byte[longerLength + 1];
+            var rowBuffer = new int[longerLength + 1];
 
             // initialized the first row
             rowBuffer[0] = 0;
             for (int i = 1; i <= longerLength; i++)
-                rowBuffer[i] = (byte)i;
+                rowBuffer[i] = i;
 
             // evaluate
             for (int i = 1; i <= shorterLength; i++)
@@ -121,15 +121,15 @@ namespace Taldetro.TextMatching
                 // cell is going to be used for diag calculations. It takes the value
                 // from the cell 'before' the one we are evaluating. We must save this
                 // value before we overwrite it for the next loop.
-                byte cell;                
+                int cell;                
                 
                 // Store the value of the row signifying the beginning of each line (or column).
                 // This optimization must take place since we are shifting values in the same
                 // row constantly, and if we do not save the value, we will overwrite it.
-                byte previousRowStart = rowBuffer[0];
+                int previousRowStart = rowBuffer[0];
                 
                 // overwrite with the new row identifier using the outer loop counter
-                rowBuffer[0] = (byte)i;
+                rowBuffer[0] = i;
 
                 // evaluate the triangular matrix cells
                 for (int j = 1; j <= longerLength; j++)
@@ -147,7 +147,7 @@ namespace Taldetro.TextMatching
                     {
                         // then the current cell is 1 + the smallest of [diagCell, cellAbove, cellLeft]
 
-                        rowBuffer[j] = (byte)(1 + Math.Min(Math.Min(rowBuffer[j - 1], cell), previousRowStart));
+                        rowBuffer[j] = 1 + Math.Min(Math.Min(rowBuffer[j - 1], cell), previousRowStart);
                     }
                 }
             }
