@@ -61,6 +61,7 @@ namespace MIVONEX.Extensions.TextLayer
             BarcodeType = barcodeType;
             BoundingRectangle = rectangle;
             Angle = 0;
+            IsConfident = true;
         }
 
         /// <summary>
