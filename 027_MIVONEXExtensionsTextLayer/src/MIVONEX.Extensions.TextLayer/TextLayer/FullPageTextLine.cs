@@ -43,7 +43,10 @@ namespace MIVONEX.Extensions.TextLayer
                 var rect = new Rectangle();
                 foreach (var word in _words)
                 {
-                    rect.Union(word.BoundingRectangle);
+                    if (word.BoundingRectangle != null)
+                    {
+                        rect.Union(word.BoundingRectangle);
+                    }
                 }
                 return rect;
             }
