@@ -134,10 +134,12 @@ namespace MIVONEX.Extensions.TextLayer
                 Height = otherRectangle.Height;
                 return;
             }
+            int right = Math.Max(Right, otherRectangle.Right);
+            int bottom = Math.Max(Bottom, otherRectangle.Bottom);
             Left = Math.Min(Left, otherRectangle.Left);
             Top = Math.Min(Top, otherRectangle.Top);
-            Right = Math.Max(Right, otherRectangle.Right);
-            Bottom = Math.Max(Bottom, otherRectangle.Bottom);
+            Right = right;
+            Bottom = bottom;
         }
     }
 }
