@@ -79,6 +79,61 @@ namespace Enterprise.Tests.Classification
         }
 
         [Fact]
+        public void PageViewsOfAnUnloadedDocumentEachGetTheirPage()
+        {
+            string dir = ClsFiles.NewDir();
+            var doc = new Document();
+            foreach (string text in new[] { "first", "second" })
+            {
+                var page = new Page();
+                page.SetPageText(text);
+                doc.Pages.Add(page);
+            }
+            doc.Save(Path.Combine(dir, "a.cdoc"));
+            var unloaded = new Document(Path.Combine(dir, "a.cdoc"), new FileSystemStreamProvider(), StreamFormat.StreamFormatXML, dir);
+            var first = new Document(unloaded, 0);
+            var second = new Document(unloaded, 1);
+
+            first.Load(); // loads the wrapped document for both views
+
+            Assert.Equal("second", second.BuildInlineStorageDoc("b").Pages[0].GetPageText());
+        }
+
+        [Fact]
+        public void CopyingADocumentWithATextOnlyPageKeepsTheImageOfTheOther()
+        {
+            string dir = ClsFiles.NewDir();
+            var doc = new Document();
+            var text = new Page();
+            text.SetPageText("no image here");
+            var scan = new Page();
+            scan.SetPageImage(new Alnonex.Taldetro.Image(80, 40, 100, 100, Alnonex.Taldetro.PixelFormatEnum.Gray8));
+            doc.Pages.Add(text);
+            doc.Pages.Add(scan);
+
+            Document copy = doc.CopyTo(Path.Combine(dir, "copy.cdoc"), true);
+
+            Assert.False(copy.Pages[0].HasPageImage());
+            Assert.Equal(80, Document.Load(Path.Combine(dir, "copy.cdoc")).Pages[1].GetPageImage().Width);
+        }
+
+        [Fact]
+        public void PdfDocumentSavedElsewhereShowsItsPageImageAfterReload()
+        {
+            string dir = ClsFiles.NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "pdfs"));
+            Directory.CreateDirectory(Path.Combine(dir, "docs"));
+            string pdf = Path.Combine(dir, "pdfs", "a.pdf");
+            File.WriteAllBytes(pdf, PdfTests.MakePdf("", (200, 100, "Hello World")));
+
+            Document.LoadFromPDF(pdf).Save(Path.Combine(dir, "docs", "a.cdoc"));
+            Document.LoadFromPDF(pdf).CopyTo(Path.Combine(dir, "docs", "b.cdoc"), false);
+
+            Assert.NotNull(Document.Load(Path.Combine(dir, "docs", "a.cdoc")).Pages[0].GetPageImage());
+            Assert.NotNull(Document.Load(Path.Combine(dir, "docs", "b.cdoc")).Pages[0].GetPageImage());
+        }
+
+        [Fact]
         public void FolderTreeAndCsvFileBecomeDocumentSets()
         {
             string root = ClsFiles.TextTree(3);

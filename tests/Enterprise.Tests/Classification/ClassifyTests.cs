@@ -205,6 +205,25 @@ namespace Enterprise.Tests.Classification
         }
 
         [Fact]
+        public void ProjectWhoseFolderScriptingDllIsMissingStillClassifies()
+        {
+            int[] ids;
+            Project project = TrainedLetters(out ids);
+            string path = Path.Combine(ClsFiles.NewDir(), "project.clsprj");
+            project.Save(path);
+            project.AddScriptingDll(typeof(LoggingExtension).Assembly.Location, false, true);
+            project.Save(path);
+            Directory.Delete(Path.Combine(Path.GetDirectoryName(path), "CustomExtension"), true);
+            var back = new Project();
+            back.Load(path);
+            Document invoice = Letters.Doc(Letters.Text(0, 80));
+
+            back.ClassifyDocument(invoice);
+
+            Assert.Equal("Invoice", invoice.ClassifiedDocumentType);
+        }
+
+        [Fact]
         public void ScriptingDllHooksFireAroundClassificationAndReplaceTheResultUntilDisabled()
         {
             var log = new List<string>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -76,6 +77,36 @@ namespace Enterprise.Tests.Classification
             Assert.True(replaced.ClassificationStatus.HasFlag(ClassificationStatus.PageIsPageSequenceReplacement));
             Assert.Equal("A", doc.Pages[1].ClassifiedDocumentType);
             Assert.Null(doc.Pages[3].DocumentClassificationResult); // last page has no following page
+        }
+
+        [Fact]
+        public void PageSequenceRuleWithOptionalPagesUpToTheDocumentStartAndEndAppliesToASinglePage()
+        {
+            var project = new Project();
+            int a = project.AddDocumentType("A", null).DocTypeID;
+            var rule = new PageSequenceRule { CurrentPageValue = 0, ReplacementValue = a };
+            rule.SetPreviousPageValues(new[] { (int)PageClassificationValue.DocumentStart, (int)PageClassificationValue.AnyResultZeroOrMorePages });
+            rule.SetFollowingPageValues(new[] { (int)PageClassificationValue.AnyResultZeroOrMorePages, (int)PageClassificationValue.DocumentEnd });
+            project.PageSequenceValidation.AddPageSequenceRule(rule);
+            var doc = new Document();
+            doc.Pages.Add(new Page());
+
+            project.PageSequenceValidation.ValidatePages(doc);
+
+            Assert.Equal("A", doc.Pages[0].ClassifiedDocumentType);
+        }
+
+        [Fact]
+        public void DocumentTypeAddedAfterMergedTypesGetsAFreshId()
+        {
+            var project = new Project();
+            project.AddDocumentType("A", null);
+            project.MergeDocumentTypesFromDictionary(new Dictionary<string, int> { { "B", 2 } }, false);
+
+            DocumentType c = project.AddDocumentType("C", null);
+
+            Assert.Equal(3, c.DocTypeID);
+            Assert.Equal(3, project.TotalDocumentTypeCount);
         }
 
         [Fact]

@@ -67,6 +67,31 @@ namespace Enterprise.Tests.Classification
         }
 
         [Fact]
+        public void SplitterNeverTrainsOnADocumentItTestsInTheSameIteration()
+        {
+            var set = new TaggedTrainingSet();
+            int rev = set.IncrementRevision("initial", false, false).ID;
+            for (int i = 0; i < 6; i++)
+            {
+                var doc = new Document { Filename = "d" + i };
+                var page = new Page();
+                page.SetPageText("text " + i);
+                doc.Pages.Add(page);
+                var tagged = new TaggedTrainingDocument(doc, "d" + i, true);
+                tagged.AddTag(new XmlDocumentTag(i < 4 ? 1 : 2, rev));
+                if (i == 5)
+                    tagged.AddTag(new XmlDocumentTag(1, rev)); // fifth in the list of type 1, second in the list of type 2
+                set.AddTrainingDocument(tagged);
+            }
+
+            var splitter = new TrainingSetSplitter(set, TestTrainSplitRatios.SPLIT_RATIO_50_50);
+
+            for (int i = 0; i < splitter.IterationCount; i++)
+                foreach (Document tested in splitter.GetTestSet(i).GetAllDocuments())
+                    Assert.False(splitter.GetTrainingSet(i).ContainsDocumentKey(tested.Filename), tested.Filename + " tested and trained in iteration " + i);
+        }
+
+        [Fact]
         public void Version1TextSetIsUpgradedToCdocDocuments()
         {
             string dir = ClsFiles.NewDir();

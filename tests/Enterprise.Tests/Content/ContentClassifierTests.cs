@@ -125,6 +125,18 @@ namespace Enterprise.Tests.Content
             Assert.Equal(2, result.GetSortedResults()[0].DocumentTypeId);
         }
 
+        [Fact]
+        public void FilterTextOfAPageTaggedWholeIsThePageText()
+        {
+            var tagged = new TaggedTrainingDocument(Letters.Doc("first page\fsecond page"), "d", true);
+            tagged.ReplaceAllTags(new List<ITrainingTag> { new XmlDocumentTag(1, 0, -1, 0, 0), new XmlDocumentTag(1, 0, 6, 1, 0) });
+
+            var filter = new DefaultContentFilter();
+
+            Assert.Equal("first page", filter.FilterPageText(tagged, 0).Trim());
+            Assert.Equal("second", filter.FilterPageText(tagged, 1).Trim());
+        }
+
         private static ContentEngine TrainAlphaGamma(Action<ContentEngine> settings)
         {
             var classifier = new ContentEngine();

@@ -92,6 +92,7 @@ namespace Enterprise.Tests.Gavia
         [Theory]
         [InlineData(300, 0)]  // lines don't reach the vertical ones (beyond the tolerance): no box
         [InlineData(60, 1)]
+        [InlineData(110, 1)]  // short of the top line by 10 px, within the 20 px tolerance
         public void BoxNeedsVerticalLinesCrossingTheTopLine(int verticalTop, int expected)
         {
             var hor = new List<Line> { H(50, 550, 100), H(50, 550, 350) };

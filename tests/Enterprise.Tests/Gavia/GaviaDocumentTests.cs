@@ -85,6 +85,7 @@ namespace Enterprise.Tests.Gavia
             fields.AddField(new Field { Text = "99.50" });
             document.AddFieldCategory(fields);
             string xml = Xml(document);
+            Assert.DoesNotContain("trainedRole", xml); // no word was trained
 
             var package = new MemoryStream();
             document.Save(package);
@@ -170,6 +171,9 @@ namespace Enterprise.Tests.Gavia
             Document document = Document.LoadFromImageFile(tif);
             document.SaveXML(Path.Combine(dir, "doc.xml"));
             Document fromXml = Document.LoadFromXml(Path.Combine(dir, "doc.xml"));
+            fromXml.ResetPageLayout();        // no package holds its OCR words
+            fromXml.Clone().SaveOCRWords();   // nor takes them
+            Assert.Equal(2, Document.LoadFromXml(Path.Combine(dir, "doc.xml")).Pages.Count);
             document.Save(Path.Combine(dir, "doc.gdoc")); // the TIFF stands in a subfolder of the package's folder
             Document fromPackage = Document.Load(Path.Combine(dir, "doc.gdoc"));
 
@@ -295,6 +299,19 @@ namespace Enterprise.Tests.Gavia
             Assert.Equal(new[] { "51,51,166,150", "217,51,167,150", "384,51,167,150", "51,201,166,150", "217,201,167,150", "384,201,167,150" },
                 cells.Select(b => $"{b.Left},{b.Top},{b.Width},{b.Height}"));
             Assert.Equal(expected, boxes.Count);
+        }
+
+        [Fact]
+        public void BoxWhoseSidesStopShortOfTheBottomLineIsFound()
+        {
+            var top = new Line { StartX = 50, EndX = 350, StartY = 50, EndY = 50, Width = 3 };
+            var bottom = new Line { StartX = 50, EndX = 350, StartY = 150, EndY = 150, Width = 3 };
+            var left = new Line { StartX = 50, EndX = 50, StartY = 50, EndY = 142, Width = 3 };   // 8 px short
+            var right = new Line { StartX = 350, EndX = 350, StartY = 50, EndY = 142, Width = 3 };
+
+            IList<BoundingRectangle> boxes = new BoxFinder().DetectBoxes(new[] { top, bottom }, new[] { left, right }, 100, 100);
+
+            Assert.Equal("50,50,300,100", $"{boxes.Single().Left},{boxes.Single().Top},{boxes.Single().Width},{boxes.Single().Height}");
         }
 
         private static int[][] Frame(int left, int top, int size, int thickness) => new[]

@@ -193,5 +193,42 @@ namespace Enterprise.Tests.GaviaExtraction
             Assert.Empty(docType.GetFieldTypeByName("Total").FieldResultMappings);
             Assert.Equal(new[] { "Date" }, Fields(SaveAndLoad(project), Invoice).Keys);
         }
+
+        [Fact]
+        public void RemovingTheDefaultLanguage_LeavesAnalysisRunning()
+        {
+            Project project = InvoiceProject();
+            project.AddLanguage("de", "German");
+            project.DefaultLanguage = "de";
+            project.RemoveLanguage("de", false);
+            Assert.Equal("15.03.2024", Fields(project, Invoice)["Date"]);
+        }
+
+        [Fact]
+        public void GroupingTurnedOff_WhileAChildDocumentTypeInheritsTheSource()
+        {
+            Project project = InvoiceProject();
+            project.AddDocumentType("Credit note", null);
+            EntityType date = project.RootDocumentType.GetEntityTypeByName("Date");
+            date.SetIsGroupedEntityType(true);
+            date.SetIsGroupedEntityType(false);
+            Assert.Equal("15.03.2024", Fields(project, Invoice)["Date"]);
+        }
+
+        [Fact]
+        public void OldFieldName_MovesToItsNewSubfield_BesideARoleOnlyMapping()
+        {
+            Project project = InvoiceProject();
+            DocumentType docType = project.RootDocumentType;
+            docType.GetFieldTypeByName("Date").AddFieldResultMapping(new FieldResultMapping(null, "Roles", "Issued"));
+            docType.AddFieldNameCompatibility("OldDate", "Date.Day");
+            Document document = TextDocument(Invoice);
+            var old = new FieldCategory { CategoryName = "OldDate" };
+            old.AddField(new Field { Text = "15.03.2024" });
+            document.AddFieldCategory(old);
+
+            docType.ResetDocument(document, preserveEntities: true);
+            Assert.Equal("15.03.2024", document.FieldCategories.Single(c => c.CategoryName == "Date").Fields.Single().Text);
+        }
     }
 }

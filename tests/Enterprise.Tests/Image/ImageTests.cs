@@ -73,6 +73,26 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void InsertIntoOneByteKeepsTheBitsAroundIt()
+        {
+            Image page = Make(8, 1, PixelFormatEnum.BlackWhite, 0xFF);
+            page.Insert(Make(3, 1, PixelFormatEnum.BlackWhite, 0x00), 2, 0);
+            Assert.Equal(new byte[] { 0xC7 }, page.GetPixels());
+        }
+
+        [Theory]
+        [InlineData(PixelFormatEnum.Bgr24, 300)] // A4 pages
+        [InlineData(PixelFormatEnum.Gray8, 600)]
+        public void BlacknessOfAWhiteFullPageScanIsZero(PixelFormatEnum format, int dpi)
+        {
+            int w = 827 * dpi / 100, h = 1169 * dpi / 100;
+            Image page = new Image(w, h, dpi, dpi, format);
+            byte[] pixels = page.GetPixels();
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = 255;
+            Assert.Equal(0.0, page.CalculateBlackness(0, 0, w, h), 6);
+        }
+
+        [Fact]
         public void ConvertToBitonalThresholdsAtMiddleGray()
         {
             Image bitonal = ColorConversion.ConvertToBitonal(Make(4, 1, PixelFormatEnum.Bgr24, 0, 0, 0, 127, 127, 127, 128, 128, 128, 255, 255, 255));

@@ -137,5 +137,18 @@ namespace Enterprise.Tests
             Assert.Equal(expected, string.Join(" ", items.Select(i => i["document"]).Select(d =>
                 $"{d["documentType"]}:{Field(d)}/{d["pages"].Count()}[{string.Join(",", d["childDocuments"].Select(c => (string)c["name"]).OrderBy(n => n))}]").OrderBy(s => s)));
         }
+
+        [Fact]
+        public void DualStreamPairsEachFileOnlyWithTheFileOfItsOwnName()
+        {
+            var run = new HostRun();
+            run.Write("in/batch/1.tif", Tiff(40));
+            run.Write("in/batch/11.tif", Tiff(40));
+            run.Write("in/batch/11.pdf", Pdf);
+            run.Write("in/batch.rdy", "");
+
+            Assert.Empty(Tick(run, new { EnableDualStreamImport = true, FirstMediaType = "TIF", SecondMediaType = "PDF" }));
+            Assert.Contains("No matching additional media found for", File.ReadAllText(Path.Combine(run.Folder, "in", "batch.err")));
+        }
     }
 }

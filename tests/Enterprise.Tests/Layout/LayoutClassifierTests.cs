@@ -105,6 +105,35 @@ namespace Enterprise.Tests.Layout
         }
 
         [Fact]
+        public void HighlightedFeaturesAreThoseOfTheBestRotationOnly()
+        {
+            var classifier = new LayoutClassifier { LayoutMode = DocumentLayout.Form, HierarchicPatternMatching = false, AdvancedShiftCorrection = false, SaveFeatureHighlighting = true };
+            Call(classifier, "TrainSingleImage", 1, FormA());
+            ImageThumbnail large = ImageScaling.CreateLargeThumbnailFromImage(FormA(15, 10));
+            large.Deskew();
+
+            var turned = (LayoutClassifier._LayoutClassifierResult)Call(classifier, "PerformLinearClassification", Call(classifier, "CreateThumbnailSet", large, true));
+            var upright = (LayoutClassifier._LayoutClassifierResult)Call(classifier, "PerformLinearClassification", Call(classifier, "CreateThumbnailSet", large, false));
+
+            Assert.Equal(upright.LayoutFeatures[1].Count, turned.LayoutFeatures[1].Count);
+        }
+
+        [Fact]
+        public void FreshIdCardClassifierRecognisesItsFirstTrainedImage()
+        {
+            var classifier = new LayoutClassifier { LayoutMode = DocumentLayout.IDCard, HierarchicPatternMatching = false };
+            Call(classifier, "TrainSingleImage", 1, FormA());
+            Call(classifier, "TrainSingleImage", 2, FormB());
+
+            object set = Call(classifier, "CreateThumbnailSet", ImageScaling.CreateLargeThumbnailFromImage(FormA()), false);
+            var result = (LayoutClassifier._LayoutClassifierResult)Call(classifier, "PerformLinearClassification", set);
+
+            ClassificationResultItem best = result.ClassificationResult.GetSortedResults().First();
+            Assert.Equal(1, best.DocumentTypeId);
+            Assert.True(best.Confidence > 0.9, "confidence " + best.Confidence);
+        }
+
+        [Fact]
         public void TrainedZoneIsFoundAgainOnTheShiftedPage()
         {
             var zones = new RegistrationZones { Image = FormA(), DocTypeID = 1 };

@@ -82,6 +82,26 @@ namespace Enterprise.Tests
             finally { File.Delete(path); }
         }
 
+        [Fact]
+        public void SavingOverALargerFileLeavesOnlyTheNewDocument()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[100000]);
+            try
+            {
+                var saved = new MemoryStream();
+                using (var doc = new PDFDocument(new MemoryStream(MakePdf("", (200, 100, "Hello World")))))
+                {
+#pragma warning disable 618 // PDFDocument's own saving is deprecated but still offered
+                    doc.SaveToStream(saved);
+                    doc.SaveToFile(path);
+#pragma warning restore 618
+                }
+                Assert.Equal(saved.Length, new FileInfo(path).Length); // the same but for the random /ID
+            }
+            finally { File.Delete(path); }
+        }
+
         [Theory]
         [InlineData(false, "Second|page|1|2")]
         [InlineData(true, "Second| |page|.|1|.|2")]

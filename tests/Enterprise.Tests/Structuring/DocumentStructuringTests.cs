@@ -54,6 +54,7 @@ namespace Enterprise.Tests.Structuring
         [InlineData(@"""SeparatorsetList"": [ { ""CustomValueName"": ""BC_Value_0"", ""SeparatorAction"": 3, ""Sequence"": ""START"" } ]", "2:3,1")]
         [InlineData(@"""CreateStructureOneDocumentPerPage"": true, ""PageNumberPerDocument"": 2", "0:2,2,2")]
         [InlineData(@"""CreateStructureByChangedCustomValue"": true, ""CustomValueForDocStructure"": ""BC_Value_0""", "0:2,3,1")]
+        [InlineData(@"""SeparatorsetList"": [ { ""CustomValueName"": ""BC_Value_0"", ""CustomValuePattern"": ""^C$"", ""Sequence"": ""END"" } ]", "6:")]
         public void SeparationRulesFindTheDocumentStarts(string advancedSettings, string pageCounts)
         {
             JObject root = Run(@"{ ""AdvancedSettings"": { " + advancedSettings + " } }", @"{ ""pages"": " + Pages("A", "A", "B", "B", "B", "C") + " }");
@@ -138,6 +139,19 @@ namespace Enterprise.Tests.Structuring
             Assert.Equal("folder", (string)folder["name"]);
             Assert.Equal("1:2,1", PageCounts(folder));
             Assert.All(folder["childDocuments"], c => Assert.Equal("Letter", (string)c["documentType"]));
+        }
+
+        [Fact]
+        public void HierarchyOnlyAtLevel2MovesNestedChildrenUpToLevel1()
+        {
+            JObject root = Run(@"{ ""CreateDocumentHierarchyOnly"": true, ""InputDocLevel"": 2, ""AdvancedSettings"": {
+                ""HierarchicalLevelSetList"": [ { ""CustomValueName"": ""BC_Value_0"", ""CustomValuePattern"": ""^Doc$"", ""DocumentLevel"": 1 } ] } }",
+                @"{ " + Types + @", ""childDocuments"": [ { ""name"": ""folder"", ""documentType"": ""Other"", ""pages"": " + Pages("Folder") + @", ""childDocuments"": [
+                    { ""documentType"": ""Letter"", ""pages"": " + Pages("Doc") + @" }, { ""documentType"": ""Other"", ""pages"": " + Pages("Sub", null) + @" },
+                    { ""documentType"": ""Letter"", ""pages"": " + Pages("Doc", null) + " } ] } ] }");
+            Assert.Equal("0:1,1,2", PageCounts(root));
+            Assert.Equal(new[] { "Other", "Letter", "Letter" }, root["childDocuments"].Select(c => (string)c["documentType"]));
+            Assert.Equal("1:2", PageCounts(root["childDocuments"][0]));
         }
 
         [Fact]

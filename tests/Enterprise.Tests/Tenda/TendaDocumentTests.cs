@@ -123,6 +123,14 @@ namespace Enterprise.Tests
             var again = Document.Load(file);
             Assert.Equal(expected.Replace("3.50", "4.00").Replace("01.02.2020", "02.02.2020"), Dump(again));
             Assert.Equal(frames[1].Rotate(RotationType.Clockwise).GetPixels(), again.Pages[1].Image.GetPixels());
+
+            // a loaded multi-value field copies and clears the sub-fields it was loaded with
+            var totals = (MultiValueField)Document.Load(file).Fields["Totals"];
+            var copy = new MultiValueField { Name = "Copy" };
+            totals.CopyTo(copy);
+            totals.Clear();
+            Assert.Equal("12.00|EUR", string.Join("|", copy.SubFields.Values.Select(f => f.Text)));
+            Assert.All(totals.SubFields.Values, f => Assert.Null(f.Text));
         }
 
         [Fact]
@@ -195,6 +203,13 @@ namespace Enterprise.Tests
             Assert.Equal(new Rect(5, 10, 90, 26), table.GetTableArea(0));
             Assert.Equal(new Rect(5, 5, 90, 41), table.GetTableArea(1));
             Assert.Throws<ArgumentOutOfRangeException>(() => table.GetTableArea(2));
+
+            // a change to a header keyword marks the document modified
+            var doc = new Document();
+            doc.AddField(table);
+            doc.IsModified = false;
+            table.Headers[1].Cells[0].Text = "Total";
+            Assert.Equal(new[] { "TableField/TableRow/TableCell/Text" }, doc.Modifications.Keys);
         }
     }
 }
