@@ -429,11 +429,11 @@ namespace Alnonex.Taldetro.Classification
         {
             if (previousPageIndex == -1)
             {
-                if (previousPageValues[pageValueIndex] == -3)
+                if (previousPageValues[pageValueIndex] == (int)PageClassificationValue.DocumentStart)
                 {
                     return true;
                 }
-                else if (previousPageValues[pageValueIndex] == -5)
+                else if (previousPageValues[pageValueIndex] == (int)PageClassificationValue.AnyResultZeroOrMorePages)
                 {
                     return pageValueIndex == 0 || CanApplyPreviousPageList(pageDataList, previousPageIndex, previousPageValues, pageValueIndex - 1);
                 }
@@ -463,14 +463,14 @@ namespace Alnonex.Taldetro.Classification
                             return false;
                         }
                         break;
-                    case -2: // ANY_OPTIONAL
+                    case (int)PageClassificationValue.AnyResultMultiplePages: // ANY_OPTIONAL
                         optional = true;
                         break;
-                    case -5: // OPTIONAL_ONCE or ANY_OPTIONAL
+                    case (int)PageClassificationValue.AnyResultZeroOrMorePages: // OPTIONAL_ONCE or ANY_OPTIONAL
                         optionalAtStart = true;
                         optional = true;
                         break;
-                    case -1: // ANY_ONCE
+                    case (int)PageClassificationValue.AnyResultSinglePage: // ANY_ONCE
                         break;
                     default:
                         return false;
@@ -508,11 +508,11 @@ namespace Alnonex.Taldetro.Classification
         {
             if (followingPageIndex == pageDataList.Count)
             {
-                if (followingPageValues[pageValueIndex] == -4)
+                if (followingPageValues[pageValueIndex] == (int)PageClassificationValue.DocumentEnd)
                 {
                     return true;
                 }
-                else if (followingPageValues[pageValueIndex] == -5)
+                else if (followingPageValues[pageValueIndex] == (int)PageClassificationValue.AnyResultZeroOrMorePages)
                 {
                     return pageValueIndex == followingPageValues.Count - 1 || CanApplyFollowingPageList(pageDataList, followingPageIndex, followingPageValues, pageValueIndex + 1);
                 }
@@ -542,14 +542,14 @@ namespace Alnonex.Taldetro.Classification
                             return false;
                         }
                         break;
-                    case -2: // ANY_OPTIONAL
+                    case (int)PageClassificationValue.AnyResultMultiplePages: // ANY_OPTIONAL
                         optional = true;
                         break;
-                    case -5: // OPTIONAL_ONCE or ANY_OPTIONAL
+                    case (int)PageClassificationValue.AnyResultZeroOrMorePages: // OPTIONAL_ONCE or ANY_OPTIONAL
                         optionalAtStart = true;
                         optional = true;
                         break;
-                    case -1: // ANY_ONCE
+                    case (int)PageClassificationValue.AnyResultSinglePage: // ANY_ONCE
                         break;
                     default:
                         return false;
