@@ -184,8 +184,6 @@ namespace PRISAVIA.DocumentStructuring
 
         private static MIVONEXDocument GetParentNode(MIVONEXDocument currentDocument)
         {
-            var oldMIVONEXHelper = new OLDSTGHelper();
-
             return OLDSTGHelper.GetParentNodeFromLevel(currentDocument, 1);
         }
     }
