@@ -68,11 +68,11 @@ namespace Alnonex.Taldetro.Classification {
             StringBuilder sb = new StringBuilder();
             foreach (ITrainingTag tag in doc.Tags) {
                 XmlDocumentTag textTag = tag as XmlDocumentTag;
-                if (textTag != null && textTag.TagType == XmlDocumentTagType.Text && (int)textTag.PageIndex == pageIndex) {
-                    if ((int)textTag.TextLength == -1) {
+                if (textTag != null && textTag.TagType == XmlDocumentTagType.Text && textTag.PageIndex == pageIndex) {
+                    if (textTag.TextLength == -1) {
                         sb.Append(pageText);
                     } else {
-                        sb.Append(pageText, (int)textTag.StartOffset, (int)textTag.TextLength);
+                        sb.Append(pageText, textTag.StartOffset, textTag.TextLength);
                     }
                     sb.AppendLine();
                     sb.AppendLine();
