@@ -1,4 +1,4 @@
-// Stand-in for the vendor's Foxit.PDF.Xmp (XmpSchema, XmpWriter): only the members 025_Code/src/Code/XMPSchema.cs calls.
+// Stand-in for the vendor's Foxit.PDF.Xmp (XmpSchema, XmpWriter): only the members src/Alnonex/Taldetro/PDF/XMPSchema.cs calls.
 using System.Text;
 
 namespace Foxit.PDF.Xmp

@@ -1,5 +1,5 @@
 // Stand-in for the kernel32 calls around the QS barcode engine (Windows, not on Mono): only those that
-// 014_Barcode's NativeMethods declares. Global memory handles are plain unmanaged blocks that lock to themselves.
+// the barcode engine's NativeMethods (src/Alnonex/Taldetro/Barcode) declares. Global memory handles are plain unmanaged blocks that lock to themselves.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;

@@ -1,5 +1,5 @@
 // Stand-in for the native QS barcode engine QSBarDll_H.dll (outside code): its licence calls and a barcode read on a DIB,
-// written from the callers in 014_Barcode (NativeMethods, Detector). ZXing.Net does the decoding, for the engine types
+// written from the callers in src/Alnonex/Taldetro/Barcode (NativeMethods, Detector). ZXing.Net does the decoding, for the engine types
 // that ZXing has; the other types are never found. The licence calls always refuse (bit 0 set): there is no licence here.
 using System;
 using System.Linq;
