@@ -2130,13 +2130,7 @@ namespace Alnonex.Gavia
             // (often that is possible and much faster than Stream.CopyTo())
             if (stream.CanSeek)
             {
-                var result = new byte[stream.Length];
-                int offset = 0;
-                int read;
-                while (offset < result.Length && (read = stream.Read(result, offset, result.Length - offset)) > 0)
-                {
-                    offset += read;
-                }
+                var result = new BinaryReader(stream).ReadBytes((int)stream.Length);
 
                 return unicodeEncoding.GetString(result);
             }

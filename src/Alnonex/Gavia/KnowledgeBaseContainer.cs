@@ -810,13 +810,7 @@ namespace Alnonex.Gavia
             if (stream.CanSeek)
             {
                 // read in all of the bytes
-                content = new byte[stream.Length];
-                int offset = 0;
-                int bytesRead;
-                while (offset < content.Length && (bytesRead = stream.Read(content, offset, content.Length - offset)) > 0)
-                {
-                    offset += bytesRead;
-                }
+                content = new BinaryReader(stream).ReadBytes((int)stream.Length);
             }
             else
             {

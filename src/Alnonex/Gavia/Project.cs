@@ -1747,11 +1747,7 @@ namespace Alnonex.Gavia
             UnicodeEncoding uniEncoding = new UnicodeEncoding();
             if (stream.CanSeek)
             {
-                xmlData = new byte[stream.Length];
-                int offset = 0;
-                int read;
-                while (offset < xmlData.Length && (read = stream.Read(xmlData, offset, xmlData.Length - offset)) > 0)
-                    offset += read;
+                xmlData = new BinaryReader(stream).ReadBytes((int)stream.Length);
             }
             else
             {

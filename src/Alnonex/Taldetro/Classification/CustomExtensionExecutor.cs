@@ -581,8 +581,7 @@ namespace Alnonex.Taldetro.Classification
                 using (Stream customCodeDllStream = package.GetPart(urlCustomDLL).GetStream(FileMode.Open, FileAccess.Read))
                 {
                     int length = (int)customCodeDllStream.Length;
-                    this._scriptingDLL = new byte[length];
-                    ReadAll(customCodeDllStream, this._scriptingDLL);
+                    this._scriptingDLL = new BinaryReader(customCodeDllStream).ReadBytes(length);
                 }
             }
             Uri urlCustomPDB = new Uri(CustomCodePdbURL, UriKind.Relative);
@@ -591,21 +590,8 @@ namespace Alnonex.Taldetro.Classification
                 using (Stream customCodePdbStream = package.GetPart(urlCustomPDB).GetStream(FileMode.Open, FileAccess.Read))
                 {
                     int length = (int)customCodePdbStream.Length;
-                    this._scriptingDebugInfo = new byte[length];
-                    ReadAll(customCodePdbStream, this._scriptingDebugInfo);
+                    this._scriptingDebugInfo = new BinaryReader(customCodePdbStream).ReadBytes(length);
                 }
-            }
-        }
-
-        private static void ReadAll(Stream stream, byte[] buffer)
-        {
-            int offset = 0;
-            while (offset < buffer.Length)
-            {
-                int read = stream.Read(buffer, offset, buffer.Length - offset);
-                if (read <= 0)
-                    break;
-                offset += read;
             }
         }
         #endregion

@@ -2733,13 +2733,7 @@ namespace Alnonex.Taldetro.Classification
             if (stream.CanSeek)
             {
                 // Import byte[] stream from disk (unicode format).
-                streamContent = new Byte[stream.Length];
-                int offset = 0;
-                int read;
-                while (offset < streamContent.Length && (read = stream.Read(streamContent, offset, streamContent.Length - offset)) > 0)
-                {
-                    offset += read;
-                }
+                streamContent = new BinaryReader(stream).ReadBytes((int)stream.Length);
             }
             else
             {

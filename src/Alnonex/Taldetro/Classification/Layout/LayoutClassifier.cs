@@ -2501,13 +2501,7 @@ namespace Alnonex.Taldetro.Classification.Layout
 
             if (stream.CanSeek)
             {
-                byte[] dataBytes = new byte[stream.Length];
-                int offset = 0;
-                int read;
-                while (offset < dataBytes.Length && (read = stream.Read(dataBytes, offset, dataBytes.Length - offset)) > 0)
-                {
-                    offset += read;
-                }
+                byte[] dataBytes = new BinaryReader(stream).ReadBytes((int)stream.Length);
 
                 return encoding.GetString(dataBytes);
             }
