@@ -42,7 +42,7 @@ namespace PRISAVIA.DocumentStructuring
                         pages.Add(indexNumber);
                     }
                     else
-                        pages.Add(indexToGuidPagesMapping.First(kv => EqualityComparer<SplitDataPageMapping>.Default.Equals(kv.Value, page)).Key);
+                        pages.Add(indexToGuidPagesMapping.First(kv => kv.Value == page).Key);
                 }
 
                 string splitName = GetIndexFieldValue(childDocData, splitNameIndexField);

@@ -282,7 +282,6 @@ namespace PRISAVIA.DocumentStructuring
             {
                 foreach (var tmpPageIndex in indexToGuidPagesMapping)
                 {
-                    Guid tmpPageID = tmpPageIndex.Value.PageId;
                     if (tmpPageIndex.Value.PageIndex == pageIndex)
                     {
                         pageIDnew = tmpPageIndex.Value;

@@ -354,29 +354,26 @@ namespace Alnonex.Taldetro.Classification
 
 			FileSystemStreamProvider provider = new FileSystemStreamProvider();
 
+			foreach (TaggedTrainingDocument taggedDocument in AllDocuments)
 			{
-				ICollection<TaggedTrainingDocument> documents = AllDocuments;
-				foreach (TaggedTrainingDocument taggedDocument in documents)
-				{
-					int assignedDocTypeID = taggedDocument.GetFirstAssignedDocTypeID();
+				int assignedDocTypeID = taggedDocument.GetFirstAssignedDocTypeID();
 
-					// allow to pick unknown and outliers after cleanup
-					if (assignedDocTypeID >= 0 && assignedDocTypeID <= 64000)
+				// allow to pick unknown and outliers after cleanup
+				if (assignedDocTypeID >= 0 && assignedDocTypeID <= 64000)
+				{
+					// construct the document if valid
+					string fullPath = Path.GetDirectoryName(taggedDocument.OriginalDocument.Filename);
+					Document clonedDocument;
+					if (taggedDocument.StoreDocumentInline)
 					{
-						// construct the document if valid
-						string fullPath = Path.GetDirectoryName(taggedDocument.OriginalDocument.Filename);
-						Document clonedDocument;
-						if (taggedDocument.StoreDocumentInline)
-						{
-							clonedDocument = taggedDocument.OriginalDocument.BuildInlineStorageDoc(taggedDocument.OriginalDocument.Filename);
-						}
-						else
-						{
-							clonedDocument = new Document(taggedDocument.OriginalDocument.Filename, provider, StreamFormat.StreamFormatXML, fullPath);
-						}
-						clonedDocument.AssignedDocumentTypeId = assignedDocTypeID;
-						documentSet.AddDocument(clonedDocument);
+						clonedDocument = taggedDocument.OriginalDocument.BuildInlineStorageDoc(taggedDocument.OriginalDocument.Filename);
 					}
+					else
+					{
+						clonedDocument = new Document(taggedDocument.OriginalDocument.Filename, provider, StreamFormat.StreamFormatXML, fullPath);
+					}
+					clonedDocument.AssignedDocumentTypeId = assignedDocTypeID;
+					documentSet.AddDocument(clonedDocument);
 				}
 			}
 
