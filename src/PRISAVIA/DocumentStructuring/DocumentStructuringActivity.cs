@@ -254,9 +254,9 @@ namespace PRISAVIA.DocumentStructuring
                     {
                         var dtInfo = dcHelper.CreateSplitInfo(indexToGuidPagesMapping, out json, out splitdt, docBuilderDict);
                         List<DocumentMovingMapping> duplicates;
+                        var destroyedDocs = documentToProcess.ChildDocuments.Select(doc => doc.ID).ToList();
                         restructHelper.CreateChildDocumentsFromSplitInfo(documentToProcess, dtInfo, indexToGuidPagesMapping,
                             out duplicates, false);
-                        var destroyedDocs = documentToProcess.ChildDocuments.Select(doc => doc.ID).ToList();
 
                         if (ActivityConfiguration.InputDocLevel != InputDocLevel.EachLevels)
                         {

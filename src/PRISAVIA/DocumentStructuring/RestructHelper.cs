@@ -30,6 +30,8 @@ namespace PRISAVIA.DocumentStructuring
                 var processedRepeatedPageMapping = new Dictionary<Guid, Guid>();
                 pageMoving = new List<DocumentMovingMapping>();
                 MIVONEXDocument childDocument = null;
+                // children the parent already has: outside EachLevels a resetting caller deletes them afterwards, so the new structure is not put inside them
+                var existingChildDocuments = _DocumentStructuringConfig.InputDocLevel == InputDocLevel.EachLevels ? new List<MIVONEXDocument>() : parentDocument.ChildDocuments.ToList();
                 foreach (var newDocInfo in combinedSplitInfo.SplitDocumentInfos)
                 {
                     sw_All.StartDuration();
@@ -60,7 +62,7 @@ namespace PRISAVIA.DocumentStructuring
                                     }
                                     else
                                     {
-                                        if (childDocumentTmp.ChildDocuments.Count > 0)
+                                        if (childDocumentTmp.ChildDocuments.Count > 0 && !existingChildDocuments.Contains(childDocumentTmp.ChildDocuments[childDocumentTmp.ChildDocuments.Count - 1]))
                                         {
                                             childDocumentTmp = childDocumentTmp.ChildDocuments[childDocumentTmp.ChildDocuments.Count - 1];
                                         }

@@ -70,6 +70,17 @@ namespace Enterprise.Tests.Structuring
             Assert.Equal(new[] { "0:2,2", "0:2" }, root["childDocuments"].Select(PageCounts));
         }
 
+        [Fact]
+        public void ResetReplacesTheChildDocumentsWithTheNewStructure()
+        {
+            JObject root = Run(@"{ ""ResetExistingStructure"": true, ""AdvancedSettings"": { ""SeparatorsetList"": [ { ""CustomValueName"": ""BC_Value_0"", ""CustomValuePattern"": ""^SEP"", ""Sequence"": ""START"", ""Hidden"": false } ] } }",
+                @"{ ""childDocuments"": [ { ""name"": ""old"", ""pages"": " + Pages("SEP", null) + " } ] }");
+            // the pages of the old child are one level deeper than the root, so the new document is too
+            JToken folder = root["childDocuments"].Single();
+            Assert.Null((string)folder["name"]);
+            Assert.Equal("0:2", PageCounts(folder));
+        }
+
         /// <summary>The split data; a page is its id, or id@rotation.</summary>
         private static string SplitJson(Guid rootId, params string[][] children) => new JObject
         {
