@@ -75,7 +75,7 @@ namespace Enterprise.Tests.Structuring
         {
             JObject root = Run(@"{ ""ResetExistingStructure"": true, ""AdvancedSettings"": { ""SeparatorsetList"": [ { ""CustomValueName"": ""BC_Value_0"", ""CustomValuePattern"": ""^SEP"", ""Sequence"": ""START"", ""Hidden"": false } ] } }",
                 @"{ ""childDocuments"": [ { ""name"": ""old"", ""pages"": " + Pages("SEP", null) + " } ] }");
-            // the pages of the old child are one level deeper than the root, so the new document is too
+            // the old child's pages are at level 1, so their new document goes one level deeper, into a new folder
             JToken folder = root["childDocuments"].Single();
             Assert.Null((string)folder["name"]);
             Assert.Equal("0:2", PageCounts(folder));
